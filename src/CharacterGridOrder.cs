@@ -1,0 +1,8 @@
+namespace MegabonkLevels;
+
+/// <summary>
+/// Holds no members here.
+/// </summary>
+public static class CharacterGridOrder
+{
+}

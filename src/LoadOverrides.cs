@@ -1,0 +1,36 @@
+namespace MegabonkLevels;
+
+/// <summary>
+/// In-game overrides applied over the run settings a level file ships with.
+/// </summary>
+/// <remarks>
+/// <para>A null field means "leave the file's value".</para>
+/// <para>Character and Unseeded are not written back into the <see cref="LevelFile"/>; they ride
+/// alongside it.</para>
+/// </remarks>
+/// <param name="Map">The map to build on.</param>
+/// <param name="StageIndex">The run's stage counter.</param>
+/// <param name="Tier">The run's difficulty tier.</param>
+/// <param name="Seed">The run's seed.</param>
+/// <param name="Character">The character to play; null means the selected one.</param>
+/// <param name="Unseeded">True when an unseeded session was requested.</param>
+public readonly record struct LoadOverrides(
+    int? Map = null,
+    int? StageIndex = null,
+    int? Tier = null,
+    int? Seed = null,
+    string? Character = null,
+    bool Unseeded = false)
+{
+    /// <summary>The level with every non-null override applied over <paramref name="level"/>.</summary>
+    public LevelFile Apply(LevelFile level)
+    {
+        // The map is stored as a plain int and cast to EMap. The cast is not range-checked.
+        level.Map = Map is { } map ? (EMap)map : level.Map;
+        level.StageIndex = StageIndex ?? level.StageIndex;
+        level.Tier = Tier ?? level.Tier;
+        level.Seed = Seed ?? level.Seed;
+        // The same instance is mutated and returned, so the caller's level is changed as well.
+        return level;
+    }
+}
