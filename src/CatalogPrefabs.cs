@@ -75,13 +75,13 @@ public static class CatalogPrefabs {
             mapData.eMap,
             stages,
             mapData.shrines?.Length ?? 0,
-            chest: interactables?.chest != null,
-            chestFree: interactables?.chestFree != null,
-            rails: interactables?.rails?.Length ?? 0,
-            boomboxQuest: interactables != null && EffectManager.Instance?.boomboxQuest != null,
-            chargeShrineSpawns: placer?.chargeShrineSpawns?.prefabs?.Length ?? 0,
-            greedShrineSpawns: placer?.greedShrineSpawns?.prefabs?.Length ?? 0,
-            overrides: overrides);
+            HasChest: interactables?.chest != null,
+            HasChestFree: interactables?.chestFree != null,
+            RailCount: interactables?.rails?.Length ?? 0,
+            HasBoombox: interactables != null && EffectManager.Instance?.boomboxQuest != null,
+            ChargeShrineCount: placer?.chargeShrineSpawns?.prefabs?.Length ?? 0,
+            GreedShrineCount: placer?.greedShrineSpawns?.prefabs?.Length ?? 0,
+            RandomObjectOverrideCounts: overrides);
     }
 
     /// <summary>

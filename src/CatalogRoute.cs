@@ -24,7 +24,7 @@ public readonly record struct CatalogRoute(
     /// </summary>
     public static CatalogRoute Parse(CatalogId id)
     {
-        if (id.Namespace != IdNamespace.GameAssets)
+        if (id.Namespace != CatalogNamespace.GameAsset)
         {
             throw new ArgumentException(
                 $"'{id.Serialize()}' is not a game-asset catalogId.", nameof(id));

@@ -275,7 +275,7 @@ public sealed class ConsoleCommandRegistry
                 var target = args.Count == 0 ? "all" : args[0].ToLowerInvariant();
                 return Array.IndexOf(EnemyKillTargets.Names, target) < 0
                     ? NoMatch()
-                    : Command(new HarnessCommand(HarnessCommandKind.EnemyKill, EnemyKill: target));
+                    : Command(new HarnessCommand(HarnessCommandKind.KillEnemies, KillTarget: target));
             }).WithAliases("killall"));
         registry.Add(new ConsoleVerb("enemies.spawns", "allow or stop new enemy spawns", true,
             (args, t, l) =>
@@ -297,7 +297,7 @@ public sealed class ConsoleCommandRegistry
                 if (args.Count > 1 || (args.Count == 1 && !Int(args[0], 0, int.MaxValue, out index)))
                     return NoMatch();
                 return Command(new HarnessCommand(HarnessCommandKind.DismissLevelUp,
-                    ButtonIndex: args.Count == 1 ? index : 0));
+                    Choice: args.Count == 1 ? index : 0));
             }));
         registry.Add(new ConsoleVerb("run.dismiss_offers", "close, pick or skip the open reward window", true,
             (args, t, l) =>
@@ -305,13 +305,13 @@ public sealed class ConsoleCommandRegistry
                 switch (args.Count)
                 {
                     case 0:
-                        return Command(new HarnessCommand(HarnessCommandKind.DismissChestOffers));
+                        return Command(new HarnessCommand(HarnessCommandKind.DismissOffers));
                     // "skip" is matched case-sensitively and is checked before a number. "SKIP"
                     // then fails the integer parse and binds nothing.
                     case 1 when args[0] == "skip":
-                        return Command(new HarnessCommand(HarnessCommandKind.DismissChestOffers, Skip: true));
+                        return Command(new HarnessCommand(HarnessCommandKind.DismissOffers, Skip: true));
                     case 1 when Int(args[0], 0, int.MaxValue, out var index):
-                        return Command(new HarnessCommand(HarnessCommandKind.DismissChestOffers, ChestIndex: index));
+                        return Command(new HarnessCommand(HarnessCommandKind.DismissOffers, Offer: index));
                     default:
                         return NoMatch();
                 }
@@ -340,7 +340,7 @@ public sealed class ConsoleCommandRegistry
             (args, t, l) => args.Count > 1 || (args.Count == 1 && args[0].Trim().Length == 0)
                 ? NoMatch()
                 : Command(new HarnessCommand(HarnessCommandKind.SaveLevel,
-                    Text: args.Count == 1 ? args[0] : null))));
+                    Path: args.Count == 1 ? args[0] : null))));
         registry.Add(new ConsoleVerb("level.new", "write a blank level and edit it, with map/stage/tier/size", true,
             (args, t, l) => NewLevel(args)));
         registry.Add(new ConsoleVerb("editor", "enter or leave editor mode", true,
@@ -380,7 +380,7 @@ public sealed class ConsoleCommandRegistry
         registry.Add(new ConsoleVerb("debug.screenshot", "save the rendered frame as a PNG", true,
             (args, t, l) => args.Count != 1 || args[0].Trim().Length == 0
                 ? NoMatch()
-                : Command(new HarnessCommand(HarnessCommandKind.Screenshot, Text: args[0]))));
+                : Command(new HarnessCommand(HarnessCommandKind.Screenshot, Path: args[0]))));
         registry.Add(new ConsoleVerb("debug.query_objects", "list loaded objects of a type with chosen fields", true,
             (args, t, l) =>
             {
@@ -397,7 +397,7 @@ public sealed class ConsoleCommandRegistry
             (args, t, l) => args.Count > 1 || (args.Count == 1 && args[0].Trim().Length == 0)
                 ? NoMatch()
                 : Command(new HarnessCommand(HarnessCommandKind.MaterialDump,
-                    Text: args.Count == 1 ? args[0] : null))));
+                    Path: args.Count == 1 ? args[0] : null))));
         registry.Add(new ConsoleVerb("debug.shader_report", "list the shaders the game ships and uses", true,
             (a, t, l) => Command(HarnessCommandKind.ShaderReport)));
         registry.Add(new ConsoleVerb("debug.heartbeat", "start or stop the kill-floor heartbeat", true,
@@ -427,7 +427,7 @@ public sealed class ConsoleCommandRegistry
         registry.Add(new ConsoleVerb("debug.click_widget", "click the named editor widget", true,
             (args, t, l) => args.Count != 1 || args[0].Length == 0
                 ? NoMatch()
-                : Command(new HarnessCommand(HarnessCommandKind.Input,
+                : Command(new HarnessCommand(HarnessCommandKind.ClickWidget,
                     Input: new InputArgs { Action = "click-widget", Text = args[0] }))));
         registry.Add(new ConsoleVerb("app.quit", "quit the game", true, (a, t, l) => Command(HarnessCommandKind.Quit))
             .WithAliases("qqq"));
@@ -624,9 +624,9 @@ public sealed class ConsoleCommandRegistry
         // In the editor a bare saved name without overrides is loaded by the editor; everything
         // else loads the file with the overrides applied.
         if (toggles.Editor && bareName && !overriding)
-            return Command(new HarnessCommand(HarnessCommandKind.LoadLevel, Text: target));
-        return Command(new HarnessCommand(HarnessCommandKind.Load,
-            Text: target,
+            return Command(new HarnessCommand(HarnessCommandKind.EditorLoad, Path: target));
+        return Command(new HarnessCommand(HarnessCommandKind.LoadLevel,
+            Path: target,
             Overrides: new LoadOverrides(optionSet.Map, optionSet.Stage, optionSet.Tier, optionSet.Seed, null, optionSet.Unseeded)));
     }
 
@@ -640,7 +640,7 @@ public sealed class ConsoleCommandRegistry
         if (optionSet.Bad) return NoMatch();
         // Defaults are map 1, stage 0, tier 0 and size 7. The unseeded keyword parses but is not
         // carried here.
-        return Command(new HarnessCommand(HarnessCommandKind.NewLevel, Text: title,
+        return Command(new HarnessCommand(HarnessCommandKind.NewLevel, Path: title,
             NewLevel: new NewLevelArgs(
                 optionSet.Map ?? 1,
                 optionSet.Stage ?? 0,

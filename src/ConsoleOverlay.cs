@@ -641,7 +641,7 @@ public static class ConsoleOverlay
     static void RenderInput(int row)
     {
         EditorUi.PlaceTopLeft(_inputRect, Padding, row * LineHeight, PanelWidth() - 2 * Padding, LineHeight);
-        _inputView.Render(_field);
+        _inputView.Render(_field, Focused, null);
         _placeholder.gameObject.SetActive(!_placeholderDismissed && _field.Text.Length == 0);
     }
 

@@ -164,9 +164,12 @@ public static class DevHarness {
                 // there before the load.
                 string loadPath = command.Path!;
                 // A relative path is used as given unless the file exists under the working
-                // directory.
+                // directory or, as the console's level.load passes a saved file's bare name, in
+                // the levels folder.
                 if (!Path.IsPathRooted(loadPath) && File.Exists(Path.Combine(Environment.CurrentDirectory, loadPath)))
                     loadPath = Path.Combine(Environment.CurrentDirectory, loadPath);
+                else if (!Path.IsPathRooted(loadPath) && File.Exists(Path.Combine(LiveEditPatch.LevelsDirectoryPath(), loadPath)))
+                    loadPath = Path.Combine(LiveEditPatch.LevelsDirectoryPath(), loadPath);
                 LevelLoaderPatch.LoadAndStart(loadPath, _logger!, command.Overrides);
                 // Ask for editor re-entry once the new level is up, as a map transition would.
                 EditorMode.RequestReenter(_logger!);

@@ -125,7 +125,7 @@ namespace MegabonkLevels
             // Restoring a tile re-adds it at its old height; a slope op is added only when the
             // slope was not flat.
             var undo = new List<EditOp> { new AddTile(x, z, tile.Height).ToEditOp() };
-            if (tile.Slope != TileSlope.Flat)
+            if (tile.Slope != SlopeDirection.None)
                 undo.Add(new SetTileSlope(x, z, tile.Slope).ToEditOp());
             return undo;
         }

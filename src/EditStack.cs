@@ -189,14 +189,13 @@ public sealed class EditStack
         string catalogId = previous?.CatalogId ?? string.Empty;
         // ObjectState is a value type, so the edits below change a copy and leave previous intact
         // for undo. Moving an unknown target creates a fresh state.
-        ObjectState next = previous ?? new ObjectState(Removed: false, CatalogId: catalogId);
-        next.Removed = false;
-        next.Transform = typed.NewTransform;
+        ObjectState next = (previous ?? new ObjectState(Removed: false, CatalogId: catalogId, Transform: null))
+            with { Removed = false, Transform = typed.NewTransform };
         // For an attached object, the local offset is recomputed against the owner's transform as
         // it is now.
         if (next.Owner.HasValue && _state.GetObject(next.Owner.Value)?.Transform is { } ownerTransform)
         {
-            next.LocalTransform = AttachmentTransform.ToLocal(ownerTransform, typed.NewTransform);
+            next = next with { LocalTransform = AttachmentTransform.ToLocal(ownerTransform, typed.NewTransform) };
         }
 
         return new UndoEntry(
@@ -219,8 +218,8 @@ public sealed class EditStack
                 // Removal only flags the state and keeps the entry, so undo can write previous
                 // back. Removing an unknown target leaves a removed placeholder, which undo
                 // deletes.
-                ObjectState removed = previous ?? new ObjectState(Removed: false, CatalogId: string.Empty);
-                removed.Removed = true;
+                ObjectState removed = (previous ?? new ObjectState(Removed: false, CatalogId: string.Empty, Transform: null))
+                    with { Removed = true };
                 _state.SetObject(typed.Target, removed);
             });
     }

@@ -46,15 +46,6 @@ public enum EditorTool
 	Select,
 }
 
-public enum LiveActionKind
-{
-	SetTile,
-	RemoveTile,
-	SpawnObject,
-	MoveObject,
-	RemoveObject,
-}
-
 public enum ObjectTargetKind
 {
 	GenId,

@@ -16,7 +16,7 @@ public static class EditorMode
     private const float LookSensitivityScale = 1.1f;
 
     private static readonly FreeFlySettings DefaultSettings =
-        new(ApproachDegrees: 60f, ApproachSeconds: 4f, Speed: 1f);
+        new(MoveSpeed: 60f, FastMultiplier: 4f, LookDegreesPerUnit: 1f);
 
     private static CameraPose _pose;
     private static bool _looking;
@@ -195,9 +195,9 @@ public static class EditorMode
             Forward: Axis(KeyCode.W, KeyCode.S),
             Right: Axis(KeyCode.D, KeyCode.A),
             Up: Axis(KeyCode.Space, AltKey()),
-            MouseX: looking ? EditorInput.GetAxisRaw("Mouse X") * _horizontalSign : 0f,
-            MouseY: looking ? EditorInput.GetAxisRaw("Mouse Y") * _verticalSign : 0f,
-            Boost: EditorInput.GetKey(KeyCode.LeftShift));
+            MouseDx: looking ? EditorInput.GetAxisRaw("Mouse X") * _horizontalSign : 0f,
+            MouseDy: looking ? EditorInput.GetAxisRaw("Mouse Y") * _verticalSign : 0f,
+            Fast: EditorInput.GetKey(KeyCode.LeftShift));
         // Unscaled time keeps the camera moving while MyTime has the game paused.
         _pose = FreeFlyCamera.Step(_pose, input, Time.unscaledDeltaTime, _settings);
         CameraOverride.Set(_pose);

@@ -872,7 +872,7 @@ public static class EditorObjectTools
         {
             DestroyPreview();
             _previewId = id;
-            _preview = PrefabThumbnails.BuildProxy(prefab);
+            _preview = PrefabThumbnails.BuildProxy(prefab, PrefabThumbnails.SceneLayer);
             if (_preview == null)
             {
                 _previewMissing = true;

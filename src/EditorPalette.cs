@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using Assets.Scripts.MapGeneration;
 using Assets.Scripts.Managers;
-using MapEditor.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -527,7 +526,7 @@ public static class EditorPalette
             EditorUi.SlotBorder, EditorUi.SearchFill);
         _searchLabel = ControlLabel(_searchRect, font, "Search name or id...");
         EditorUi.FixInputBaseline(_searchLabel);
-        _searchView = new TextFieldView(_searchLabel, singleGrapheme: false);
+        _searchView = new TextFieldView(_searchLabel, blockCaret: false);
 
         (_magnifierRect, _, Image magnifierFill) = EditorUi.Bordered(
             "Magnifier", _panel, EditorUi.SlotBorder, EditorUi.SearchFill);

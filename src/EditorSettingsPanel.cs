@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using BepInEx.Logging;
-using MegabonkLevels.EditTools;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

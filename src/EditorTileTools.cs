@@ -116,6 +116,7 @@ public static class EditorTileTools
     /// </summary>
     private static int _lastSavedEditCount;
     private static string? _lastSavedName;
+    private static bool _loadConfirmArmed;          // a load over unsaved edits has warned once
     private static string _saveStatus = "none";
 
     private sealed class ToastSlot
@@ -340,9 +341,9 @@ public static class EditorTileTools
 
     private static void SetTool(EditorTool tool)
     {
-        // Only Place needs cell geometry, which a terrain map lacks; every other
-        // tool works with no grid context at all.
-        if (!EditorTools.IsAvailable(tool, placeEnabled: !LiveEditPatch.IsTerrainMap))
+        // The tile tools need cell geometry, which a terrain map lacks; Place and
+        // Select work with no grid context at all.
+        if (!EditorTools.IsAvailable(tool, tileTools: !LiveEditPatch.IsTerrainMap))
         {
             Warn(EditorTools.UnavailableMessage(tool));
             return;
@@ -1056,10 +1057,10 @@ public static class EditorTileTools
             ?? LiveEditPatch.SnapshotLevelFile(_session?.CurrentEdits ?? LiveEditPatch.SeedEdits);
         // A missing source level falls back to map 1, stage 0 and tier 0.
         var args = new NewLevelArgs(from is { Map: var map } ? (int)map : 1,
-            StageIndex: from?.StageIndex ?? 0, Tier: from?.Tier ?? 0, MaxNameAttempts: 7);
+            StageIndex: from?.StageIndex ?? 0, Tier: from?.Tier ?? 0, Size: BlankLevel.DefaultSize);
         try
         {
-            var info = NewLevel.Create(server: null, args, _logger);
+            var info = NewLevel.Create(requestedName: null, args, _logger);
             ShowTransientStatus($"new level: {info["name"]}");
         }
         catch (Exception exception)
@@ -1140,9 +1141,19 @@ public static class EditorTileTools
         // is started fresh, or the load is refused.
         var matchesRun = FromScratchGenerationPatch.ActiveLevel
             ?? LiveEditPatch.SnapshotLevelFile(_session?.CurrentEdits ?? LiveEditPatch.SeedEdits);
+        var action = EditorLoadPlan.Decide(matchesRun, file);
+        // A load that goes ahead drops unsaved edits, so the first request over them only warns.
+        var guard = EditorLoadGuard.NextPrompt(_session?.CurrentEdits.Count ?? _lastSavedEditCount, _lastSavedEditCount, _loadConfirmArmed, requireConfirm: action != EditorLoadAction.Refuse);
+        _loadConfirmArmed = guard.Armed;
+        if (guard.Action == EditorLoadGuardAction.Warn)
+        {
+            message = "load: unsaved edits would be lost, load again to discard them";
+            Warn(message);
+            return false;
+        }
         // Only FreshRun and Refuse leave here; any other decision falls through to the in-place
         // apply below.
-        switch (EditorLoadPlan.Decide(matchesRun, file))
+        switch (action)
         {
             case EditorLoadAction.FreshRun:
                 if (!LevelLoaderPatch.LoadAndStart(path, _logger!))
@@ -1313,14 +1324,14 @@ public static class EditorTileTools
     private static void Fail(string message)
     {
         _validateSummary = message;
-        _toasts.Push(message, error: true, Time.unscaledTime);
+        _toasts.Push(message, isError: true, Time.unscaledTime);
     }
 
     /// <summary>A toast that leaves the status line untouched.</summary>
     public static void Warn(string message)
     {
         // Warnings use the error style but leave _validateSummary as it is.
-        _toasts.Push(message, error: true, Time.unscaledTime);
+        _toasts.Push(message, isError: true, Time.unscaledTime);
     }
 
     /// <summary>
@@ -1328,7 +1339,7 @@ public static class EditorTileTools
     /// reads the toolbar after pressing them.
     /// </summary>
     private static void ShowTransientStatus(string text) =>
-        _toasts.Push(text, error: false, Time.unscaledTime);
+        _toasts.Push(text, isError: false, Time.unscaledTime);
 
     /// <summary>
     /// Every on-screen piece of the editor with its bounds, disabled controls
@@ -1537,7 +1548,7 @@ public static class EditorTileTools
         textRect.offsetMax = new Vector2(-OverlayPadding, 0f);
         _saveInputText = EditorUi.NewLabel(textRect, PositionLabel.FindFontAsset("RobotoMono"), TextAlignmentOptions.MidlineLeft, OverlayFontSize);
         EditorUi.FixInputBaseline(_saveInputText);
-        _saveView = new TextFieldView(_saveInputText, collapseWhitespace: false);
+        _saveView = new TextFieldView(_saveInputText, blockCaret: false);
         // This text is only there until the first Render, which draws from the model.
         _saveInputText.text = placeholder;
 

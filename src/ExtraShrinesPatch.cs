@@ -198,8 +198,7 @@ namespace MegabonkLevels
             Random random, ModLogger logger, Func<Vector3Data, bool> spacingClear, out Vector3 placedAt)
         {
             placedAt = default;
-            var floorWindow = ExtraShrines.SpotFloorWindow(spot.Y);
-            float low = floorWindow.Below, high = floorWindow.Above;
+            var (high, low) = ExtraShrines.SpotFloorWindow(spot.Y);
             bool placed = false;
             var position = default(Vector3);
             string rejection = "no floor";
@@ -209,7 +208,7 @@ namespace MegabonkLevels
             // Offsets are tried in order, so earlier offsets win when several fit.
             foreach (var (east, north) in offsets)
             {
-                if (!PlacementProbe.HighestFloor(spot.X + east, spot.Z + north, low, high, null, out var floor)) continue;
+                if (!PlacementProbe.HighestFloor(spot.X + east, spot.Z + north, high, low, null, out var floor)) continue;
                 floors++;
                 // Remembers the first offset that had any floor, for the no-clearance fallback
                 // below.

@@ -652,7 +652,7 @@ public readonly partial record struct HarnessCommand
         if (!TryReadModifiers(root, action, out var modifiers, out error))
             return false;
 
-        command = new HarnessCommand(HarnessCommandKind.KeyInput, null, Input: new InputArgs
+        command = new HarnessCommand(HarnessCommandKind.Key, null, Input: new InputArgs
         {
             Action = action,
             Key = key,
@@ -732,7 +732,7 @@ public readonly partial record struct HarnessCommand
             }
         }
 
-        command = new HarnessCommand(HarnessCommandKind.MouseInput, null, Input: new InputArgs
+        command = new HarnessCommand(HarnessCommandKind.Mouse, null, Input: new InputArgs
         {
             Action = action,
             X = x,
@@ -874,12 +874,12 @@ public readonly partial record struct HarnessCommand
             return false;
         }
 
-        // A missing map defaults to BasicMountains; NONE is a defined member but is still refused
+        // A missing map defaults to Forest; None is a defined member but is still refused
         // here, unlike in load-level.
-        int resolvedMap = map ?? (int)EMap.BasicMountains;
-        if (!Enum.IsDefined(typeof(EMap), resolvedMap) || resolvedMap == (int)EMap.NONE)
+        int resolvedMap = map ?? (int)EMap.Forest;
+        if (!Enum.IsDefined(typeof(EMap), resolvedMap) || resolvedMap == (int)EMap.None)
         {
-            error = $"field 'map' must be one of {string.Join(", ", Enum.GetValues<EMap>().Where(m => m != EMap.NONE).Select(m => (int)m))}, got {resolvedMap}";
+            error = $"field 'map' must be one of {string.Join(", ", Enum.GetValues<EMap>().Where(m => m != EMap.None).Select(m => (int)m))}, got {resolvedMap}";
             return false;
         }
         if (stageIndex is { } requestedStage && requestedStage < 0)
@@ -998,7 +998,7 @@ public readonly partial record struct HarnessCommand
             return false;
         }
 
-        command = new HarnessCommand(HarnessCommandKind.TypeText, null, Input: new InputArgs
+        command = new HarnessCommand(HarnessCommandKind.Type, null, Input: new InputArgs
         {
             Action = "type",
             Text = text,

@@ -10,7 +10,7 @@ namespace MegabonkLevels;
 /// </summary>
 public readonly partial record struct HarnessCommand(
     HarnessCommandKind Kind,
-    string? Path,
+    string? Path = null,
     CameraPose Pose = default,
     bool Enabled = false,
     string? Name = null,

@@ -29,8 +29,7 @@ namespace MegabonkLevels
                 {
                     resets.Add(new LiveAction(
                         LiveActionKind.SetTile, x, z,
-                        tile: tile, target: default, propId: "", transform: null, removed: false,
-                        cfgValue: null, attempt: null, refTarget: null));
+                        Tile: tile, Target: default, CatalogId: "", Transform: null));
                 }
             }
 
@@ -40,9 +39,8 @@ namespace MegabonkLevels
                 if (baseline.GetTile(x, z) == null)
                 {
                     resets.Add(new LiveAction(
-                        LiveActionKind.RemoveTile, x, z,
-                        tile: null, target: default, propId: "", transform: null, removed: false,
-                        cfgValue: null, attempt: null, refTarget: null));
+                        LiveActionKind.ClearTile, x, z,
+                        Tile: null, Target: default, CatalogId: "", Transform: null));
                 }
             }
 

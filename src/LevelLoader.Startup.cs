@@ -261,9 +261,9 @@ public static class LevelLoaderPatch
         logger.Msg($"LevelLoader: starting map={level.Map} stage={level.StageIndex} tier={level.Tier} seed={(unseeded ? "game-rolled" : level.Seed.ToString())}");
         if (CustomTierCap.IsCapped(level.Tier))
         {
-            logger.Msg($"LevelLoader: tier {level.Tier} capped to {CustomTierCap.MaximumTier}");
+            logger.Msg($"LevelLoader: tier {level.Tier} capped to {CustomTierCap.MaxTier}");
         }
-        // The tier is clamped to CustomTierCap.MaximumTier; the log line above records when that
+        // The tier is clamped to CustomTierCap.MaxTier; the log line above records when that
         // happens.
         return new RunConfig
         {

@@ -319,6 +319,14 @@ public static class LevelMusic
             }
             return;
         }
+        // The controller's track, compared with the one the radio last started and the level's
+        // own, says whether ours plays; when other music takes over from a runtime track, that
+        // track is rebuilt before it is handed out again.
+        var playing = MusicController.Instance?.currentTrack;
+        var ours = playing != null && (playing.Pointer == _radioTrack || (_track != null && playing.Pointer == _track.Pointer));
+        if (playing != null && !ours && _playingOurs && _runtime != null) _runtimeNeedsReload = true;
+        if (ours && !_playingOurs) _lastTime = 0;
+        _playingOurs = ours;
         if ((_radio == null && _runtime == null) || !_playingOurs)
         {
             return;

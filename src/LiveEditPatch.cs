@@ -363,18 +363,19 @@ public static class LiveEditPatch
     /// </summary>
     public static LevelFile FoldFromScratch(LevelFile level, LevelFile active)
     {
-        level.Baseline = "none";
-        level.Grid = active.Grid;
-        level.Spawn = active.Spawn;
-        level.BossSpawner = active.BossSpawner;
-        level.BossRedirect = active.BossRedirect;
+        level = level with
+        {
+            Baseline = "none", Grid = active.Grid, Spawn = active.Spawn,
+            BossSpawner = active.BossSpawner, BossRedirect = active.BossRedirect,
+        };
         // _session must be non-null here. No guard is present, so calling this outside a live
         // session throws.
         var snapshot = FromScratchSnapshot.Build(level, _session.Planner.State, level.Edits,
             level.PlayerStart, level.BossSpawnPosition);
-        snapshot.Packs = BuildPacks(snapshot.Edits);
-        snapshot.PackKitVersions = BuildKitVersions(snapshot.Edits);
-        return snapshot;
+        return snapshot with
+        {
+            Packs = BuildPacks(snapshot.Edits), PackKitVersions = BuildKitVersions(snapshot.Edits),
+        };
     }
 
     private static IReadOnlyDictionary<string, string> BuildKitVersions(
@@ -769,7 +770,7 @@ public static class LiveEditPatch
         // removed, rather than once per tile.
         if (LiveEditPlan.ChangesTerrain(plan))
         {
-            var cells = plan.Where(a => a.Kind is LiveActionKind.SetTile or LiveActionKind.RemoveTile)
+            var cells = plan.Where(a => a.Kind is LiveActionKind.SetTile or LiveActionKind.ClearTile)
                 .Select(a => (a.X, a.Z));
             FillRegeneration.Regenerate(session.TileGen, session.Grid.Value.Spacing, cells, session.Logger, false);
             CollisionRebuild.Replace(session.TileGen, session.Logger);
@@ -1000,7 +1001,7 @@ public static class LiveEditPatch
                 case LiveActionKind.SetTile:
                     SetTile(action);
                     break;
-                case LiveActionKind.RemoveTile:
+                case LiveActionKind.ClearTile:
                     RemoveTile(action);
                     break;
                 case LiveActionKind.SpawnObject:
@@ -1046,7 +1047,7 @@ public static class LiveEditPatch
             var batched = current != null && current.GetComponentsInChildren<Renderer>()
                 .Any(renderer => renderer.isPartOfStaticBatch);
             var placement = TilePlacement.Decide(current != null, LiveEditPatch.SlopeOf(current), state, batched);
-            if (placement == TilePlacementKind.MoveFlat)
+            if (placement == TilePlacementKind.MoveOnly)
             {
                 var flatPosition = current.transform.position;
                 // World height is the level times the scaled tile height. For example, level 3

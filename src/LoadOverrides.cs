@@ -26,11 +26,13 @@ public readonly record struct LoadOverrides(
     public LevelFile Apply(LevelFile level)
     {
         // The map is stored as a plain int and cast to EMap. The cast is not range-checked.
-        level.Map = Map is { } map ? (EMap)map : level.Map;
-        level.StageIndex = StageIndex ?? level.StageIndex;
-        level.Tier = Tier ?? level.Tier;
-        level.Seed = Seed ?? level.Seed;
-        // The same instance is mutated and returned, so the caller's level is changed as well.
-        return level;
+        // LevelFile is a value, so a changed copy is returned and the caller's level is unchanged.
+        return level with
+        {
+            Map = Map is { } map ? (EMap)map : level.Map,
+            StageIndex = StageIndex ?? level.StageIndex,
+            Tier = Tier ?? level.Tier,
+            Seed = Seed ?? level.Seed,
+        };
     }
 }

@@ -498,7 +498,7 @@ public static class MapSelectionPatch
     [HarmonyPatch(typeof(MapSelectionUi), nameof(MapSelectionUi.OnDisable))]
     private static class OnDisablePostfix
     {
-        private static void Postfix() => LevelLoaderPatch.OnMenuDisabled(back: false);
+        private static void Postfix() => LevelLoaderPatch.OnMenuDisabled(movingToMaps: false);
     }
 
     [HarmonyPatch(typeof(MapSelectionUi), nameof(MapSelectionUi.StartMap))]

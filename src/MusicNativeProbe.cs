@@ -1,4 +1,6 @@
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
+using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Attributes;
 
 namespace MegabonkLevels;
@@ -30,7 +32,56 @@ internal static class MusicNativeProbe
         static track => track.Dispose()
     );
 
+    /// <summary>The AudioClip internal calls that RuntimeAudioClip builds a clip through.</summary>
+    private static readonly string[] ClipCalls = { "CreateUserSound_Injected", "SetData_Injected", "GetData_Injected" };
+
     internal static JsonObject PlayTone(ModLogger logger) => Play(Tone, logger);
+
+    /// <summary>
+    /// What the native path would meet, without playing anything: the platform check, whether
+    /// each AudioClip internal call resolves, and the music controller's and probe track's state.
+    /// </summary>
+    internal static JsonObject Inspect()
+    {
+        var result = new JsonObject
+        {
+            ["action"] = "native-info",
+            ["platform"] = RuntimeInformation.OSDescription,
+            ["pointerSize"] = IntPtr.Size,
+        };
+        try
+        {
+            RuntimeAudioClip.EnsureSupported();
+            result["supported"] = true;
+        }
+        catch (PlatformNotSupportedException error)
+        {
+            result["supported"] = false;
+            result["unsupported"] = error.Message;
+        }
+        try
+        {
+            var calls = new JsonObject();
+            foreach (var name in ClipCalls)
+                calls[name] = IL2CPP.il2cpp_resolve_icall("UnityEngine.AudioClip::" + name) != IntPtr.Zero;
+            result["icalls"] = calls;
+            var music = MusicController.Instance;
+            var source = music?.musicSource;
+            var current = _owner?.Current;
+            result["controller"] = music != null;
+            result["source"] = source != null;
+            result["sourceIsPlaying"] = source != null && source.isPlaying;
+            result["sourceClip"] = source != null ? source.clip?.name : null;
+            result["currentTrack"] = music != null ? music.currentTrack?.trackName : null;
+            result["probeTrack"] = current?.Track?.trackName;
+            result["probeTrackActive"] = current != null && music != null && music.currentTrack == current.Track;
+        }
+        catch (Exception error)
+        {
+            result["error"] = error.Message;
+        }
+        return result;
+    }
 
     /// <summary>Plays an MP3 file through the runtime music path.</summary>
     internal static JsonObject PlayFile(string path, ModLogger logger) => Play(path, logger);

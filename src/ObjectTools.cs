@@ -211,7 +211,7 @@ public static class ObjectTools
     public static float SurfaceY(TileState state, float offsetX, float offsetZ, float spacing, float tileHeight)
     {
         var baseHeight = state.Height * tileHeight;
-        if (state.Slope == Slope.Flat)
+        if (state.Slope == SlopeDirection.None)
         {
             return baseHeight;
         }
@@ -289,7 +289,7 @@ public static class ObjectTools
     public static EditOp Place(CatalogId catalogId, Vector3Data position, Vector3Data prefabRotation, Vector3Data scale, float cameraYaw, IReadOnlyList<ObjectAttachmentSpec>? attachments = null)
     {
         // Only the yaw is overwritten; pitch and roll are the prefab's own.
-        prefabRotation.Y = FacingYaw(cameraYaw);
+        prefabRotation = prefabRotation with { Y = FacingYaw(cameraYaw) };
         return PlaceWithRotation(catalogId, position, prefabRotation, scale, attachments);
     }
 

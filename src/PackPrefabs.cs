@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Il2CppInterop.Runtime;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace MegabonkLevels;
 /// <summary>
@@ -49,7 +50,7 @@ public static class PackPrefabs
   public static GameObject Resolve(CatalogId id)
   {
     var lookup = Catalog.Resolve(id);
-    if (lookup.Result == PackResolution.Resolved) return lookup.Prefab;
+    if (lookup.Result == PackResolution.Found) return lookup.Prefab;
     var path = id.Serialize();
     // Resolve runs for every placement, so warn on the first miss of a serialized id only and stay
     // quiet afterwards.

@@ -55,10 +55,11 @@ namespace MegabonkLevels
             currentMap == EMap.None || entry.Map == EMap.None || entry.Map == currentMap;
 
         /// <summary>
-        /// Entries of these categories skip the stage test and are matched only by map.
+        /// Entries of these categories skip the stage test and are matched only by map: shrines,
+        /// interactables and overrides are filed per map (PaletteGroupCatalog), packs per pack.
         /// </summary>
         private static bool IsStageIndependent(PaletteEntry entry) => entry.Category is
-            PaletteCategory.Trigger or PaletteCategory.Area or
-            PaletteCategory.Boss or PaletteCategory.Waypoint;
+            PaletteCategory.Shrine or PaletteCategory.Interactable or
+            PaletteCategory.Override or PaletteCategory.Pack;
     }
 }

@@ -32,7 +32,7 @@ namespace MegabonkLevels
                 // A click that found the text already editing also finds the caret already where
                 // it goes; moving it there would hand back the drag selection a double-click just
                 // made, so only the click that started the edit places it.
-                if (Focused && !wasFocused) _field.Navigate(default(CaretKeys) with { Click = true });
+                if (Focused && !wasFocused) _field.Navigate(default(CaretKeys) with { End = true });
             }
 
             // Capture persists until the frame claims it, so an Escape ordered before the search

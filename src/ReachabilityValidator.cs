@@ -90,7 +90,7 @@ public static class ReachabilityValidator
     /// </summary>
     static int? EdgeHeight(TileState tile, SlopeDirection side)
     {
-        if (tile.Slope == SlopeDirection.Flat)
+        if (tile.Slope == SlopeDirection.None)
         {
             return tile.Height;
         }
