@@ -463,6 +463,7 @@ public static class EditorPalette
         return PaletteCatalogBuilder.BuildAll(
                 CatalogPrefabs.DescribeAll(map, _interactables, _placer),
                 id => PrefabName(id))
+            .Concat(PackPrefabs.ListEntries())
             .ToList();
     }
 

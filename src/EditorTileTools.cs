@@ -1148,6 +1148,7 @@ public static class EditorTileTools
         if (guard.Action == EditorLoadGuardAction.Warn)
         {
             message = "load: unsaved edits would be lost, load again to discard them";
+            _logger!.Warning($"EditorTileTools: {message}");
             Warn(message);
             return false;
         }

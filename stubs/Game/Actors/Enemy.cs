@@ -1,5 +1,5 @@
 // Stand-in for the game's enemies: Enemy (hp, flags, damage and death), the behaviours on an
-// enemy (EnemyMovementRb walks it toward the player, AnimatedMesh ticks its mesh frames,
+// enemy (EnemyMovementRb steers its body toward the player, AnimatedMesh ticks its mesh frames,
 // EnemyDissolve fades a dead enemy out and removes it, EnemyHpBar, VisualizeTargeting).
 // EnemyManager drives MyFixedUpdate every fixed step. Nothing is drawn.
 using System.Runtime.CompilerServices;

@@ -1,21 +1,17 @@
 // Stand-in for Rewired, the game's input system, as far as the plugin reads it: the players'
 // action buttons by name and the action map. No controller or keyboard is attached, so every
-// button reads released unless the game's own code sets it.
+// button reads released.
 namespace Rewired
 {
     public static class ReInput
     {
         public static readonly PlayerHelper players = new PlayerHelper();
         public static readonly MappingHelper mapping = new MappingHelper();
-
-        public static bool isReady => true;
     }
 
     public sealed class PlayerHelper
     {
         private readonly List<Player> _players = new List<Player> { new Player(0, "Player0") };
-
-        public int playerCount => _players.Count;
 
         public Player GetPlayer(int playerId)
         {
@@ -48,15 +44,5 @@ namespace Rewired
         public string name { get; }
 
         public bool GetButton(string actionName) => _held.Contains(ReInput.mapping.GetActionId(actionName));
-
-        public bool GetButton(int actionId) => _held.Contains(actionId);
-
-        // What a device would report; nothing calls it while no device is attached.
-        internal void SetButton(string actionName, bool held)
-        {
-            int id = ReInput.mapping.GetActionId(actionName);
-            if (id < 0) return;
-            if (held) _held.Add(id); else _held.Remove(id);
-        }
     }
 }

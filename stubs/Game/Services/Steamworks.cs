@@ -32,8 +32,6 @@ public static class SteamStandIn
         IsInitialized = true;
     }
 
-    public static void Shutdown() => IsInitialized = false;
-
     internal static void Require()
     {
         if (!IsInitialized) throw new InvalidOperationException("Steamworks is not initialized.");
@@ -57,10 +55,6 @@ namespace Steamworks
         }
 
         public static bool IsSteamRunning() => SteamStandIn.IsInitialized;
-
-        public static void RunCallbacks() => SteamStandIn.Require();
-
-        public static void Shutdown() => SteamStandIn.Shutdown();
     }
 
     public static class SteamApps

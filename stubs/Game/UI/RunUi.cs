@@ -140,12 +140,25 @@ public class WindowManager : MonoBehaviour
     public WindowManager() { }
     public WindowManager(IntPtr ptr) : base(ptr) { }
 
+    private bool? _lastFree;
+
     private void Awake() => s_instance = this;
+
+    private static bool CursorFree() => MyPlayer.Instance == null || GameUiStandIn.AnyWindowOpen();
+
+    // A run starting or ending also changes what the cursor should do.
+    private void Update()
+    {
+        bool free = CursorFree();
+        if (_lastFree == free) return;
+        _lastFree = free;
+        RefreshCursor();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RefreshCursor()
     {
-        bool free = MyPlayer.Instance == null || GameUiStandIn.AnyWindowOpen();
+        bool free = CursorFree();
         Cursor.lockState = free ? CursorLockMode.None : CursorLockMode.Locked;
         Cursor.visible = free;
     }
@@ -180,6 +193,8 @@ public class DeathScreen : MonoBehaviour
         var me = GameCanon.Of(this);
         var enemies = EnemyManager.Instance;
         me.score = enemies != null ? enemies.numEnemiesKilled : 0;
+        // Death ends whatever window was open.
+        Assets.Scripts.UI.InGame.Rewards.EncounterWindows.Instance?.CloseAll();
         me.runTime = Time.time - GameUiStandIn.runStartedAt;
         me.gameObject.SetActive(true);
         me.statsWindow.SetActive(false);

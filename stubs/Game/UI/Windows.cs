@@ -1,10 +1,9 @@
 // Stand-in for the game's reward windows: the level-up screen (LevelupScreen with its
 // UpgradePicker of UpgradeButtons, skips and their price), the encounter, chest and microwave
 // windows (BaseEncounterWindow; EncounterUi, ChestWindowUi derived from it, MicrowaveUi from
-// that: a title and offers, ChooseOffer and OnClose) and
-// EncounterWindows, which holds them and says whether an encounter is in progress. Killed
-// enemies give experience; a level gained opens the level-up screen. A window pauses the game
-// while it is open.
+// that: a title and offers, ChooseOffer and OnClose) and EncounterWindows, which holds them and
+// says whether an encounter is in progress. Killed enemies give experience; a level gained opens
+// the level-up screen. A window pauses the game while it is open.
 using System.Runtime.CompilerServices;
 using Assets.Scripts.Actors.Player;
 using Assets.Scripts.UI.InGame.Levelup;

@@ -205,12 +205,9 @@ public sealed class GameObject : Object
             return replacement;
         }
         // Components a type requires ([RequireComponent]) come first, as in Unity.
-        foreach (var attr in type.GetCustomAttributes(true))
-        {
-            if (attr.GetType().Name != "RequireComponent") continue;
-            foreach (var f in attr.GetType().GetFields())
-                if (f.GetValue(attr) is Type required && me.GetComponent(required) == null) AddComponent(required);
-        }
+        foreach (var attr in type.GetCustomAttributes<RequireComponent>(true))
+            foreach (var required in new[] { attr.m_Type0, attr.m_Type1, attr.m_Type2 })
+                if (required != null && me.GetComponent(required) == null) AddComponent(required);
         var c = (Component)HostLoop.Create(type);
         c.m_gameObject = me;
         me.components.Add(c);

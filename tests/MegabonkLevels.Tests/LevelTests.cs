@@ -1,0 +1,307 @@
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Assets.Scripts.Managers;
+using Xunit;
+
+namespace MegabonkLevels.Tests;
+
+/// <summary>
+/// Level files (issue 4; jobs 5-8, 28, 30): loads through the harness, the console and F6,
+/// from-scratch grids, new-level, save and list, size refusal, migration and validation, seeds and
+/// the generation hash line. Each test writes its own level files and reads the log from where it began.
+/// </summary>
+public class LevelTests
+{
+    [Fact]
+    public void GeneratedLevelLoadsWithItsSeedForcedAndItsEditsAppliedAfterGeneration()
+    {
+        string path = Write("gen-seeded", Generated(4242, title: "Seeded Woods", playerStart: [40f, 12f, -40f],
+            edits: [Edit("tile.setHeight", """{"x":6,"z":6,"height":2}""")]));
+        string log = Load(path, "StartupCover: player");
+
+        Assert.Contains("SeedForcePatch mode -> LevelSeed (levelSeed=4242)", log);
+        Assert.Contains("LevelLoader: starting map=Forest stage=0 tier=0 seed=4242", log);
+        int generated = log.IndexOf("A_GenerationComplete: map=Forest mapType=0", StringComparison.Ordinal);
+        Assert.True(generated >= 0, log);
+        Assert.Contains("debugSeed=4242 ", log[generated..]);
+        // The edit is replayed on the generated tiles, after generation.
+        int edited = log.IndexOf("LiveEdit: tile (6,6) height", StringComparison.Ordinal);
+        Assert.True(edited > generated, log);
+        Assert.Contains("LiveEdit: applied 1 edit(s)", log);
+        // The title shows in the run's HUD, and the player stands at the level's start.
+        Assert.Equal("Seeded Woods", UnityEngine.Object.FindObjectOfType<MapTitle>()!.t_title.text);
+        var position = State()["player"]!["position"]!.AsArray().Select(v => v!.GetValue<float>()).ToArray();
+        Assert.Equal(40f, position[0], 0.01f);
+        Assert.Equal(-40f, position[2], 0.01f);
+    }
+
+    [Fact]
+    public void ConsoleLoadAppliesItsOverridesAndTheGenerationHashFollowsTheSeed()
+    {
+        Write("console-gen", Generated(11));
+        string first = ConsoleLoad("level.load console-gen map 8 stage 1 tier 2 seed 99");
+        Assert.Contains("LevelLoader: starting map=Graveyard stage=1 tier=2 seed=99", first);
+        string hash = Hash(first, "Graveyard", 99);
+        // The same seed builds the same map; another seed another one.
+        Assert.Equal(hash, Hash(ConsoleLoad("level.load console-gen map 8 stage 1 tier 2 seed 99"), "Graveyard", 99));
+        Assert.NotEqual(hash, Hash(ConsoleLoad("level.load console-gen map 8 stage 1 tier 2 seed 100"), "Graveyard", 100));
+    }
+
+    [Fact]
+    public void F6LoadsTheTestLevelBesideThePlugin()
+    {
+        string path = Path.Combine(Path.GetDirectoryName(typeof(MegabonkLevelsMod).Assembly.Location)!,
+            "megabonklevels-test-level.mblevel.json");
+        File.WriteAllText(path, Generated(606).ToJsonString());
+        try
+        {
+            int from = Game.Log().Length;
+            Game.Run("""{"command":"key","action":"tap","key":"F6"}""");
+            string log = Until(from, "A_GenerationComplete");
+            Assert.Contains("LevelLoader: starting map=Forest stage=0 tier=0 seed=606", log);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void FromScratchLevelLoadsWithItsGridsTilesSpawnAndBossSpawner()
+    {
+        var level = Scratch(5, 5);
+        level["bossSpawner"]!["hiddenChildren"] = new JsonArray("BossSpawner_Model");
+        string log = Load(Write("scratch-load", level), "StartupCover: player");
+
+        // The 5x5 grid is centred in Forest stage 0's 13x13 tile grid, in place of its own layout.
+        Assert.Contains("FromScratch: built 25 tile(s) of the 5x5 grid at (4,4) in the 13x13 tile grid", log);
+        Assert.Matches(@"A_GenerationComplete: map=Forest mapType=0 mapSeed=-?\d+ debugSeed=7 tiles=25 flatTiles=24 ", log);
+        Assert.Contains("FromScratch: placed 'SpawnPlatform(Clone)' at (40.00, 0.08, -40.00)", log);
+        Assert.Contains("FromScratch: placed 'BossSpawner(Clone)' at (80.00, 0.00, 40.00) euler (-0.00, 90.00, 0.00)", log);
+        Assert.Contains("LiveEdit: hid child 'BossSpawner_Model' of 'BossSpawner(Clone)'", log);
+        var spawner = UnityEngine.Object.FindObjectOfType<InteractableBossSpawner>()!;
+        Assert.Equal(2f, spawner.transform.localScale.y, 0.001f);
+        var position = State()["player"]!["position"]!.AsArray().Select(v => v!.GetValue<float>()).ToArray();
+        Assert.Equal(40f, position[0], 0.01f);
+        Assert.Equal(-40f, position[2], 0.01f);
+    }
+
+    [Fact]
+    public void NewLevelWritesABlankFromScratchFileAndStartsItInTheEditor()
+    {
+        int from = Game.Log().Length;
+        var result = Game.Run("""{"command":"new-level","level":"fresh plain","map":1,"size":5}""");
+        Assert.True(result["ok"]!.GetValue<bool>(), result.ToJsonString());
+        string path = result["result"]!["path"]!.GetValue<string>();
+        var written = LevelFileSerializer.DeserializeWithMigration(File.ReadAllText(path));
+        Assert.True(written.IsFromScratch);
+        Assert.Equal((5, 5, 25), (written.Grid!.Value.Width, written.Grid.Value.Depth, written.Grid.Value.Cells.Count));
+        Assert.Contains(Path.GetFileName(path), Game.Run("""{"command":"list-levels"}""")["result"]!["levels"]!.ToJsonString());
+
+        string log = Until(from, "EditorMode: entered");
+        Assert.Contains("FromScratch: built 25 tile(s) of the 5x5 grid", log);
+        Assert.True(State()["editor"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public void SaveOfAFromScratchRunFoldsItsTilesBackIntoTheGridAndLoadsBackToTheSameGrid()
+    {
+        var level = Scratch(5, 5);
+        string log = Load(Write("scratch-save", level), "StartupCover: player");
+        Assert.Contains("FromScratch: built 25 tile(s)", log);
+        // Raise the cell under the screen's centre with the editor's Raise tool (hotkey 1).
+        Game.Run("""{"command":"key","action":"tap","key":"Alpha1"}""");
+        Game.Run("""{"command":"mouse","action":"move","x":960,"y":540}""");
+        Game.Frames(2);
+        int from = Game.Log().Length;
+        Game.Run("""{"command":"mouse","action":"click"}""");
+        var raised = Regex.Match(Until(from, "EditorTileTools: Raise"), @"EditorTileTools: Raise \((\d+),(\d+)\)");
+        Assert.True(raised.Success);
+
+        var saved = Game.Console("level.save scratch-saved");
+        Assert.True(saved["ok"]!.GetValue<bool>(), saved.ToJsonString());
+        string savedPath = Path.Combine(Game.Levels, "scratch-saved.mblevel.json");
+        var file = LevelFileSerializer.DeserializeWithMigration(File.ReadAllText(savedPath));
+        // The raise is folded into the grid (generator cell minus the grid's offset (4,4)), not kept as a tile edit.
+        int x = int.Parse(raised.Groups[1].Value) - 4, z = int.Parse(raised.Groups[2].Value) - 4;
+        var expected = LevelFileSerializer.DeserializeWithMigration(level.ToJsonString()).Grid!.Value;
+        expected = expected with { Cells = expected.Cells.Select(c => c.X == x && c.Z == z ? c with { Height = c.Height + 1 } : c).ToList() };
+        Assert.True(file.IsFromScratch);
+        Assert.Equal((expected.Width, expected.Depth), (file.Grid!.Value.Width, file.Grid.Value.Depth));
+        Assert.Equal(expected.Cells.OrderBy(c => (c.X, c.Z)), file.Grid.Value.Cells.OrderBy(c => (c.X, c.Z)));
+        Assert.Empty(file.Edits);
+        Assert.Contains("scratch-saved.mblevel.json", string.Join("\n", Game.Console("level.list")["result"]!["lines"]!.AsArray()));
+
+        // Loaded back, the saved file builds the same tiles as a hand-written level of that grid.
+        string reloaded = Hash(Load(savedPath, "StartupCover: player"), "Forest", 7);
+        level["grid"]!["cells"]!.AsArray().Single(c => (int)c!["x"]! == x && (int)c!["z"]! == z)!["height"] = expected.Cells.Single(c => c.X == x && c.Z == z).Height;
+        Assert.Equal(Hash(Load(Write("scratch-expected", level), "StartupCover: player"), "Forest", 7), reloaded);
+    }
+
+    [Fact]
+    public void EditorLoadOfAFileOfTheSameRunResetsItsTilesInPlaceAndAppliesTheFilesEdits()
+    {
+        string log = Load(Write("inplace-a", Generated(77, edits: [Edit("tile.remove", """{"x":5,"z":5}""")])), "EditorMode: entered");
+        Assert.Contains("LiveEdit: removed tile (5,5)", log);
+        Write("inplace-b", Generated(77, edits: [Edit("tile.setHeight", """{"x":7,"z":7,"height":2}""")]));
+
+        int from = Game.Log().Length;
+        var loaded = Game.Console("level.load inplace-b");
+        Assert.True(loaded["result"]!["ok"]!.GetValue<bool>(), loaded.ToJsonString());
+        log = Until(from, "LiveEdit: in-place load applied");
+        Assert.Contains("LiveEdit: in-place load applied 1 edit(s) after baseline reset", log);
+        // The tile the first file removed is rebuilt from the generation, then the second file's edit applies.
+        Assert.Matches(@"LiveEdit: \w+ at \(5,5\)", log);
+        Assert.Contains("LiveEdit: tile (7,7) height", log);
+        Assert.DoesNotContain("A_GenerationComplete", log);
+    }
+
+    [Fact]
+    public void OversizedGridIsRefusedWithItsReason()
+    {
+        const string reason = "the 15 by 15 grid does not fit the stage's 13 by 13 tile grid";
+        string log = Load(Write("scratch-huge", Scratch(15, 15)), "LevelLoader: load refused");
+        Assert.Contains("LevelLoader: load refused: " + reason, log);
+        Assert.DoesNotContain("LevelLoader: starting", log);
+
+        int files = Directory.GetFiles(Game.Levels).Length;
+        var made = Game.Run("""{"command":"new-level","level":"too big","map":1,"size":15}""");
+        Assert.False(made["ok"]!.GetValue<bool>());
+        Assert.Contains(reason, made["error"]!.GetValue<string>());
+        Assert.Equal(files, Directory.GetFiles(Game.Levels).Length);
+    }
+
+    [Fact]
+    public void OldSchemaIsMigratedAndMisshapenLevelsAreRefusedWithTheirReason()
+    {
+        var old = Generated(31);
+        old["schemaVersion"] = 1;
+        old.Remove("packs");
+        Assert.Contains("LevelLoader: starting map=Forest stage=0 tier=0 seed=31", Load(Write("schema-one", old), "A_GenerationComplete"));
+
+        var gridOnGenerated = Generated(32);
+        gridOnGenerated["grid"] = Scratch(3, 3)["grid"]!.DeepClone();
+        AssertRefused(Write("bad-grid", gridOnGenerated), "cannot have a grid");
+        var tileOpOnScratch = Scratch(5, 5);
+        tileOpOnScratch["edits"] = new JsonArray(Edit("tile.setHeight", """{"x":1,"z":1,"height":2}"""));
+        AssertRefused(Write("bad-tile-op", tileOpOnScratch), "cannot have the tile edit 'tile.setHeight'");
+    }
+
+    [Fact]
+    public void F9CyclesTheSeedModeAndAForcedModeSeedsTheNextGeneration()
+    {
+        Load(Write("f9-base", Generated(5)), "A_GenerationComplete");
+        int from = Game.Log().Length;
+        // From the level's own seed mode F9 drops to Off, then forces the fixed debug seed.
+        Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
+        Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
+        Game.Run("""{"command":"restart-run"}""");
+        string log = Until(from, "A_GenerationComplete");
+        Assert.Contains("SeedForcePatch mode -> Off (fixedSeed=20261007)", log);
+        Assert.Contains("SeedForcePatch mode -> DebugSeed (fixedSeed=20261007)", log);
+        Assert.Contains("debugSeed=20261007 ", log);
+
+        from = Game.Log().Length;
+        Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
+        Game.Run("""{"command":"restart-run"}""");
+        log = Until(from, "A_GenerationComplete");
+        Assert.Contains("SeedForcePatch mode -> MapSeedOnly (fixedSeed=20261007)", log);
+        Assert.Contains("mapSeed=20261007 ", log);
+        from = Game.Log().Length;
+        Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
+        Assert.Contains("SeedForcePatch mode -> Off (fixedSeed=20261007)", Until(from, "SeedForcePatch mode"));
+    }
+
+    // --- helpers ---
+
+    private static JsonObject Generated(int seed, string? title = null, float[]? playerStart = null, JsonObject[]? edits = null)
+    {
+        var level = new JsonObject
+        {
+            ["schemaVersion"] = 4, ["gameBuildId"] = "", ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0, ["seed"] = seed,
+            ["packs"] = new JsonObject(), ["edits"] = new JsonArray((edits ?? []).Select(e => (JsonNode)e).ToArray()),
+        };
+        if (title != null) level["title"] = title;
+        if (playerStart != null) level["playerStart"] = new JsonArray(playerStart.Select(v => (JsonNode)v).ToArray());
+        return level;
+    }
+
+    /// <summary>A from-scratch level: flat but for a raised, north-sloped cell (1,3) and a raised row x=4;
+    /// spawn over cell (3,1), boss spawner over (4,3), turned, scaled.</summary>
+    private static JsonObject Scratch(int width, int depth)
+    {
+        var cells = new JsonArray();
+        for (int x = 0; x < width; x++)
+            for (int z = 0; z < depth; z++)
+            {
+                var cell = new JsonObject { ["x"] = x, ["z"] = z, ["height"] = x == 4 ? 1 : 0 };
+                if (x == 1 && z == 3) { cell["height"] = 2; cell["slope"] = "north"; }
+                cells.Add(cell);
+            }
+        return new JsonObject
+        {
+            ["schemaVersion"] = 4, ["gameBuildId"] = "", ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0, ["seed"] = 7,
+            ["packs"] = new JsonObject(), ["edits"] = new JsonArray(), ["baseline"] = "none",
+            ["grid"] = new JsonObject { ["width"] = width, ["depth"] = depth, ["cells"] = cells },
+            ["spawn"] = new JsonObject { ["position"] = new JsonArray(40f, 2f, -40f), ["rotation"] = new JsonArray(0f, 0f, 0f) },
+            ["bossSpawner"] = new JsonObject
+            {
+                ["position"] = new JsonArray(80f, 0f, 40f), ["rotation"] = new JsonArray(0f, 90f, 0f), ["scale"] = new JsonArray(2f, 2f, 2f),
+            },
+        };
+    }
+
+    private static JsonObject Edit(string opType, string payload) =>
+        new() { ["opType"] = opType, ["target"] = "", ["payload"] = payload };
+
+    private static string Write(string name, JsonObject level)
+    {
+        Directory.CreateDirectory(Game.Levels);
+        string path = Path.Combine(Game.Levels, name + ".mblevel.json");
+        File.WriteAllText(path, level.ToJsonString());
+        return path;
+    }
+
+    /// <summary>Loads by harness load-level and returns the log written until the marker.</summary>
+    private static string Load(string path, string marker)
+    {
+        int from = Game.Log().Length;
+        Assert.True(Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString())["ok"]!.GetValue<bool>());
+        return Until(from, marker);
+    }
+
+    private static string ConsoleLoad(string line)
+    {
+        int from = Game.Log().Length;
+        Assert.True(Game.Console(line)["result"]!["ok"]!.GetValue<bool>(), line);
+        return Until(from, "A_GenerationComplete");
+    }
+
+    private static void AssertRefused(string path, string reason)
+    {
+        string log = Load(path, "LevelLoader: failed to read");
+        Assert.Contains(reason, log);
+        Game.Frames(5);
+        Assert.DoesNotContain("LevelLoader: starting", log);
+    }
+
+    /// <summary>Runs frames until the log written since <paramref name="from"/> holds the marker
+    /// and then a few more; returns that part of the log.</summary>
+    private static string Until(int from, string marker, int maxFrames = 600)
+    {
+        for (int i = 0; i < maxFrames && !Game.Log()[from..].Contains(marker); i++) Game.Frames(1);
+        Game.Frames(3);
+        string log = Game.Log()[from..];
+        Assert.True(log.Contains(marker), $"no '{marker}' in:\n{log}");
+        return log;
+    }
+
+    private static string Hash(string log, string map, int seed)
+    {
+        var line = Regex.Match(log, $@"A_GenerationComplete: map={map} .* debugSeed={seed} .* hash=(\w+) ");
+        Assert.True(line.Success, log);
+        return line.Groups[1].Value;
+    }
+
+    private static JsonObject State() => Game.Run("""{"command":"state"}""")["result"]!.AsObject();
+}
