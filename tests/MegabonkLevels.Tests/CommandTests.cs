@@ -45,6 +45,9 @@ public class CommandTests
         Assert.Equal(30f, at[0], 0.5f);
         Assert.Equal(-20f, at[2], 0.5f);
         Assert.Equal(moved["position"]![0]!.GetValue<float>(), at[0], 0.5f);
+        // A target below the kill floor is refused and the player stays.
+        Assert.False(Game.Run("""{"command":"teleport","position":[0,-500,0]}""")["ok"]!.GetValue<bool>());
+        Assert.Equal(30f, Runs.Position()[0], 0.5f);
 
         var item = Runs.Ok("""{"command":"item","name":"Key","amount":2}""");
         Assert.Equal(2, item["after"]!.GetValue<int>());
@@ -126,6 +129,7 @@ public class CommandTests
         Assert.Equal(live - 1 - bosses["killed"]!.GetValue<int>(), all["killed"]!.GetValue<int>());
         Assert.Equal(0, EnemyManager.Instance!.numEnemies);
         Assert.False(Game.Run("""{"command":"kill-enemies","target":"some"}""")["ok"]!.GetValue<bool>());
+        Runs.Ok("""{"command":"spawns","enabled":true}""");
     }
 
     [Fact]
@@ -166,6 +170,7 @@ public class CommandTests
         Runs.Frames(200);
         Assert.Contains("KillFloor: watch enemies=", Game.Log()[from..]);
         Runs.Ok("""{"command":"heartbeat","enabled":false}""");
+        Runs.Ok("""{"command":"coordinates","enabled":false}""");
     }
 
     [Fact]
@@ -178,21 +183,45 @@ public class CommandTests
         byte[] png = File.ReadAllBytes(shot);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
         Assert.Equal((1920, 1080), (BigEndian(png, 16), BigEndian(png, 20)));
+        // A relative name lands in MEGABONK_EVIDENCE_DIR and never overwrites what is there.
+        string evidence = Path.Combine(Game.Root, $"evidence-{Guid.NewGuid():N}");
+        Environment.SetEnvironmentVariable("MEGABONK_EVIDENCE_DIR", evidence);
+        try
+        {
+            Runs.Ok("""{"command":"screenshot","path":"frame.png"}""");
+            Runs.Frames(2);
+            Assert.True(File.Exists(Path.Combine(evidence, "frame.png")));
+            var again = Game.Run("""{"command":"screenshot","path":"frame.png"}""");
+            Assert.False(again["ok"]!.GetValue<bool>());
+            Assert.Contains("already exists", again["error"]!.GetValue<string>());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MEGABONK_EVIDENCE_DIR", null);
+        }
 
-        Assert.True(Runs.Ok("""{"command":"shader-report"}""")["found"]!.AsObject().Count > 0);
+        // The shaders of the tiles' materials are among those the report finds in the scene.
         var materials = Runs.Ok("""{"command":"material-dump","object":"ForestTileFlat"}""");
         Assert.True(materials["renderers"]!.GetValue<int>() > 0, materials.ToJsonString());
+        var shaders = Runs.Ok("""{"command":"shader-report"}""");
+        Assert.True(shaders["found"]!["Standard"]!.GetValue<bool>());
+        Assert.All(materials["shaders"]!.AsObject(), s => Assert.True(shaders["inScene"]!.AsObject().ContainsKey(s.Key), s.Key));
+        Assert.NotEmpty(materials["shaders"]!.AsObject());
         var query = Runs.Ok("""{"command":"query-objects","type":"MyPlayer","fields":["name"]}""");
         Assert.Equal(1, query["count"]!.GetValue<int>());
         Assert.False(Game.Run("""{"command":"query-objects","type":"NoSuchType"}""")["ok"]!.GetValue<bool>());
 
         // The widgets exist only in the editor (or the open console).
+        int from = Game.Log().Length;
         Runs.Ok("""{"command":"editor","enabled":true}""");
+        string built = System.Text.RegularExpressions.Regex.Match(Runs.Until(from, "EditorPalette: built"), @"EditorPalette: built (\d+) entries").Groups[1].Value;
         Runs.Frames(3);
         var widgets = Runs.Ok("""{"command":"ui-tree"}""")["widgets"]!.AsArray();
         Assert.Contains(widgets, w => w!["name"]!.GetValue<string>() == "Tool:Raise");
+        // The palette lists every catalogue entry the editor built, as [id, name, category, map].
         var palette = Runs.Ok("""{"command":"palette"}""");
-        Assert.Equal(Runs.State()["paletteEntries"]!.GetValue<int>() > 0, palette["count"]!.GetValue<int>() > 0);
+        Assert.Equal(int.Parse(built), palette["count"]!.GetValue<int>());
+        Assert.Contains(palette["entries"]!.AsArray(), e => e![1]!.GetValue<string>() == "ForestTileFlat" && e[2]!.GetValue<string>() == "FlatTile");
         Runs.Ok("""{"command":"editor","enabled":false}""");
         Assert.False(Game.Run("""{"command":"ui-tree"}""")["ok"]!.GetValue<bool>());
     }
@@ -203,8 +232,21 @@ public class CommandTests
         Runs.Start(306);
         Runs.Ok("""{"command":"perf","action":"start"}""");
         Runs.Frames(30);
+        // The runtime hands its GC events to listeners on its own thread, a little later.
+        GC.Collect();
+        Thread.Sleep(500);
+        Runs.Frames(2);
         var report = Runs.Ok("""{"command":"perf","action":"report"}""");
         Assert.True(report["frames"]!.GetValue<int>() >= 30, report.ToJsonString());
+        // The probes time the game's methods, the ticks the plugin's own work, and GC is counted.
+        Assert.True(Probe(report, "EnemyManager.Update")["calls"]!.GetValue<int>() >= 30, report.ToJsonString());
+        Assert.True(Named(report["ticks"]!, "DevHarnessPoll")["calls"]!.GetValue<int>() >= 30, report.ToJsonString());
+        Assert.True(report["gcCollections"]!.GetValue<int>() >= 1, report.ToJsonString());
+        // A probe switched off stops counting in the next window.
+        Runs.Ok("""{"command":"perf","action":"toggle","target":"EnemyManager.Update","enabled":false}""");
+        Runs.Ok("""{"command":"perf","action":"start"}""");
+        Runs.Frames(10);
+        Assert.Equal(0, Probe(Runs.Ok("""{"command":"perf","action":"report"}"""), "EnemyManager.Update")["calls"]!.GetValue<int>());
 
         int before = EnemyManager.Instance!.numEnemies;
         Runs.Ok("""{"command":"perf","action":"spawn","count":8}""");
@@ -220,17 +262,29 @@ public class CommandTests
         Runs.Ok("""{"command":"perf","action":"health","hp":5000}""");
         Runs.Frames(2);
         Assert.Equal(5000, MyPlayer.Instance!.inventory!.playerHealth!.hp);
-        var status = Runs.Ok("""{"command":"perf","action":"status"}""");
-        Assert.True(status["renderCull"]!["armed"]!.GetValue<bool>(), status.ToJsonString());
-        Assert.True(status["physicsFreeze"]!["armed"]!.GetValue<bool>(), status.ToJsonString());
+        // The enemies are undrawn, their bodies kinematic, their animation stopped.
+        var enemies = UnityEngine.Object.FindObjectsOfType<Assets.Scripts.Actors.Enemies.Enemy>();
+        Assert.NotEmpty(enemies);
+        Assert.All(enemies, e => Assert.NotEmpty(e.GetComponentsInChildren<UnityEngine.Renderer>(true)));
+        Assert.All(enemies, e => Assert.NotEmpty(e.GetComponentsInChildren<Assets.Scripts.Actors.Enemies.AnimatedMesh>(true)));
+        Assert.All(enemies, e => Assert.All(e.GetComponentsInChildren<UnityEngine.Renderer>(true), r => Assert.False(r.enabled)));
+        Assert.All(enemies, e => Assert.True(e.rb.isKinematic));
+        Assert.All(enemies, e => Assert.All(e.GetComponentsInChildren<Assets.Scripts.Actors.Enemies.AnimatedMesh>(true), a => Assert.False(a.enabled)));
 
         Runs.Ok("""{"command":"perf","action":"vsync","enabled":true}""");
         Assert.Equal(1, UnityEngine.QualitySettings.vSyncCount);
+        // Reset gives everything back.
         Runs.Ok("""{"command":"perf","action":"reset"}""");
-        status = Runs.Ok("""{"command":"perf","action":"status"}""");
-        Assert.False(status["renderCull"]!["armed"]!.GetValue<bool>(), status.ToJsonString());
+        Assert.All(enemies, e => Assert.All(e.GetComponentsInChildren<UnityEngine.Renderer>(true), r => Assert.True(r.enabled)));
+        Assert.All(enemies, e => Assert.False(e.rb.isKinematic));
+        Assert.True(Probe(Runs.Ok("""{"command":"perf","action":"status"}"""), "EnemyManager.Update")["enabled"]!.GetValue<bool>());
         Assert.False(Game.Run("""{"command":"perf","action":"spawn","count":0}""")["ok"]!.GetValue<bool>());
     }
+
+    private static JsonNode Probe(JsonObject report, string name) => Named(report["probes"]!, name);
+
+    private static JsonNode Named(JsonNode list, string name) =>
+        list.AsArray().Single(p => p!["name"]!.GetValue<string>() == name)!;
 
     private static int BigEndian(byte[] b, int at) => (b[at] << 24) | (b[at + 1] << 16) | (b[at + 2] << 8) | b[at + 3];
 }
@@ -253,13 +307,19 @@ internal static class Runs
         File.WriteAllText(path, level.ToJsonString());
         int from = Game.Log().Length;
         Ok(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString());
-        string log = Until(from, "A_GenerationComplete");
-        // The harness load asks for editor re-entry once the run is up.
-        Frames(20);
+        // Anchored on this load's start, so a late line of an earlier run does not count.
+        string starting = $"LevelLoader: starting map=Forest stage=0 tier=0 seed={seed}";
+        int start = from + Until(from, starting).IndexOf(starting, StringComparison.Ordinal);
+        Until(start, "A_GenerationComplete");
+        // The player leaves the spawn portal a while after generation; the harness load also asks
+        // for editor re-entry once the run is up.
+        for (int i = 0; i < 900 && MyPlayer.Instance?.started != true; i++) Frames(1);
+        Assert.True(MyPlayer.Instance!.started);
+        Frames(10);
         if (State()["editor"]!.GetValue<bool>()) Ok("""{"command":"editor","enabled":false}""");
         if (State()["frozen"]!.GetValue<bool>()) Ok("""{"command":"resume"}""");
-        Frames(30);
-        return log;
+        Frames(10);
+        return Game.Log()[from..];
     }
 
     public static void Frames(int n) => Game.Frames(n);

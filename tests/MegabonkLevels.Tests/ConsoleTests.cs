@@ -14,12 +14,15 @@ public class ConsoleTests
     [Fact]
     public void BackquoteOpensTheConsoleAndATypedLineRunsOnEnter()
     {
+        Runs.Start(400);
         Runs.Ok("""{"command":"vulnerable"}""");
         try
         {
             int from = Game.Log().Length;
             OpenConsole();
             Assert.Contains("Console: opened", Game.Log()[from..]);
+            // The open console holds the live run.
+            Assert.True(Runs.State()["frozen"]!.GetValue<bool>());
 
             Type("player.god on");
             Assert.Equal("player.god on", InputText());
@@ -32,6 +35,7 @@ public class ConsoleTests
             Key("BackQuote");
             Assert.False(ConsoleOverlay.Open);
             Assert.Contains("Console: closed", Game.Log()[from..]);
+            Assert.False(Runs.State()["frozen"]!.GetValue<bool>());
         }
         finally
         {

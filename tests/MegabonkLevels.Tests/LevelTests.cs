@@ -7,8 +7,10 @@ namespace MegabonkLevels.Tests;
 
 /// <summary>
 /// Level files (issue 4; jobs 5-8, 28, 30): loads through the harness, the console and F6,
-/// from-scratch grids, new-level, save and list, size refusal, migration and validation, seeds and
-/// the generation hash line. Each test writes its own level files and reads the log from where it began.
+/// from-scratch grids, new-level and editor New, save, list and in-place load, size refusal,
+/// migration and validation, seeds and the generation hash line. Each test writes its own level
+/// files and reads the log from where it began. A load reaches its generation in about 30 frames
+/// and the player's placement at the level start in about 120 (the spawn portal's pace).
 /// </summary>
 public class LevelTests
 {
@@ -76,6 +78,11 @@ public class LevelTests
         // The 5x5 grid is centred in Forest stage 0's 13x13 tile grid, in place of its own layout.
         Assert.Contains("FromScratch: built 25 tile(s) of the 5x5 grid at (4,4) in the 13x13 tile grid", log);
         Assert.Matches(@"A_GenerationComplete: map=Forest mapType=0 mapSeed=-?\d+ debugSeed=7 tiles=25 flatTiles=24 ", log);
+        // Each cell stands at its height (8 units a level) in its generator cell; none outside the grid.
+        var tiles = UnityEngine.Object.FindObjectOfType<MapGenerationController>()!.proceduralTileGeneration.proceduralTiles;
+        Assert.Equal(8f, tiles[8][6].transform.position.y, 0.01f);
+        Assert.Equal(0f, tiles[4][6].transform.position.y, 0.01f);
+        Assert.Null(tiles[3][6]);
         Assert.Contains("FromScratch: placed 'SpawnPlatform(Clone)' at (40.00, 0.08, -40.00)", log);
         Assert.Contains("FromScratch: placed 'BossSpawner(Clone)' at (80.00, 0.00, 40.00) euler (-0.00, 90.00, 0.00)", log);
         Assert.Contains("LiveEdit: hid child 'BossSpawner_Model' of 'BossSpawner(Clone)'", log);
@@ -84,6 +91,23 @@ public class LevelTests
         var position = State()["player"]!["position"]!.AsArray().Select(v => v!.GetValue<float>()).ToArray();
         Assert.Equal(40f, position[0], 0.01f);
         Assert.Equal(-40f, position[2], 0.01f);
+
+        // A restart of the run builds the same grid again.
+        int from = Game.Log().Length;
+        Game.Run("""{"command":"restart-run"}""");
+        string restarted = Until(from, "A_GenerationComplete");
+        Assert.Contains("FromScratch: built 25 tile(s) of the 5x5 grid at (4,4)", restarted);
+        Assert.Equal(Hash(log, "Forest", 7), Hash(restarted, "Forest", 7));
+    }
+
+    [Fact]
+    public void FromScratchLevelOnATerrainMapKeepsTheMapsTerrainWithAWarning()
+    {
+        var level = Scratch(5, 5);
+        level["map"] = (int)EMap.Desert;
+        string log = Load(Write("scratch-desert", level), "A_GenerationComplete");
+        Assert.Contains("FromScratch: the map has no tile grid; a from-scratch level needs a tile map, its own terrain stays", log);
+        Assert.DoesNotContain("FromScratch: built", log);
     }
 
     [Fact]
@@ -101,6 +125,41 @@ public class LevelTests
         string log = Until(from, "EditorMode: entered");
         Assert.Contains("FromScratch: built 25 tile(s) of the 5x5 grid", log);
         Assert.True(State()["editor"]!.GetValue<bool>());
+
+        // A name already taken is refused, and the file is left as it was.
+        string before = File.ReadAllText(path);
+        var again = Game.Run("""{"command":"new-level","level":"fresh plain","map":1,"size":7}""");
+        Assert.False(again["ok"]!.GetValue<bool>());
+        Assert.Contains("already exists", again["error"]!.GetValue<string>());
+        Assert.Equal(before, File.ReadAllText(path));
+    }
+
+    [Fact]
+    public void EditorNewStartsABlankLevelOnTheCurrentStageAndIsRefusedOverUnsavedEdits()
+    {
+        var level = Generated(21);
+        level["map"] = (int)EMap.Graveyard;
+        level["stageIndex"] = 1;
+        Load(Write("editor-new-base", level), "EditorMode: entered");
+        int from = Game.Log().Length;
+        Game.Run("""{"command":"click-widget","name":"New"}""");
+        string log = Until(from, "EditorMode: entered");
+        Assert.Matches(@"NewLevel: wrote untitled-\d+\.mblevel\.json \(7x7 Graveyard stage 1 tier 0\) and started it", log);
+        Assert.Contains("FromScratch: built 49 tile(s) of the 7x7 grid", log);
+
+        // With an unsaved raise, New writes nothing.
+        Game.Run("""{"command":"key","action":"tap","key":"Alpha1"}""");
+        Game.Run("""{"command":"mouse","action":"move","x":960,"y":540}""");
+        Game.Frames(2);
+        Game.Run("""{"command":"mouse","action":"click"}""");
+        Game.Frames(2);
+        Assert.True(State()["edits"]!["dirty"]!.GetValue<bool>());
+        int files = Directory.GetFiles(Game.Levels).Length;
+        from = Game.Log().Length;
+        Game.Run("""{"command":"click-widget","name":"New"}""");
+        Game.Frames(30);
+        Assert.DoesNotContain("NewLevel: wrote", Game.Log()[from..]);
+        Assert.Equal(files, Directory.GetFiles(Game.Levels).Length);
     }
 
     [Fact]
@@ -119,23 +178,23 @@ public class LevelTests
         Assert.True(raised.Success);
 
         var saved = Game.Console("level.save scratch-saved");
-        Assert.True(saved["ok"]!.GetValue<bool>(), saved.ToJsonString());
+        Assert.True(saved["result"]!["ok"]!.GetValue<bool>(), saved.ToJsonString());
         string savedPath = Path.Combine(Game.Levels, "scratch-saved.mblevel.json");
         var file = LevelFileSerializer.DeserializeWithMigration(File.ReadAllText(savedPath));
         // The raise is folded into the grid (generator cell minus the grid's offset (4,4)), not kept as a tile edit.
         int x = int.Parse(raised.Groups[1].Value) - 4, z = int.Parse(raised.Groups[2].Value) - 4;
+        var cell = level["grid"]!["cells"]!.AsArray().Single(c => (int)c!["x"]! == x && (int)c!["z"]! == z)!;
+        cell["height"] = (int)cell["height"]! + 1;
         var expected = LevelFileSerializer.DeserializeWithMigration(level.ToJsonString()).Grid!.Value;
-        expected = expected with { Cells = expected.Cells.Select(c => c.X == x && c.Z == z ? c with { Height = c.Height + 1 } : c).ToList() };
         Assert.True(file.IsFromScratch);
         Assert.Equal((expected.Width, expected.Depth), (file.Grid!.Value.Width, file.Grid.Value.Depth));
         Assert.Equal(expected.Cells.OrderBy(c => (c.X, c.Z)), file.Grid.Value.Cells.OrderBy(c => (c.X, c.Z)));
         Assert.Empty(file.Edits);
-        Assert.Contains("scratch-saved.mblevel.json", string.Join("\n", Game.Console("level.list")["result"]!["lines"]!.AsArray()));
+        Assert.Contains("scratch-saved.mblevel.json", Game.Console("level.list")["result"]!["lines"]!.ToJsonString());
 
         // Loaded back, the saved file builds the same tiles as a hand-written level of that grid.
-        string reloaded = Hash(Load(savedPath, "StartupCover: player"), "Forest", 7);
-        level["grid"]!["cells"]!.AsArray().Single(c => (int)c!["x"]! == x && (int)c!["z"]! == z)!["height"] = expected.Cells.Single(c => c.X == x && c.Z == z).Height;
-        Assert.Equal(Hash(Load(Write("scratch-expected", level), "StartupCover: player"), "Forest", 7), reloaded);
+        string reloaded = Hash(Load(savedPath, "A_GenerationComplete"), "Forest", 7);
+        Assert.Equal(Hash(Load(Write("scratch-expected", level), "A_GenerationComplete"), "Forest", 7), reloaded);
     }
 
     [Fact]
@@ -157,17 +216,19 @@ public class LevelTests
     }
 
     [Fact]
-    public void OversizedGridIsRefusedWithItsReason()
+    public void GridThatCannotBeCentredOnTheStagesTileGridIsRefusedWithItsReason()
     {
-        const string reason = "the 15 by 15 grid does not fit the stage's 13 by 13 tile grid";
+        // Larger than Forest stage 0's 13 by 13 tile grid: the load is refused and nothing starts.
         string log = Load(Write("scratch-huge", Scratch(15, 15)), "LevelLoader: load refused");
-        Assert.Contains("LevelLoader: load refused: " + reason, log);
+        Assert.Contains("LevelLoader: load refused: the 15 by 15 grid does not fit the stage's 13 by 13 tile grid", log);
         Assert.DoesNotContain("LevelLoader: starting", log);
 
+        // An even grid on the odd tile grid would sit half a cell off the positions the level gives
+        // (its boss spawner over the grid's edge): new-level refuses it before writing a file.
         int files = Directory.GetFiles(Game.Levels).Length;
-        var made = Game.Run("""{"command":"new-level","level":"too big","map":1,"size":15}""");
+        var made = Game.Run("""{"command":"new-level","level":"even","map":1,"size":4}""");
         Assert.False(made["ok"]!.GetValue<bool>());
-        Assert.Contains(reason, made["error"]!.GetValue<string>());
+        Assert.Contains("the 4 by 4 grid cannot be centred on the stage's 13 by 13 tile grid", made["error"]!.GetValue<string>());
         Assert.Equal(files, Directory.GetFiles(Game.Levels).Length);
     }
 
@@ -210,6 +271,28 @@ public class LevelTests
         from = Game.Log().Length;
         Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
         Assert.Contains("SeedForcePatch mode -> Off (fixedSeed=20261007)", Until(from, "SeedForcePatch mode"));
+    }
+
+    [Fact]
+    public void DevTerrainSeedMeasurementPinsTheLevelSeedAndReadsTheSameHeightMapForIt()
+    {
+        var level = Generated(555);
+        level["map"] = (int)EMap.Desert;
+        string path = Write("terrain-seed", level);
+        Environment.SetEnvironmentVariable("MEGABONK_DEV_TERRAIN_SEED", "1");
+        try
+        {
+            string first = Load(path, "A_GenerationComplete");
+            Assert.Contains("TerrainSeed: pinned seed=555 ", first);
+            // The height map is copied out of its native array (TerrainGrid) and checked cell by cell.
+            var heightMap = new Regex(@"TerrainSeed: heightMap hash=(\w+) cells=1681 read=cells@");
+            Assert.Matches(heightMap, first);
+            Assert.Equal(heightMap.Match(first).Groups[1].Value, heightMap.Match(Load(path, "A_GenerationComplete")).Groups[1].Value);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MEGABONK_DEV_TERRAIN_SEED", null);
+        }
     }
 
     // --- helpers ---
@@ -279,10 +362,10 @@ public class LevelTests
 
     private static void AssertRefused(string path, string reason)
     {
-        string log = Load(path, "LevelLoader: failed to read");
-        Assert.Contains(reason, log);
+        int from = Game.Log().Length;
+        Assert.Contains(reason, Load(path, "LevelLoader: failed to read"));
         Game.Frames(5);
-        Assert.DoesNotContain("LevelLoader: starting", log);
+        Assert.DoesNotContain("LevelLoader: starting", Game.Log()[from..]);
     }
 
     /// <summary>Runs frames until the log written since <paramref name="from"/> holds the marker

@@ -32,6 +32,9 @@ public static class SteamStandIn
         IsInitialized = true;
     }
 
+    // Steam goes down (as at the game's exit); Initialize starts it again.
+    public static void Shutdown() => IsInitialized = false;
+
     internal static void Require()
     {
         if (!IsInitialized) throw new InvalidOperationException("Steamworks is not initialized.");
@@ -55,6 +58,8 @@ namespace Steamworks
         }
 
         public static bool IsSteamRunning() => SteamStandIn.IsInitialized;
+
+        public static void Shutdown() => SteamStandIn.Shutdown();
     }
 
     public static class SteamApps
