@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's AssetBundle and its load requests. A stand-in bundle file is plain
 // text, one asset a line, kind then name (`GameObject Crate`, `AudioClip Theme`, also Material,
-// Texture2D, Mesh); any other file is not a bundle. Loading makes fresh asset objects of those
+// Texture2D, Mesh), an AudioClip optionally followed by its length in seconds (`AudioClip Theme 30`,
+// default 1 s); any other file is not a bundle. Loading makes fresh asset objects of those
 // names (a GameObject is a cube with a mesh, a "Standard" material and a BoxCollider);
 // Unload(true) destroys them.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -127,7 +128,15 @@ public class AssetBundle : Object
                     go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
                     return go;
                 case "AudioClip":
-                    return AudioClip.Create(name, 44100, 2, 44100, false);
+                    int cut = name.LastIndexOf(' ');
+                    float seconds = 1f;
+                    if (cut > 0 && float.TryParse(name.Substring(cut + 1), System.Globalization.NumberStyles.Float,
+                            System.Globalization.CultureInfo.InvariantCulture, out float given) && given > 0f)
+                    {
+                        seconds = given;
+                        name = name.Substring(0, cut).TrimEnd();
+                    }
+                    return AudioClip.Create(name, Math.Max(1, (int)(44100 * seconds)), 2, 44100, false);
                 case "Material":
                     return new Material(Shader.Find("Standard")) { name = name };
                 case "Texture2D":
