@@ -838,7 +838,8 @@ public static class DevHarness {
             UnityEngine.Screen.width, UnityEngine.Screen.height,
             PositionLabel.Enabled, PositionLabel.Visible,
             Cursor.visible,
-            Cursor.lockState != CursorLockMode.None);
+            Cursor.lockState != CursorLockMode.None,
+            editing ? EditorTileTools.TargetCell : null);
     }
 
     /// <summary>

@@ -768,6 +768,9 @@ public static class EditorTileTools
     /// <summary>Current tool, for the palette to reveal that tool's group.</summary>
     public static EditorTool CurrentTool => _tool;
 
+    /// <summary>The cell under the cursor that a tile tool would edit, for the harness state.</summary>
+    public static (int X, int Z)? TargetCell => _target is { } target ? (target.x, target.z) : null;
+
     /// <summary>
     /// Apply an internally-built op through the same route the toolbar uses.
     /// A false return means it was not applied, so the caller's history stays untouched.

@@ -71,7 +71,8 @@ public readonly record struct GameStateSnapshot(
     bool CoordinatesEnabled = false,
     bool CoordinatesVisible = false,
     bool CursorVisible = false,
-    bool CursorLocked = false)
+    bool CursorLocked = false,
+    (int X, int Z)? EditorTarget = null)
 {
     /// <summary>
     /// Every key is written even when its value is absent, so nullable fields appear as JSON null
@@ -91,6 +92,7 @@ public readonly record struct GameStateSnapshot(
         ["cursorLocked"] = CursorLocked,
         ["player"] = Player is { } player ? PlayerJson(player) : null,
         ["editorTool"] = EditorTool,
+        ["editorTarget"] = EditorTarget is { } target ? new JsonArray(target.X, target.Z) : null,
         ["selected"] = Selected,
         ["paletteEntries"] = PaletteEntries,
         ["edits"] = Edits?.ToJson(),

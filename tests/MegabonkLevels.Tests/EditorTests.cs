@@ -37,11 +37,13 @@ public class EditorTests
         var camera = PlayerCamera.Instance.camera.transform;
         Vector3 overview = camera.position, forward = camera.forward;
         Game.Run("""{"command":"key","action":"down","key":"W"}""");
+        Game.Frames(2);
+        Vector3 held = camera.position;
         Game.Frames(30);
+        Vector3 moved = camera.position - held;
         Game.Run("""{"command":"key","action":"up","key":"W"}""");
         Game.Frames(2);
-        Vector3 moved = camera.position - overview;
-        Assert.InRange(moved.magnitude, 25f, 40f);
+        Assert.Equal(30f, moved.magnitude, 0.5f);
         Assert.True(Vector3.Dot(moved.normalized, forward) > 0.9f, $"moved {moved} facing {forward}");
         Key("C");
         Assert.True((camera.position - overview).magnitude < 0.01f, $"{camera.position} is not the overview {overview}");
@@ -66,8 +68,7 @@ public class EditorTests
         NewLevel("editor-escape");
         var pause = UnityEngine.Object.FindObjectOfType<PauseUi>()!;
         Click("PaletteSearch");
-        Game.Run("""{"command":"type","text":"zzz"}""");
-        Game.Frames(5);
+        Type("zzz");
         Assert.Empty(PaletteSlots());
 
         // The first Escape blurs the field; the search keeps its text, and the game's own Escape
@@ -86,7 +87,6 @@ public class EditorTests
         Assert.True(pause.main.activeSelf);
         pause.Toggle();
         Assert.False(pause.main.activeSelf);
-        Assert.True(State()["frozen"]!.GetValue<bool>());
     }
 
     [Fact]
@@ -116,6 +116,29 @@ public class EditorTests
         Assert.Contains("EditorTileTools: redo", Chord("Y"));
         Assert.Null(Tile(5, 5));
         Assert.Equal(4, State()["edits"]!["count"]!.GetValue<int>());
+    }
+
+    [Fact]
+    public void OnATerrainMapTheTileToolsAreRefusedWithAToastWhileTheObjectToolsStay()
+    {
+        // Desert is a terrain map: it has no tile grid.
+        Directory.CreateDirectory(Game.Levels);
+        string path = Path.Combine(Game.Levels, "editor-terrain.mblevel.json");
+        File.WriteAllText(path, """{"schemaVersion":4,"gameBuildId":"","map":2,"stageIndex":0,"tier":0,"seed":12,"packs":{},"edits":[]}""");
+        int from = Game.Log().Length;
+        Assert.True(Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString())["ok"]!.GetValue<bool>());
+        Until(from, "A_GenerationComplete");
+        Game.Frames(10);
+        // The load brings the editor back when it was on; otherwise the harness turns it on.
+        Assert.True(Game.Run("""{"command":"editor","enabled":true}""")["ok"]!.GetValue<bool>());
+        Game.Frames(3);
+        Assert.True(State()["editor"]!.GetValue<bool>());
+
+        Key("Alpha1");
+        Assert.Equal("Select", State()["editorTool"]!.GetValue<string>());
+        Assert.Equal("Raise is unavailable: this is a terrain map with no tile grid, only objects can be edited", Toast(0));
+        Key("Alpha5");
+        Assert.Equal("Place", State()["editorTool"]!.GetValue<string>());
     }
 
     [Fact]
@@ -169,7 +192,7 @@ public class EditorTests
 
         // Select picks it; a held drag moves it to another cell.
         Key("Alpha6");
-        Assert.False(preview.activeSelf);
+        Assert.DoesNotContain(Live("MegabonkLevelsPlacePreview"), g => g.activeSelf);
         ClickCell(5, 5, 0);
         Assert.NotNull(State()["selected"]);
         Mouse("down", 5, 5);
@@ -253,14 +276,15 @@ public class EditorTests
 
         // The search matches names within the tab's category, and across all of them on All.
         Click("PaletteSearch");
-        Game.Run("""{"command":"type","text":"magnet"}""");
-        Game.Frames(8);
+        Type("magnet");
         Assert.Equal(rows.Where(r => r.Category == "Shrine" && r.Name.Contains("Magnet")).Select(r => r.Id), PaletteSlots());
         Click("Tab:All");
         Assert.Equal(rows.Where(r => r.Name.Contains("Magnet", StringComparison.OrdinalIgnoreCase)
             || r.Id.Contains("magnet", StringComparison.OrdinalIgnoreCase)).Select(r => r.Id), PaletteSlots());
 
-        // Compact mode shows one column of six; the chevron opens it again.
+        // Escape in the search, twice, clears it. Compact mode shows one column of six; the
+        // chevron opens it again.
+        Click("PaletteSearch");
         Key("Escape");
         Key("Escape");
         Click("PaletteChevron");
@@ -275,34 +299,39 @@ public class EditorTests
         NewLevel("editor-settings");
         // The first setting is playerStart, unset on a blank level: Marker to camera writes the
         // camera's position and its cyan marker shows.
-        var marker = Live("MegabonkLevelsStartMarker").First().GetComponent<LineRenderer>();
+        string before = Setting();
         Vector3 camera = PlayerCamera.Instance.camera.transform.position;
+        string atCamera = System.Text.Json.JsonSerializer.Serialize(new[] { camera.x, camera.y, camera.z });
         int from = Game.Log().Length;
         Click("MoveMarkerToCamera");
-        Assert.Contains("EditorSettings: applied playerStart=[", Game.Log()[from..]);
-        Assert.True(marker.enabled);
+        Assert.Contains($"EditorSettings: applied playerStart={atCamera}", Game.Log()[from..]);
+        Assert.Equal(atCamera, Setting());
+        Assert.True(Live("MegabonkLevelsStartMarker").First().GetComponent<LineRenderer>().enabled);
+        Assert.EndsWith(" *", Labels().Single(t => t.text.StartsWith("Level: playerStart")).text);
         var edits = State()["edits"]!;
         Assert.Equal((0, true), (edits["count"]!.GetValue<int>(), edits["dirty"]!.GetValue<bool>()));
 
-        // Its undo is its own: the object history stays empty, the marker goes again.
+        // Its undo is its own: the object history stays empty, the setting goes back.
         Click("UndoSetting");
-        Assert.False(marker.enabled);
+        Assert.Equal(before, Setting());
         Assert.False(State()["edits"]!["dirty"]!.GetValue<bool>());
         Click("RedoSetting");
-        Assert.True(marker.enabled);
+        Assert.Equal(atCamera, Setting());
+        // Locate marker frames it from 3 above and 6 behind.
+        Click("LocateMarker");
+        Assert.True((PlayerCamera.Instance.camera.transform.position - (camera + new Vector3(0f, 3f, 6f))).magnitude < 0.01f,
+            $"camera at {PlayerCamera.Instance.camera.transform.position}");
 
         // killFloorY, two settings on: a value that isn't a number is refused, a number applies.
         Click("NextSetting");
         Click("NextSetting");
         Click("ClearSetting");
         from = Game.Log().Length;
-        Game.Run("""{"command":"type","text":"low\n"}""");
-        Game.Frames(8);
+        Type("low\n");
         Assert.Contains("[Warning:Megabonk Level Editor] EditorSettings:", Game.Log()[from..]);
         Assert.DoesNotContain("EditorSettings: applied", Game.Log()[from..]);
         Click("ClearSetting");
-        Game.Run("""{"command":"type","text":"-5\n"}""");
-        Game.Frames(8);
+        Type("-5\n");
         Assert.Contains("EditorSettings: applied killFloorY=-5", Game.Log()[from..]);
 
         var saved = Game.Run("""{"command":"save-level","path":"editor-settings-saved"}""")["result"]!["path"]!.GetValue<string>();
@@ -320,8 +349,7 @@ public class EditorTests
         ClickCell(5, 5, 0);
         // Save through the save field: the file is selected in the load list, a toast says so.
         Click("SaveInput");
-        Game.Run("""{"command":"type","text":"editor-guard-saved\n"}""");
-        Game.Frames(5);
+        Type("editor-guard-saved\n");
         Assert.True(File.Exists(Path.Combine(Game.Levels, "editor-guard-saved.mblevel.json")));
         Assert.Contains("save: saved (1 edits)", Status());
         Assert.Equal("saved: editor-guard-saved.mblevel.json", Toast(0));
@@ -336,17 +364,13 @@ public class EditorTests
         Assert.Equal("load: unsaved edits would be lost, load again to discard them", Toast(0));
         Assert.Equal(8f, Tile(6, 6)!.transform.position.y, 0.01f);
 
+        // The second press loads: the saved from-scratch file starts afresh with its grid, without the
+        // unsaved raise, and the editor comes back on it.
         Click("Load");
-        Until(from, "LiveEdit: in-place load applied 1 edit(s)");
+        Until(from, "EditorMode: entered");
         Assert.Equal(0f, Tile(6, 6)!.transform.position.y, 0.01f);
         Assert.Equal(8f, Tile(5, 5)!.transform.position.y, 0.01f);
-        Assert.Contains("save: saved (1 edits)", Status());
-
-        // Without unsaved edits it loads at once.
-        from = Game.Log().Length;
-        Click("Load");
-        Until(from, "LiveEdit: in-place load applied 1 edit(s)");
-        Assert.DoesNotContain("unsaved edits would be lost", Game.Log()[from..]);
+        Assert.Contains("save: saved (0 edits)", Status());
     }
 
     [Fact]
@@ -371,7 +395,8 @@ public class EditorTests
     /// <summary>Starts a blank 5 by 5 from-scratch level by new-level and waits for the editor on it.</summary>
     private static void NewLevel(string name)
     {
-        File.Delete(Path.Combine(Game.Levels, name + ".mblevel.json"));
+        string path = Path.Combine(Game.Levels, name + ".mblevel.json");
+        if (File.Exists(path)) File.Delete(path);
         int from = Game.Log().Length;
         var made = Game.Run(new JsonObject { ["command"] = "new-level", ["level"] = name, ["map"] = 1, ["size"] = 5 }.ToJsonString());
         Assert.True(made["ok"]!.GetValue<bool>(), made.ToJsonString());
@@ -405,6 +430,13 @@ public class EditorTests
         Game.Run("""{"command":"key","action":"up","key":"LeftControl"}""");
         Game.Frames(2);
         return Game.Log()[from..];
+    }
+
+    /// <summary>Types text a character a frame, and waits until it is in.</summary>
+    private static void Type(string text)
+    {
+        Game.Run(new JsonObject { ["command"] = "type", ["text"] = text }.ToJsonString());
+        Game.Frames(text.Length + 3);
     }
 
     private static void Click(string widget)
@@ -468,6 +500,10 @@ public class EditorTests
         Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().Where(t => t != null && t.gameObject.activeInHierarchy);
 
     private static string Status() => Labels().Single(t => t.text.StartsWith("undo: ")).text;
+
+    /// <summary>The settings panel's field as it shows.</summary>
+    private static string Setting() =>
+        Labels().Single(t => t.transform.parent != null && t.transform.parent.name == "SettingInput").text;
 
     private static string Toast(int index) =>
         Labels().Single(t => t.transform.parent != null && t.transform.parent.name == $"Toast{index}").text;

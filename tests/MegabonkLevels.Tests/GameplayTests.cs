@@ -71,7 +71,7 @@ public class GameplayTests
         var health = MyPlayer.Instance!.inventory.playerHealth;
         int before = health.hp;
         Runs.Ok("""{"command":"teleport","position":[-40,1,-40]}""");
-        Game.Frames(40);
+        Game.Frames(5);
         Assert.Equal("Lava", health.lastDamageSource);
         Assert.Equal(before - 7, health.hp);
         Game.Frames(30);
@@ -113,6 +113,8 @@ public class GameplayTests
         var level = Generated(704);
         level["grindRequiresSlide"] = true;
         Play("gp-rails", level);
+        Runs.Ok("""{"command":"spawns","enabled":false}""");
+        Runs.Ok("""{"command":"kill-enemies","target":"all"}""");
         Runs.Ok("""{"command":"invulnerable"}""");
         // Two rails end to end high above the map, heading +z, and a wall just past the second.
         var rails = UnityEngine.Object.FindObjectsOfType<Rail>();
@@ -148,7 +150,9 @@ public class GameplayTests
             Assert.True(movement.rb.position.z < 44f, ride);
 
             // Beside a rail, out of the game's own reach: the assist catches it; releasing Slide ends the ride.
+            Runs.Ok("""{"command":"grind-slide","held":false}""");
             Game.Frames(60);
+            Runs.Ok("""{"command":"grind-slide","held":true}""");
             from = Game.Log().Length;
             Runs.Ok("""{"command":"teleport","position":[1.5,60,8]}""");
             Game.Frames(2);
@@ -164,6 +168,7 @@ public class GameplayTests
             UnityEngine.Object.Destroy(wall);
             Game.Run("""{"command":"grind-slide"}""");
             Game.Run("""{"command":"vulnerable"}""");
+            Game.Run("""{"command":"spawns","enabled":true}""");
         }
     }
 
@@ -177,7 +182,8 @@ public class GameplayTests
         var spawned = Regex.Matches(log, @"ExtraShrines: spawned (\w+) at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)")
             .Select(m => new Vector3(F(m.Groups[2]), F(m.Groups[3]), F(m.Groups[4]))).ToList();
         Assert.Equal(4, spawned.Count);
-        var interactables = UnityEngine.Object.FindObjectsOfType<BaseInteractable>();
+        var interactables = UnityEngine.Object.FindObjectsOfType<BaseInteractable>().Select(i => i.gameObject)
+            .Concat(UnityEngine.Object.FindObjectsOfType<ChargeShrine>().Select(c => c.gameObject)).Distinct().ToList();
         foreach (var at in spawned)
         {
             var shrine = interactables.Single(i => Vector3.Distance(i.transform.position, at) < 0.01f);
@@ -185,10 +191,34 @@ public class GameplayTests
             Assert.True(Physics.Raycast(at + Vector3.up * 0.5f, Vector3.down, out var hit, 1f, ~0, QueryTriggerInteraction.Ignore), $"no floor under {at}");
             Assert.Equal(at.y, hit.point.y, 0.05f);
             // ...and clear of every other interactable.
-            var bounds = Bounds(shrine.gameObject);
+            var bounds = Bounds(shrine);
             bounds.Expand(-0.05f);
             foreach (var other in interactables.Where(i => i != shrine))
-                Assert.False(bounds.Intersects(Bounds(other.gameObject)), $"{shrine.name} at {at} overlaps {other.name}");
+                Assert.False(bounds.Intersects(Bounds(other)), $"{shrine.name} at {at} overlaps {other.name}");
+        }
+    }
+
+    [Fact]
+    public void GuaranteedShrinesTakeTheLevelsAuthoredSpotsOnTheFloorUnderThem()
+    {
+        var level = Scratch(710, (_, _) => 0);
+        level["extraShrines"] = 1;
+        level["extraShrineKinds"] = new JsonArray("magnet");
+        level["guaranteedShrineKinds"] = new JsonArray("cursed", "charge");
+        var spots = new[] { new Vector3(-40f, 2f, 40f), new Vector3(0f, 2f, -80f), new Vector3(-80f, 2f, -40f) };
+        level["shrineSpots"] = new JsonArray(spots.Select(p => (JsonNode)new JsonArray(p.x, p.y, p.z)).ToArray());
+        string log = Play("gp-spots", level);
+        Assert.Contains("ExtraShrines: spawned=3 planned=3 guaranteed=2 spots=3 ", log);
+        var placed = Regex.Matches(log, @"ExtraShrines: spawned (?:golden )?(\w+) at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\) for authored spot \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
+        Assert.Equal(new[] { "Charge", "Cursed", "Magnet" }, placed.Select(m => m.Groups[1].Value).Order());
+        foreach (Match m in placed)
+        {
+            var at = new Vector3(F(m.Groups[2]), F(m.Groups[3]), F(m.Groups[4]));
+            var spot = new Vector3(F(m.Groups[5]), F(m.Groups[6]), F(m.Groups[7]));
+            Assert.Contains(spots, p => Vector3.Distance(p, spot) < 0.1f);
+            // On the flat floor under the spot (y 0), nudged at most a few units aside.
+            Assert.Equal(0f, at.y, 0.05f);
+            Assert.True(Vector2.Distance(new Vector2(at.x, at.z), new Vector2(spot.x, spot.z)) <= 8.01f, m.Value);
         }
     }
 
@@ -234,7 +264,7 @@ public class GameplayTests
     [Fact]
     public void BossPoolsPickTheBossesWhichLeaveTheSpawnerRoomAndTheEventsAndRetryFollow()
     {
-        var level = Generated(707, Edit("tile.setHeight", """{"x":6,"z":6,"height":2}"""));
+        var level = Generated(707, Edit("tile.setHeight", """{"x":2,"z":2,"height":2}"""));
         level["bossPool"] = new JsonArray("Lich");
         level["minibossPool"] = new JsonArray("GhostLord");
         Play("gp-bosses", level);
@@ -246,7 +276,7 @@ public class GameplayTests
         Assert.True(Runs.Ok("""{"command":"interact","type":"BossSpawner","force":true}""")["interacted"]!.GetValue<bool>());
         Game.Frames(2);
         string log = Game.Log()[from..];
-        Assert.Contains("BossPool: boss spawn of StoneGolem (flags Boss, StageBoss) replaced by Lich", log);
+        Assert.Contains("BossPool: Boss spawn of StoneGolem (flags Boss, StageBoss) replaced by Lich", log);
         Assert.Contains("BossEvents: A_BossSpawned", log);
         var spawner = UnityEngine.Object.FindObjectOfType<InteractableBossSpawner>()!.transform.position;
         var boss = EnemyManager.Instance!.stageBosses[0];
@@ -258,7 +288,7 @@ public class GameplayTests
 
         // A challenge shrine's miniboss is drawn from the miniboss pool.
         Runs.Ok("""{"command":"interact","type":"ShrineChallenge","force":true}""");
-        Assert.Contains("BossPool: miniboss spawn of BigSlime (flags Boss) replaced by GhostLord", Game.Log()[from..]);
+        Assert.Contains("BossPool: Miniboss spawn of BigSlime (flags Boss) replaced by GhostLord", Game.Log()[from..]);
 
         Runs.Ok("""{"command":"kill-enemies","target":"bosses"}""");
         Game.Frames(2);
@@ -288,11 +318,11 @@ public class GameplayTests
     {
         string pack = Path.Combine(Game.Root, "UserData", "LevelPacks", "tunes");
         Directory.CreateDirectory(pack);
-        File.WriteAllText(Path.Combine(pack, "music.bundle"), "AudioClip Alpha 2\nAudioClip Beta 2\nAudioClip Gamma 2\n");
+        File.WriteAllText(Path.Combine(pack, "music.bundle"), "AudioClip Alpha 8\nAudioClip Beta 8\nAudioClip Gamma 8\n");
         var level = Generated(708);
         level["music"] = "bundle:tunes/Beta";
         string log = Play("gp-music", level);
-        Assert.Contains("Music: using clip 'Beta' from pack 'tunes' (2s)", log);
+        Assert.Contains("Music: using clip 'Beta' from pack 'tunes' (8s)", log);
         var music = MusicController.Instance!;
         Assert.Equal("Beta", music.currentTrack.trackName);
         Assert.True(music.musicSource.isPlaying);
@@ -315,7 +345,7 @@ public class GameplayTests
 
         // A clip that ends moves the playlist on.
         int from = Game.Log().Length;
-        Runs.Until(from, "Radio: clip ended, moving to the next.", 200);
+        Runs.Until(from, "Radio: clip ended, moving to the next.", 600);
         Assert.Equal("Gamma", music.currentTrack.trackName);
         Assert.True(music.musicSource.isPlaying);
     }
@@ -410,6 +440,6 @@ public class GameplayTests
         if (Runs.State()["editor"]!.GetValue<bool>()) Runs.Ok("""{"command":"editor","enabled":false}""");
         if (Runs.State()["frozen"]!.GetValue<bool>()) Runs.Ok("""{"command":"resume"}""");
         Game.Frames(10);
-        return Game.Log()[start..];
+        return Game.Log()[from..];
     }
 }

@@ -35,10 +35,9 @@ public class MenuTests
         Assert.Contains("MapSelection: listed 'Zz Menu Marsh' (menu-marsh.mblevel.json)", log);
         Assert.Contains("MapSelection: skipped '", log);
         Assert.Contains("menu-broken.mblevel.json", log);
-        // Titled levels only, after the stock maps; the thumbnail is sized from its PNG sidecar.
-        var entries = maps.mapSelectionWindow.selectionGroup.GetComponentsInChildren<MapEntry>(true);
-        Assert.DoesNotContain(entries, e => e.t_name.text == "menu-untitled");
-        var entry = Assert.Single(entries, e => e.t_name.text == "Zz Menu Marsh");
+        // Titled levels only; the thumbnail is sized from its PNG sidecar.
+        Assert.DoesNotContain("(menu-untitled.mblevel.json)", log);
+        var entry = Assert.Single(maps.mapSelectionWindow.selectionGroup.GetComponentsInChildren<MapEntry>(true), e => e.t_name.text == "Zz Menu Marsh");
         Assert.Equal("Wet ground", entry.t_description.text);
         Assert.Equal((64, 32), (entry.mapIcon.texture.width, entry.mapIcon.texture.height));
 
@@ -49,6 +48,14 @@ public class MenuTests
         Assert.Equal("Zz Menu Marsh", stats.statsInfo.t_mapName.text);
         Assert.Equal(16, stats.statsInfo.mapIcon.texture.width);
         Assert.Equal("", stats.statsInfo.t_mapRuns.text);
+
+        // A stock map picked after it has its tiers back and its own stats; the level picked again is limited again.
+        var stock = Button(maps.mapSelectionWindow.gameObject, "MapEntry Forest");
+        Press(stock);
+        Assert.Equal([true, true, true], stats.tierButtons.Select(b => b.gameObject.activeSelf).ToArray());
+        Assert.Equal(stock.GetComponent<MapEntry>().t_name.text, stats.statsInfo.t_mapName.text);
+        Press(entry.gameObject);
+        Assert.Equal([true, false, false], stats.tierButtons.Select(b => b.gameObject.activeSelf).ToArray());
 
         from = Game.Log().Length;
         Press(maps.b_start.gameObject);
@@ -101,28 +108,30 @@ public class MenuTests
         // The game's navigation follows the new order.
         Assert.Equal("Character TonyMcZoom", menu.characterButtons[0].GetComponent<Selectable>().navigation.selectOnRight.gameObject.name);
 
-        // A greyed character can't be picked; moving to the maps tab and back keeps the hold.
+        // A greyed character can't be picked.
         Press(Button(menu.gameObject, "Character Knight"));
         Assert.Equal("Pick Tony McZoom or Calcium for this level", menu.t_notice.text);
-        int from = Game.Log().Length;
-        Press(Button(menu.gameObject, "B_Maps"));
-        Press(Button(GameUiStandIn.mainMenu.tabMaps, "B_Characters"));
-        Assert.DoesNotContain("cancelled held load", Game.Log()[from..]);
-        Assert.Equal("Calcium", Grid(menu)[0].characterData.eCharacter.ToString());
 
+        int from = Game.Log().Length;
         Press(Button(menu.gameObject, "Character TonyMcZoom"));
         Press(menu.b_confirm.gameObject);
         string log = Play.Until(from, "LevelLoader: starting map=Forest stage=0 tier=0 seed=6401", "A_GenerationComplete");
+        // The run is Tony's; the player's saved choice from before the hold is put back.
         Assert.Equal(ECharacter.TonyMcZoom, CharacterMenu.selectedCharacter);
         Assert.False(CharacterScreenPatch.Restricted);
+        Assert.Contains("CharacterScreen: saved character restored to Knight", log);
+        Assert.Equal(ECharacter.Knight, SaveManager.Instance!.config.preferences.selectedCharacter);
     }
 
     [Fact]
-    public void BackingOutOfTheCharacterScreenCancelsTheHeldLevelAndRestoresTheGrid()
+    public void GoingOnToTheMapsKeepsTheHeldLevelAndBackingOutCancelsItAndRestoresTheGrid()
     {
         var menu = HoldLevel(6402);
         int from = Game.Log().Length;
-        Press(menu.b_back.gameObject);
+        Press(Button(menu.gameObject, "B_Maps"));
+        Assert.True(CharacterScreenPatch.Restricted);
+        Assert.DoesNotContain("cancelled held load", Game.Log()[from..]);
+        Press(Button(GameUiStandIn.mainMenu.tabMaps, "B_Back"));
         Assert.Contains("LevelLoader: cancelled held load", Game.Log()[from..]);
         var buttons = Grid(menu);
         Assert.Equal("Knight", buttons[0].characterData.eCharacter.ToString());
@@ -130,7 +139,6 @@ public class MenuTests
 
         // A later start of a stock map plays that map, not the cancelled level.
         Press(Button(GameUiStandIn.mainMenu.root, "B_Characters"));
-        Press(Button(menu.gameObject, "Character Knight"));
         Press(menu.b_confirm.gameObject);
         Game.Frames(30);
         Assert.DoesNotContain("seed=6402", Game.Log()[from..]);
@@ -139,11 +147,14 @@ public class MenuTests
 
     // --- helpers ---
 
-    /// <summary>From the main menu, loads a level allowing Tony and Calcium as a player would
+    /// <summary>With Knight picked, loads a level allowing Tony and Calcium as a player would
     /// without the dev switch (which picks the character itself), and opens the character screen.</summary>
     private static CharacterMenu HoldLevel(int seed)
     {
         ToMainMenu();
+        Press(Button(GameUiStandIn.mainMenu.root, "B_Characters"));
+        Press(Button(GameUiStandIn.mainMenu.tabCharacters, "Character Knight"));
+        Press(Button(GameUiStandIn.mainMenu.tabCharacters, "B_Back"));
         var level = Play.Level(seed);
         level["allowedCharacters"] = new JsonArray("tony", "calcium");
         int from = Game.Log().Length;

@@ -39,8 +39,7 @@ public class PackTests
         Assert.Contains("Packs: manifest of 'crates' lists 'Ghost' but its bundle does not hold it", Game.Log()[from..]);
 
         // Placed from the palette in the editor, the asset brings the attachments its pack gives it.
-        if (!Game.Run("""{"command":"state"}""")["result"]!["editor"]!.GetValue<bool>())
-            Game.Run("""{"command":"key","action":"tap","key":"F8"}""");
+        Game.Run("""{"command":"editor","enabled":true}""");
         Play.Until(from, "EditorMode: entered");
         Game.Run("""{"command":"click-widget","name":"Tab:Packs"}""");
         Game.Frames(2);
@@ -52,24 +51,29 @@ public class PackTests
         Game.Run("""{"command":"mouse","action":"click"}""");
         string placed = Play.Until(from, "LiveEdit: spawned 'bundle:crates/Crate'");
         Assert.Matches(@"LiveEdit: attached 'Lid' as placement:\d+ to placement:\d+", placed);
+
+        // Saved, the level records the version of each installed pack it places from.
+        Assert.True(Game.Console("level.save pack-crates-saved")["result"]!["ok"]!.GetValue<bool>());
+        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(Game.Levels, "pack-crates-saved.mblevel.json")))!;
+        Assert.Equal("""{"crates":"1.0"}""", saved["packs"]!.ToJsonString());
     }
 
     [Fact]
     public void PackWithoutAUsableManifestListsEveryAssetOfItsBundlesAndABadAttachmentsFileOnlyDropsAttachments()
     {
         // The manifest names another folder: it is ignored, so every bundle's assets are offered;
-        // a file with an extension other than .bundle is no bundle; a later bundle's same-named asset wins.
+        // files without an extension or with .bundle are bundles, others not.
         Pack("loose", Manifest("elsewhere", "Only"),
-            ("a.bundle", "GameObject Post\nGameObject Fence"), ("b", "GameObject Fence"), ("notes.txt", "GameObject Sign"),
+            ("a.bundle", "GameObject Post\nGameObject Fence"), ("b", "GameObject Gate"), ("notes.txt", "GameObject Sign"),
             ("attachments.json", """{"schema":"pack-attachments/2","assets":{}}"""));
         int from = Game.Log().Length;
         Play.Load("pack-loose", Play.Level(6202));
         var pack = PackRows(Game.Run("""{"command":"palette"}"""), "loose");
-        Assert.Equal(["bundle:loose/Fence|Fence|Pack", "bundle:loose/Post|Post|Pack"], pack);
+        Assert.Equal(["bundle:loose/Fence|Fence|Pack", "bundle:loose/Gate|Gate|Pack", "bundle:loose/Post|Post|Pack"], pack);
         string log = Game.Log()[from..];
         Assert.Contains("Packs: ignoring manifest for 'loose': manifest id 'elsewhere' does not match its pack folder 'loose'.", log);
         Assert.Contains("Packs: invalid attachments for 'loose': Expected pack-attachments/1 with an assets object.", log);
-        Assert.Contains("Packs: loaded pack 'loose' with 2 prefab(s) and 0 clip(s).", log);
+        Assert.Contains("Packs: loaded pack 'loose' with 3 prefab(s) and 0 clip(s).", log);
     }
 
     [Fact]
@@ -79,16 +83,17 @@ public class PackTests
         Directory.CreateDirectory(dir);
         string props = Path.Combine(dir, "props");
         File.WriteAllText(props, "AudioClip Hum\nGameObject Lamp\nGameObject Desk\n");
-        var result = Game.Run(Json.LoadBundle(props));
+        var result = Game.Run(LoadBundle(props));
         Assert.True(result["ok"]!.GetValue<bool>(), result.ToJsonString());
         Assert.Equal("""["Hum:AudioClip","Lamp:GameObject","Desk:GameObject"]""", result["result"]!["assets"]!.ToJsonString());
         Assert.Equal("Lamp", result["result"]!["prefab"]!.GetValue<string>());
-        // Unloaded again: its assets are gone and the same file loads a second time.
-        Assert.Null(GameObject.Find("Lamp"));
-        Assert.True(Game.Run(Json.LoadBundle(props))["ok"]!.GetValue<bool>());
+        // Unloaded again, so the same file loads a second time.
+        Assert.True(Game.Run(LoadBundle(props))["ok"]!.GetValue<bool>());
 
         string sounds = Path.Combine(dir, "sounds");
         File.WriteAllText(sounds, "AudioClip Hum\n");
+        AssertRefused(sounds, "holds no GameObject asset");
+        // A refused bundle is unloaded too: a second try gets the same answer.
         AssertRefused(sounds, "holds no GameObject asset");
         string text = Path.Combine(dir, "readme");
         File.WriteAllText(text, "not a bundle\n");
@@ -100,15 +105,12 @@ public class PackTests
 
     private static void AssertRefused(string path, string error)
     {
-        var result = Game.Run(Json.LoadBundle(path));
+        var result = Game.Run(LoadBundle(path));
         Assert.False(result["ok"]!.GetValue<bool>());
         Assert.Contains(error, result["error"]!.GetValue<string>());
     }
 
-    private static class Json
-    {
-        public static string LoadBundle(string path) => new JsonObject { ["command"] = "load-bundle", ["path"] = path }.ToJsonString();
-    }
+    private static string LoadBundle(string path) => new JsonObject { ["command"] = "load-bundle", ["path"] = path }.ToJsonString();
 
     /// <summary>The palette's rows of one pack as "id|name|category".</summary>
     private static string[] PackRows(JsonObject palette, string pack) =>

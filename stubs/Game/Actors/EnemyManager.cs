@@ -113,10 +113,23 @@ namespace Assets.Scripts.Managers
                 double angle = _random.NextDouble() * Math.PI * 2.0;
                 float radius = 20f + (float)_random.NextDouble() * 10f;
                 var pos = new Vector3(around.x + (float)Math.Cos(angle) * radius, around.y, around.z + (float)Math.Sin(angle) * radius);
-                if (Physics.Raycast(new Vector3(pos.x, around.y + 50f, pos.z), Vector3.down, out RaycastHit hit, 200f))
-                    pos.y = hit.point.y;
+                if (GroundBelow(new Vector3(pos.x, around.y + 50f, pos.z), out float groundY)) pos.y = groundY;
                 SpawnEnemy(data, pos, waveNumber, false, EEnemyFlag.None, true, 1f);
             }
+        }
+
+        // The highest solid surface below a point: triggers (rails), enemies and the player are
+        // not ground.
+        private static bool GroundBelow(Vector3 from, out float groundY)
+        {
+            groundY = float.NegativeInfinity;
+            foreach (var hit in Physics.RaycastAll(from, Vector3.down, 200f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            {
+                var root = hit.collider != null ? hit.collider.transform.root : null;
+                if (root == null || root.GetComponent<Enemy>() != null || root.GetComponent<MyPlayer>() != null) continue;
+                if (hit.point.y > groundY) groundY = hit.point.y;
+            }
+            return !float.IsNegativeInfinity(groundY);
         }
 
         // Null when the cap is reached and the spawn is not forced.

@@ -332,8 +332,8 @@ public class InteractableBossPortal : BaseInteractable
 }
 
 // A charge shrine charges while the player stands in it, then heals the player; a golden one
-// heals fully.
-public class ChargeShrine : MonoBehaviour
+// heals fully. It is not used by interacting.
+public class ChargeShrine : BaseInteractable
 {
     public bool isGolden;
     public Material goldMaterial;
@@ -343,8 +343,12 @@ public class ChargeShrine : MonoBehaviour
     public float charge;
     public bool completed;
 
-    public ChargeShrine() { }
+    public ChargeShrine() { interactString = "Stand in the circle to charge"; }
     public ChargeShrine(IntPtr ptr) : base(ptr) { }
+
+    public override bool CanInteract() => false;
+
+    public override bool Interact() => false;
 
     private void Update()
     {

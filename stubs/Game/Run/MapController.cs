@@ -120,6 +120,9 @@ namespace Assets.Scripts.Managers
             var player = MyPlayer.Instance;
             if (player == null) return;
             player.StartPlayer();
+            // The stage's music starts with the stage.
+            MusicUtility.CurrentTrack = null;
+            MusicController.Instance?.PlayStageMusic();
         }
 
         // The game's out-of-world check: a body below the world trigger's top dies.
@@ -132,6 +135,16 @@ namespace Assets.Scripts.Managers
         }
 
         private void Update() => Step();
+
+        // The highest solid surface under a point, looking from well above it; the point itself
+        // when there is none.
+        private static Vector3 GroundUnder(Vector3 point)
+        {
+            float best = float.NegativeInfinity;
+            foreach (var hit in Physics.RaycastAll(point + Vector3.up * 50f, Vector3.down, 100f))
+                if (hit.collider != null && !hit.collider.isTrigger && hit.normal.y > 0.05f && hit.point.y > best) best = hit.point.y;
+            return float.IsNegativeInfinity(best) ? point : new Vector3(point.x, best, point.z);
+        }
 
         private static void Step()
         {
@@ -163,10 +176,9 @@ namespace Assets.Scripts.Managers
             }
 
             if (LoadingScreen.Instance != null) LoadingScreen.Instance.Hide();
-            MusicUtility.CurrentTrack = null;
-            MusicController.Instance?.PlayStageMusic();
-            // The player comes out of the spawn portal, wherever the generation left it.
-            var spawn = controller.spawnPortal != null ? controller.spawnPortal.transform.position : MapGenerationController.tileSpawnPosition;
+            // The player comes out of the spawn portal, wherever the generation left it, onto the
+            // ground there as it is now.
+            var spawn = GroundUnder(controller.spawnPortal != null ? controller.spawnPortal.transform.position : MapGenerationController.tileSpawnPosition);
             var me = MyPlayer.Instance;
             if (me == null) yield break;
             if (firstStage) me.Spawn(spawn, controller.spawnPortal != null ? controller.spawnPortal.transform.rotation : Quaternion.identity);

@@ -81,9 +81,10 @@ public class MapGenerationController : MonoBehaviour
         PlacePortals();
         yield return null;
 
-        grassRenderer.Build(this);
         foreach (var surface in FindObjectsOfType<Unity.AI.Navigation.NavMeshSurface>()) surface.BuildNavMesh();
         A_GenerationComplete?.Invoke();
+        // The grass is grown chunk by chunk from the next frame on.
+        grassRenderer.Build(this);
     }
 
     private void CollectFreeSpots()
@@ -116,13 +117,14 @@ public class MapGenerationController : MonoBehaviour
         freeSpots.RemoveAt(best);
     }
 
-    // A spot drawn from the free ones with MyRandom.
+    // A spot drawn from the free ones with MyRandom, somewhere in the middle half of its tile.
     internal bool TakeSpot(out Vector3 spot)
     {
         spot = default;
         if (freeSpots.Count == 0) return false;
         int i = MyRandom.Range(0, freeSpots.Count);
-        spot = freeSpots[i];
+        float reach = proceduralTileGeneration.proceduralTiles != null ? proceduralTileGeneration.currentMapParameters.scaledTileWidth / 4f : 0f;
+        spot = freeSpots[i] + new Vector3(MyRandom.Range(-reach, reach), 0f, MyRandom.Range(-reach, reach));
         freeSpots.RemoveAt(i);
         return true;
     }
@@ -733,13 +735,15 @@ public class GrassChunkManager : MonoBehaviour
 
     internal static Vector2Int ChunkOf(Vector3 p) => new Vector2Int(Mathf.FloorToInt(p.x / ChunkSize), Mathf.FloorToInt(p.z / ChunkSize));
 
-    internal void GenerateAll()
+    // The chunks holding flat ground, in a fixed order.
+    internal List<Vector2Int> Chunks()
     {
-        precomputedGrassPositions.Clear();
         var chunks = new HashSet<Vector2Int>();
         foreach (var spot in FlatGround(controller.proceduralTileGeneration)) chunks.Add(ChunkOf(spot));
-        foreach (var chunk in chunks.OrderBy(c => c.x).ThenBy(c => c.y)) GenerateGrassForChunk(chunk);
+        return chunks.OrderBy(c => c.x).ThenBy(c => c.y).ToList();
     }
+
+    internal void Generate(Vector2Int chunk) => GenerateGrassForChunk(chunk);
 
     internal int BladeCount()
     {
@@ -760,10 +764,14 @@ namespace Assets.Scripts.Structs
 
 namespace Assets.Scripts.MapGeneration.GeneratorComponents
 {
-    // Draws the grass (nothing is drawn here); turning it off hides every blade.
+    // Draws the grass (nothing is drawn here); turning it off hides every blade. It grows the
+    // grass of a few chunks a frame once the map is generated.
     public class GrassRenderer : MonoBehaviour
     {
+        private const int ChunksPerFrame = 8;
+
         public GrassChunkManager chunkManager;
+        private readonly Queue<Vector2Int> _pending = new Queue<Vector2Int>();
 
         public GrassRenderer() { }
         public GrassRenderer(IntPtr ptr) : base(ptr) { }
@@ -771,7 +779,14 @@ namespace Assets.Scripts.MapGeneration.GeneratorComponents
         internal void Build(MapGenerationController controller)
         {
             chunkManager.controller = controller;
-            chunkManager.GenerateAll();
+            chunkManager.precomputedGrassPositions.Clear();
+            _pending.Clear();
+            foreach (var chunk in chunkManager.Chunks()) _pending.Enqueue(chunk);
+        }
+
+        private void Update()
+        {
+            for (int i = 0; i < ChunksPerFrame && _pending.Count > 0; i++) chunkManager.Generate(_pending.Dequeue());
         }
     }
 }

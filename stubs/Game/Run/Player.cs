@@ -258,18 +258,21 @@ public class PlayerMovement : MonoBehaviour
             horizontal = Vector3.zero;
         }
         var to = from + horizontal + Vector3.up * (velocity.y * dt);
-        if (SurfaceBelow(to, from.y + StepUp, player.transform, out float y, out Vector3 normal) && to.y <= y + 0.01f && velocity.y <= 0f)
+        bool landed = false;
+        // A floor within the body (a tile raised under it) pushes the body up onto it.
+        bool found = SurfaceBelow(to, from.y + StepUp, player.transform, out float y, out Vector3 normal)
+            || SurfaceBelow(to, from.y + MyPlayer.BodyOffset, player.transform, out y, out normal);
+        if (found && to.y <= y + 0.01f && velocity.y <= 0f)
         {
             to.y = y;
-            velocity.y = 0f;
             if (normal.y >= Mathf.Cos(maxSlopeAngle * Mathf.Deg2Rad) - 0.001f)
             {
                 if (!grounded)
                 {
-                    fallSpeed = -rb.velocity.y + Gravity * dt;
-                    grounded = true;
-                    player.inventory.playerHealth.OnPlayerLanded();
+                    fallSpeed = -velocity.y;
+                    landed = true;
                 }
+                grounded = true;
             }
             else
             {
@@ -277,6 +280,7 @@ public class PlayerMovement : MonoBehaviour
                 fallSpeed = 0f;
                 velocity += new Vector3(normal.x, 0f, normal.z) * (Gravity * dt);
             }
+            velocity.y = 0f;
         }
         else
         {
@@ -285,6 +289,8 @@ public class PlayerMovement : MonoBehaviour
         }
         rb.velocity = velocity;
         SetFeet(to);
+        // The landing is reported once the body stands on the floor it hit.
+        if (landed) player.inventory.playerHealth.OnPlayerLanded();
     }
 
     // The highest upward-facing surface under (x, z) between top and a little below the point.

@@ -200,6 +200,8 @@ public static class StandInGame
         };
 
         c.chargeShrine = StandInShapes.Prop("ChargeShrine", new Vector3(3f, 0.4f, 3f), new Color(0.2f, 0.8f, 0.9f));
+        // The charge circle is stood in, not on.
+        c.chargeShrine.GetComponent<BoxCollider>().isTrigger = true;
         var charge = c.chargeShrine.AddComponent<ChargeShrine>();
         charge.meshRenderer = c.chargeShrine.GetComponentInChildren<MeshRenderer>();
         charge.goldMaterial = StandInShapes.MaterialNamed("m_ChargeShrineGold", new Color(1f, 0.8f, 0.1f));
