@@ -65,7 +65,8 @@ namespace MegabonkLevels
 
             protected override void OnEventWritten(EventWrittenEventArgs eventArgs)
             {
-                switch (eventArgs.EventName)
+                // The runtime names its events with their version, as GCSuspendEEBegin_V1.
+                switch (eventArgs.EventName?.Split("_V")[0])
                 {
                     case "GCSuspendEEBegin":
                         // Each collection is counted at its suspend begin. Its pause runs from

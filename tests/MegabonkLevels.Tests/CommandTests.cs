@@ -185,6 +185,7 @@ public class CommandTests
         Assert.Equal((1920, 1080), (BigEndian(png, 16), BigEndian(png, 20)));
         // A relative name lands in MEGABONK_EVIDENCE_DIR and never overwrites what is there.
         string evidence = Path.Combine(Game.Root, $"evidence-{Guid.NewGuid():N}");
+        string? outer = Environment.GetEnvironmentVariable("MEGABONK_EVIDENCE_DIR");
         Environment.SetEnvironmentVariable("MEGABONK_EVIDENCE_DIR", evidence);
         try
         {
@@ -197,7 +198,7 @@ public class CommandTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("MEGABONK_EVIDENCE_DIR", null);
+            Environment.SetEnvironmentVariable("MEGABONK_EVIDENCE_DIR", outer);
         }
 
         // The shaders of the tiles' materials are among those the report finds in the scene.

@@ -33,7 +33,8 @@ public class EditorTests
         Assert.True(state["cursorVisible"]!.GetValue<bool>());
         Assert.Equal("Select", state["editorTool"]!.GetValue<string>());
 
-        // W flies the camera forward at 60 units a second of unscaled time while the game is paused; C frames the overview again.
+        // W flies the camera forward at 60 units a second of unscaled time while the game is
+        // paused; C frames the overview again.
         var camera = PlayerCamera.Instance.camera.transform;
         Vector3 overview = camera.position, forward = camera.forward;
         Game.Run("""{"command":"key","action":"down","key":"W"}""");
@@ -67,6 +68,7 @@ public class EditorTests
     {
         NewLevel("editor-escape");
         var pause = UnityEngine.Object.FindObjectOfType<PauseUi>()!;
+        Click("Tab:All");
         Click("PaletteSearch");
         Type("zzz");
         Assert.Empty(PaletteSlots());
@@ -178,6 +180,7 @@ public class EditorTests
     public void APaletteEntryIsPlacedWhereItsPreviewShowsThenSelectedMovedRotatedDeletedAndUndone()
     {
         NewLevel("editor-objects");
+        Click("Tab:Random objects");
         Click("Palette:forest/stage0/randomMapObjects/1/0");
         Assert.Equal("Place", State()["editorTool"]!.GetValue<string>());
         MouseOver(5, 5, 0);
@@ -228,8 +231,10 @@ public class EditorTests
     public void TheEyedropperPicksAPlacedObjectsEntryTheGhostTurnsBeforePlacingAndAStackedPlaceIsRefused()
     {
         NewLevel("editor-eyedropper");
+        Click("Tab:Shrines");
         Click("Palette:forest/shrines/1");
         ClickCell(5, 5, 0);
+        Click("Tab:Random objects");
         Click("Palette:forest/stage0/randomMapObjects/0/0");
 
         // A middle click on the shrine takes its entry back onto the Place tool.
@@ -258,9 +263,16 @@ public class EditorTests
     }
 
     [Fact]
-    public void PaletteTabsSearchPagesAndCompactModeChooseWhatTheSlotsShow()
+    public void PaletteThumbnailsTabsSearchPagesAndCompactModeChooseWhatTheSlotsShow()
     {
+        int from = Game.Log().Length;
         NewLevel("editor-palette");
+        // The palette reopens on the page of its last pick: the All tab starts again from page 1,
+        // where each slot shows its prefab's 128 by 128 thumbnail once they are rendered.
+        Until(from, "EditorPalette: rendered");
+        Click("Tab:All");
+        Assert.Equal(24, Resources.FindObjectsOfTypeAll<UnityEngine.UI.RawImage>().Count(r => r != null && r.enabled
+            && r.gameObject.activeInHierarchy && r.texture != null && r.texture.width == 128 && r.transform.parent.parent.parent.name != "Tabs"));
         var rows = Game.Run("""{"command":"palette"}""")["result"]!["entries"]!.AsArray()
             .Select(r => (Id: r![0]!.GetValue<string>(), Name: r[1]!.GetValue<string>(), Category: r[2]!.GetValue<string>())).ToList();
         Assert.Equal(rows.Take(24).Select(r => r.Id), PaletteSlots());
