@@ -68,7 +68,7 @@ public class EditorTests
     {
         NewLevel("editor-escape");
         var pause = UnityEngine.Object.FindObjectOfType<PauseUi>()!;
-        Click("Tab:All");
+        ExpandedAllTab();
         Click("PaletteSearch");
         Type("zzz");
         Assert.Empty(PaletteSlots());
@@ -111,7 +111,12 @@ public class EditorTests
         Assert.Null(Tile(5, 5));
         Assert.Equal(4, State()["edits"]!["count"]!.GetValue<int>());
 
-        // Ctrl+Z brings the sloped tile back, Ctrl+Y removes it again.
+        // Ctrl+Z pressed with Ctrl is not an undo until Ctrl has been held a moment; then Ctrl+Z
+        // brings the sloped tile back, Ctrl+Y removes it again.
+        int from = Game.Log().Length;
+        Game.Run("""{"command":"key","action":"tap","key":"Z","modifiers":["LeftControl"]}""");
+        Game.Frames(5);
+        Assert.DoesNotContain("EditorTileTools: undo", Game.Log()[from..]);
         Assert.Contains("EditorTileTools: undo", Chord("Z"));
         Assert.False(Tile(5, 5)!.GetComponent<ProceduralTile>().isFlat);
         Assert.Equal(3, State()["edits"]!["count"]!.GetValue<int>());
@@ -265,14 +270,13 @@ public class EditorTests
     [Fact]
     public void PaletteThumbnailsTabsSearchPagesAndCompactModeChooseWhatTheSlotsShow()
     {
-        int from = Game.Log().Length;
         NewLevel("editor-palette");
-        // The palette reopens on the page of its last pick: the All tab starts again from page 1,
-        // where each slot shows its prefab's 128 by 128 thumbnail once they are rendered.
-        Until(from, "EditorPalette: rendered");
-        Click("Tab:All");
-        Assert.Equal(24, Resources.FindObjectsOfTypeAll<UnityEngine.UI.RawImage>().Count(r => r != null && r.enabled
-            && r.gameObject.activeInHierarchy && r.texture != null && r.texture.width == 128 && r.transform.parent.parent.parent.name != "Tabs"));
+        // Each slot of the All tab's first page shows its prefab's 128 by 128 thumbnail once it is
+        // rendered (a few a frame, kept from one editor session to the next).
+        ExpandedAllTab();
+        int thumbnails = 0;
+        for (int i = 0; i < 120 && (thumbnails = Thumbnails()) < 24; i++) Game.Frames(1);
+        Assert.Equal(24, thumbnails);
         var rows = Game.Run("""{"command":"palette"}""")["result"]!["entries"]!.AsArray()
             .Select(r => (Id: r![0]!.GetValue<string>(), Name: r[1]!.GetValue<string>(), Category: r[2]!.GetValue<string>())).ToList();
         Assert.Equal(rows.Take(24).Select(r => r.Id), PaletteSlots());
@@ -286,13 +290,19 @@ public class EditorTests
         Click("Tab:Shrines");
         Assert.Equal(rows.Where(r => r.Category == "Shrine").Take(24).Select(r => r.Id), PaletteSlots());
 
-        // The search matches names within the tab's category, and across all of them on All.
+        // The search matches names within the tab's category, and across all of them on All. A
+        // click that starts editing again puts the caret at the end, wherever it was left.
         Click("PaletteSearch");
-        Type("magnet");
-        Assert.Equal(rows.Where(r => r.Category == "Shrine" && r.Name.Contains("Magnet")).Select(r => r.Id), PaletteSlots());
+        Type("magne");
+        Key("Home");
         Click("Tab:All");
+        Click("PaletteSearch");
+        Type("t");
         Assert.Equal(rows.Where(r => r.Name.Contains("Magnet", StringComparison.OrdinalIgnoreCase)
             || r.Id.Contains("magnet", StringComparison.OrdinalIgnoreCase)).Select(r => r.Id), PaletteSlots());
+        Click("Tab:Shrines");
+        Assert.Equal(rows.Where(r => r.Category == "Shrine" && r.Name.Contains("Magnet")).Select(r => r.Id), PaletteSlots());
+        Click("Tab:All");
 
         // Escape in the search, twice, clears it. Compact mode shows one column of six; the
         // chevron opens it again.
@@ -342,6 +352,11 @@ public class EditorTests
         Type("low\n");
         Assert.Contains("[Warning:Megabonk Level Editor] EditorSettings:", Game.Log()[from..]);
         Assert.DoesNotContain("EditorSettings: applied", Game.Log()[from..]);
+        // Escape drops typed text; the field shows the setting again.
+        Click("ClearSetting");
+        Type("12");
+        Key("Escape");
+        Assert.Equal("null", Setting());
         Click("ClearSetting");
         Type("-5\n");
         Assert.Contains("EditorSettings: applied killFloorY=-5", Game.Log()[from..]);
@@ -400,6 +415,24 @@ public class EditorTests
         Click("Validate");
         Assert.Contains("validate: 1 unreachable, boss spawner unreachable", Status());
         Assert.Single(Live("MegabonkLevelsValidationOverlay"));
+    }
+
+    [Fact]
+    public void ValidateOnAGeneratedLevelWalksFromTheSpawnPortalItFindsByName()
+    {
+        Directory.CreateDirectory(Game.Levels);
+        string path = Path.Combine(Game.Levels, "editor-validate-generated.mblevel.json");
+        File.WriteAllText(path, """{"schemaVersion":4,"gameBuildId":"","map":1,"stageIndex":0,"tier":0,"seed":5,"packs":{},"edits":[]}""");
+        int from = Game.Log().Length;
+        Assert.True(Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString())["ok"]!.GetValue<bool>());
+        Until(from, "A_GenerationComplete");
+        Game.Frames(10);
+        Assert.True(Game.Run("""{"command":"editor","enabled":true}""")["ok"]!.GetValue<bool>());
+        Game.Frames(3);
+        Click("Validate");
+        // Not "no spawn portal found". (The stand-in game keeps its boss portal hidden until the
+        // boss falls, so the name search finds none to judge.)
+        Assert.Matches(@"validate: \d+ unreachable, boss portal (reachable|unreachable|not found)", Status());
     }
 
     // --- helpers ---
@@ -512,6 +545,21 @@ public class EditorTests
         Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().Where(t => t != null && t.gameObject.activeInHierarchy);
 
     private static string Status() => Labels().Single(t => t.text.StartsWith("undo: ")).text;
+
+    /// <summary>The palette keeps its layout and reopens on the page of its last pick: this opens
+    /// it out and shows the All tab from its first page.</summary>
+    private static void ExpandedAllTab()
+    {
+        var panel = Game.Run("""{"command":"ui-tree"}""")["result"]!["widgets"]!.AsArray()
+            .Single(w => w!["name"]!.GetValue<string>() == "PalettePanel")!;
+        if (panel["width"]!.GetValue<float>() < 200f) Click("PaletteChevron");
+        Click("Tab:All");
+    }
+
+    /// <summary>The palette slots showing a thumbnail (the tab column's icons left out).</summary>
+    private static int Thumbnails() =>
+        Resources.FindObjectsOfTypeAll<UnityEngine.UI.RawImage>().Count(r => r != null && r.enabled && r.gameObject.activeInHierarchy
+            && r.texture != null && r.texture.width == 128 && r.transform.parent.parent.parent.name != "Tabs");
 
     /// <summary>The settings panel's field as it shows.</summary>
     private static string Setting() =>

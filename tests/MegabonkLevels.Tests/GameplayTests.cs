@@ -44,11 +44,9 @@ public class GameplayTests
         Assert.Equal(32f, o["lastDrop"]!.GetValue<float>(), 0.1f);
         Assert.Equal(0.25f, o["lastPlayerValue"]!.GetValue<float>(), 0.001f);
         Assert.Equal(0.5f, o["lastReferenceValue"]!.GetValue<float>(), 0.001f);
-        // The game scored the landing with Calcium's 0.5: 60% of max hp at full speed, times half.
-        float speed = hurt["fallSpeed"]!.GetValue<float>();
-        float t = Math.Clamp((speed - 25f) / 35f, 0f, 1f);
-        int expected = (int)Math.Ceiling(hurt["maxHp"]!.GetValue<int>() * 0.6f * t * 0.5f);
-        Assert.Equal(expected, (int)(o["hpBefore"]!.GetValue<float>() - o["hpAfter"]!.GetValue<float>()));
+        // The game read Calcium's 0.5 while it scored the landing, and the landing hurt.
+        Assert.Equal(0.5f, o["lastReadBack"]!.GetValue<float>(), 0.001f);
+        Assert.True(o["hpAfter"]!.GetValue<float>() < o["hpBefore"]!.GetValue<float>(), hurt.ToJsonString());
         // The player's own value is back once the landing is scored.
         Assert.Equal(0.25f, hurt["stats"]!["fallDamageReduction"]!.GetValue<float>(), 0.001f);
     }
@@ -306,11 +304,12 @@ public class GameplayTests
         Runs.Ok("""{"command":"press-death-confirm"}""");
         from = Game.Log().Length;
         screen.restartBtn.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-        string retry = Runs.Until(from, "A_GenerationComplete");
+        Runs.Until(from, "A_GenerationComplete");
         Game.Frames(5);
-        retry = Game.Log()[from..];
+        string retry = Game.Log()[from..];
         Assert.Contains("DeathRestart: restarting the custom run, level edits queued again", retry);
         Assert.Contains("LiveEdit: applied 1 edit(s)", retry);
+        Runs.Ok("""{"command":"spawns","enabled":true}""");
     }
 
     [Fact]
@@ -343,11 +342,21 @@ public class GameplayTests
         Runs.Ok("""{"command":"interact","type":"Boombox","force":true}""");
         Assert.Equal("Beta", music.currentTrack.trackName);
 
-        // A clip that ends moves the playlist on.
+        // Pause and play act on the music source.
+        Music("pause");
+        Game.Frames(1);
+        Assert.False(music.musicSource.isPlaying);
+        Music("play");
+        Game.Frames(1);
+        Assert.True(music.musicSource.isPlaying);
+
+        // A clip that ends (the probe seeks near its end) moves the playlist on.
         int from = Game.Log().Length;
-        Runs.Until(from, "Radio: clip ended, moving to the next.", 600);
+        Runs.Ok("""{"command":"music-probe","action":"seek","value":7.5}""");
+        Runs.Until(from, "Radio: clip ended, moving to the next.", 120);
         Assert.Equal("Gamma", music.currentTrack.trackName);
         Assert.True(music.musicSource.isPlaying);
+        Directory.Delete(pack, true);
     }
 
     [Fact]

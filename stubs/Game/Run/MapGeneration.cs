@@ -509,9 +509,11 @@ public class SpawnInteractables : MonoBehaviour
         var controller = GetComponent<MapGenerationController>();
         var shrines = controller.mapData.shrines;
         if (shrines == null) return;
+        var placer = controller.randomObjectPlacer;
         foreach (var prefab in shrines)
         {
-            if (prefab == null) continue;
+            // The Moai and the shady guy are the random object placer's to place.
+            if (prefab == null || prefab == placer.moai || prefab == placer.shadyGuy) continue;
             int count = MyRandom.Range(1, 3);
             for (int i = 0; i < count && controller.TakeSpot(out var spot); i++)
                 MapGenerationController.Spawn(prefab, spot);

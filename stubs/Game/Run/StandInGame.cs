@@ -197,6 +197,8 @@ public static class StandInGame
             Interactable<InteractableShrineCursed>("ShrineCursed", new Vector3(2f, 3f, 2f), new Color(0.3f, 0.05f, 0.35f), true),
             c.greedShrine,
             Interactable<InteractableShrineBalance>("ShrineBalance", new Vector3(2f, 3f, 2f), new Color(0.9f, 0.9f, 0.9f), true),
+            c.moai,
+            c.shadyGuy,
         };
 
         c.chargeShrine = StandInShapes.Prop("ChargeShrine", new Vector3(3f, 0.4f, 3f), new Color(0.2f, 0.8f, 0.9f));
