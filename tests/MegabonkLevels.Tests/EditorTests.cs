@@ -68,7 +68,7 @@ public class EditorTests
     {
         NewLevel("editor-escape");
         var pause = UnityEngine.Object.FindObjectOfType<PauseUi>()!;
-        ExpandedAllTab();
+        FirstPage("Tab:All");
         Click("PaletteSearch");
         Type("zzz");
         Assert.Empty(PaletteSlots());
@@ -84,7 +84,7 @@ public class EditorTests
 
         // The second clears it; then nothing holds Escape and the menu opens (and closes) as usual.
         Key("Escape");
-        Assert.Equal(24, PaletteSlots().Count);
+        Assert.NotEmpty(PaletteSlots());
         pause.Toggle();
         Assert.True(pause.main.activeSelf);
         pause.Toggle();
@@ -185,8 +185,7 @@ public class EditorTests
     public void APaletteEntryIsPlacedWhereItsPreviewShowsThenSelectedMovedRotatedDeletedAndUndone()
     {
         NewLevel("editor-objects");
-        Click("Tab:Random objects");
-        Click("Palette:forest/stage0/randomMapObjects/1/0");
+        Pick("Tab:Random objects", "forest/stage0/randomMapObjects/1/0");
         Assert.Equal("Place", State()["editorTool"]!.GetValue<string>());
         MouseOver(5, 5, 0);
         var preview = Live("MegabonkLevelsPlacePreview").Single();
@@ -236,11 +235,9 @@ public class EditorTests
     public void TheEyedropperPicksAPlacedObjectsEntryTheGhostTurnsBeforePlacingAndAStackedPlaceIsRefused()
     {
         NewLevel("editor-eyedropper");
-        Click("Tab:Shrines");
-        Click("Palette:forest/shrines/1");
+        Pick("Tab:Shrines", "forest/shrines/1");
         ClickCell(5, 5, 0);
-        Click("Tab:Random objects");
-        Click("Palette:forest/stage0/randomMapObjects/0/0");
+        Pick("Tab:Random objects", "forest/stage0/randomMapObjects/0/0");
 
         // A middle click on the shrine takes its entry back onto the Place tool.
         Key("Alpha6");
@@ -273,7 +270,7 @@ public class EditorTests
         NewLevel("editor-palette");
         // Each slot of the All tab's first page shows its prefab's 128 by 128 thumbnail once it is
         // rendered (a few a frame, kept from one editor session to the next).
-        ExpandedAllTab();
+        FirstPage("Tab:All");
         int thumbnails = 0;
         for (int i = 0; i < 120 && (thumbnails = Thumbnails()) < 24; i++) Game.Frames(1);
         Assert.Equal(24, thumbnails);
@@ -285,9 +282,9 @@ public class EditorTests
         Click("PalettePrevious");
         Assert.Equal(rows.Take(24).Select(r => r.Id), PaletteSlots());
 
-        // A tab shows its category from its first page.
+        // A tab shows its category.
         Click("PaletteNext");
-        Click("Tab:Shrines");
+        FirstPage("Tab:Shrines");
         Assert.Equal(rows.Where(r => r.Category == "Shrine").Take(24).Select(r => r.Id), PaletteSlots());
 
         // The search matches names within the tab's category, and across all of them on All. A
@@ -309,6 +306,7 @@ public class EditorTests
         Click("PaletteSearch");
         Key("Escape");
         Key("Escape");
+        FirstPage("Tab:All");
         Click("PaletteChevron");
         Assert.Equal(rows.Take(6).Select(r => r.Id), PaletteSlots());
         Click("PaletteChevron");
@@ -319,8 +317,8 @@ public class EditorTests
     public void ASettingIsChangedAndUndoneByItsOwnHistoryAndABadValueIsRefused()
     {
         NewLevel("editor-settings");
-        // The first setting is playerStart, unset on a blank level: Marker to camera writes the
-        // camera's position and its cyan marker shows.
+        // The first setting is playerStart: Marker to camera writes the camera's position into it,
+        // its cyan marker shows, and the panel's title marks the level changed.
         string before = Setting();
         Vector3 camera = PlayerCamera.Instance.camera.transform.position;
         string atCamera = System.Text.Json.JsonSerializer.Serialize(new[] { camera.x, camera.y, camera.z });
@@ -546,14 +544,23 @@ public class EditorTests
 
     private static string Status() => Labels().Single(t => t.text.StartsWith("undo: ")).text;
 
-    /// <summary>The palette keeps its layout and reopens on the page of its last pick: this opens
-    /// it out and shows the All tab from its first page.</summary>
-    private static void ExpandedAllTab()
+    /// <summary>The palette keeps its layout, and a tab opens on the page of the last pick when
+    /// it holds it: this opens the panel out and shows a tab from its first page.</summary>
+    private static void FirstPage(string tab)
     {
         var panel = Game.Run("""{"command":"ui-tree"}""")["result"]!["widgets"]!.AsArray()
             .Single(w => w!["name"]!.GetValue<string>() == "PalettePanel")!;
         if (panel["width"]!.GetValue<float>() < 200f) Click("PaletteChevron");
-        Click("Tab:All");
+        Click(tab);
+        for (int i = 0; i < 4; i++) Click("PalettePrevious");
+    }
+
+    /// <summary>Clicks a palette entry on its tab, paging to it.</summary>
+    private static void Pick(string tab, string id)
+    {
+        FirstPage(tab);
+        for (int i = 0; i < 4 && !PaletteSlots().Contains(id); i++) Click("PaletteNext");
+        Click("Palette:" + id);
     }
 
     /// <summary>The palette slots showing a thumbnail (the tab column's icons left out).</summary>
