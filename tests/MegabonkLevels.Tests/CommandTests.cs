@@ -89,14 +89,14 @@ public class CommandTests
         Assert.Equal("B_Confirm", Runs.Ok("""{"command":"press-death-confirm"}""")["button"]!.GetValue<string>());
         int from = Game.Log().Length;
         Assert.Equal("B_Restart", Runs.Ok("""{"command":"press-summary-restart"}""")["button"]!.GetValue<string>());
-        Runs.Until(from, "A_GenerationComplete");
+        Game.Until(from, "A_GenerationComplete");
         Runs.Frames(30);
         Assert.False(MyPlayer.Instance!.inventory!.playerHealth!.IsDead());
 
         // restart-run starts the same run again too.
         from = Game.Log().Length;
         Runs.Ok("""{"command":"restart-run"}""");
-        Assert.Contains("debugSeed=302 ", Runs.Until(from, "A_GenerationComplete"));
+        Assert.Contains("debugSeed=302 ", Game.Until(from, "A_GenerationComplete"));
     }
 
     [Fact]
@@ -215,7 +215,7 @@ public class CommandTests
         // The widgets exist only in the editor (or the open console).
         int from = Game.Log().Length;
         Runs.Ok("""{"command":"editor","enabled":true}""");
-        string built = System.Text.RegularExpressions.Regex.Match(Runs.Until(from, "EditorPalette: built"), @"EditorPalette: built (\d+) entries").Groups[1].Value;
+        string built = System.Text.RegularExpressions.Regex.Match(Game.Until(from, "EditorPalette: built"), @"EditorPalette: built (\d+) entries").Groups[1].Value;
         Runs.Frames(3);
         var widgets = Runs.Ok("""{"command":"ui-tree"}""")["widgets"]!.AsArray();
         Assert.Contains(widgets, w => w!["name"]!.GetValue<string>() == "Tool:Raise");
@@ -297,21 +297,26 @@ internal static class Runs
     /// is up, and leaves the editor so the run plays.</summary>
     public static string Start(int seed, string buildId = "", JsonObject? packs = null, JsonObject? kits = null)
     {
-        Directory.CreateDirectory(Game.Levels);
-        string path = Path.Combine(Game.Levels, $"cmd-{seed}.mblevel.json");
         var level = new JsonObject
         {
             ["schemaVersion"] = 4, ["gameBuildId"] = buildId, ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0,
             ["seed"] = seed, ["packs"] = packs ?? new JsonObject(), ["edits"] = new JsonArray(),
         };
         if (kits != null) level["packKitVersions"] = kits;
+        return Play($"cmd-{seed}", level);
+    }
+
+    /// <summary>Writes a Forest stage 0 tier 0 level, loads it by harness load-level, waits until the
+    /// player is up and the editor is left; returns the log from this load's start on.</summary>
+    public static string Play(string name, JsonObject level)
+    {
+        Directory.CreateDirectory(Game.Levels);
+        string path = Path.Combine(Game.Levels, name + ".mblevel.json");
         File.WriteAllText(path, level.ToJsonString());
         int from = Game.Log().Length;
         Ok(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString());
         // Anchored on this load's start, so a late line of an earlier run does not count.
-        string starting = $"LevelLoader: starting map=Forest stage=0 tier=0 seed={seed}";
-        int start = from + Until(from, starting).IndexOf(starting, StringComparison.Ordinal);
-        Until(start, "A_GenerationComplete");
+        Game.Until(from, $"LevelLoader: starting map=Forest stage=0 tier=0 seed={level["seed"]}", "A_GenerationComplete");
         // The player leaves the spawn portal a while after generation; the harness load also asks
         // for editor re-entry once the run is up.
         for (int i = 0; i < 900 && MyPlayer.Instance?.started != true; i++) Frames(1);
@@ -337,13 +342,4 @@ internal static class Runs
 
     public static float[] Position() =>
         State()["player"]!["position"]!.AsArray().Select(v => v!.GetValue<float>()).ToArray();
-
-    /// <summary>Runs frames until the log since <paramref name="from"/> holds the marker; returns that log.</summary>
-    public static string Until(int from, string marker, int maxFrames = 900)
-    {
-        for (int i = 0; i < maxFrames && !Game.Log()[from..].Contains(marker); i++) Game.Frames(1);
-        string log = Game.Log()[from..];
-        Assert.True(log.Contains(marker), $"no '{marker}' in:\n{log}");
-        return log;
-    }
 }

@@ -26,7 +26,7 @@ public class EditorTests
 
         int from = Game.Log().Length;
         Key("F8");
-        Until(from, "EditorMode: entered");
+        Game.Until(from, "EditorMode: entered");
         var state = State();
         Assert.True(state["editor"]!.GetValue<bool>());
         Assert.True(state["frozen"]!.GetValue<bool>());
@@ -129,16 +129,7 @@ public class EditorTests
     public void OnATerrainMapTheTileToolsAreRefusedWithAToastWhileTheObjectToolsStay()
     {
         // Desert is a terrain map: it has no tile grid.
-        Directory.CreateDirectory(Game.Levels);
-        string path = Path.Combine(Game.Levels, "editor-terrain.mblevel.json");
-        File.WriteAllText(path, """{"schemaVersion":4,"gameBuildId":"","map":2,"stageIndex":0,"tier":0,"seed":12,"packs":{},"edits":[]}""");
-        int from = Game.Log().Length;
-        Assert.True(Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString())["ok"]!.GetValue<bool>());
-        Until(from, "A_GenerationComplete");
-        Game.Frames(10);
-        // The load brings the editor back when it was on; otherwise the harness turns it on.
-        Assert.True(Game.Run("""{"command":"editor","enabled":true}""")["ok"]!.GetValue<bool>());
-        Game.Frames(3);
+        LoadInEditor("editor-terrain", 2, 12);
         Assert.True(State()["editor"]!.GetValue<bool>());
 
         Key("Alpha1");
@@ -301,14 +292,15 @@ public class EditorTests
         Assert.Equal(rows.Where(r => r.Category == "Shrine" && r.Name.Contains("Magnet")).Select(r => r.Id), PaletteSlots());
         Click("Tab:All");
 
-        // Escape in the search, twice, clears it. Compact mode shows one column of six; the
-        // chevron opens it again.
+        // Escape in the search, twice, clears it. Compact mode shows one column of six, on the
+        // page of the picked entry; the chevron opens it again.
         Click("PaletteSearch");
         Key("Escape");
         Key("Escape");
         FirstPage("Tab:All");
+        Click($"Palette:{rows[7].Id}");
         Click("PaletteChevron");
-        Assert.Equal(rows.Take(6).Select(r => r.Id), PaletteSlots());
+        Assert.Equal(rows.Skip(6).Take(6).Select(r => r.Id), PaletteSlots());
         Click("PaletteChevron");
         Assert.Equal(24, PaletteSlots().Count);
     }
@@ -392,7 +384,7 @@ public class EditorTests
         // The second press loads: the saved from-scratch file starts afresh with its grid, without the
         // unsaved raise, and the editor comes back on it.
         Click("Load");
-        Until(from, "EditorMode: entered");
+        Game.Until(from, "EditorMode: entered");
         Assert.Equal(0f, Tile(6, 6)!.transform.position.y, 0.01f);
         Assert.Equal(8f, Tile(5, 5)!.transform.position.y, 0.01f);
         Assert.Contains("save: saved (0 edits)", Status());
@@ -418,15 +410,7 @@ public class EditorTests
     [Fact]
     public void ValidateOnAGeneratedLevelWalksFromTheSpawnPortalItFindsByName()
     {
-        Directory.CreateDirectory(Game.Levels);
-        string path = Path.Combine(Game.Levels, "editor-validate-generated.mblevel.json");
-        File.WriteAllText(path, """{"schemaVersion":4,"gameBuildId":"","map":1,"stageIndex":0,"tier":0,"seed":5,"packs":{},"edits":[]}""");
-        int from = Game.Log().Length;
-        Assert.True(Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString())["ok"]!.GetValue<bool>());
-        Until(from, "A_GenerationComplete");
-        Game.Frames(10);
-        Assert.True(Game.Run("""{"command":"editor","enabled":true}""")["ok"]!.GetValue<bool>());
-        Game.Frames(3);
+        LoadInEditor("editor-validate-generated", 1, 5);
         Click("Validate");
         // Not "no spawn portal found". (The stand-in game keeps its boss portal hidden until the
         // boss falls, so the name search finds none to judge.)
@@ -443,16 +427,22 @@ public class EditorTests
         int from = Game.Log().Length;
         var made = Game.Run(new JsonObject { ["command"] = "new-level", ["level"] = name, ["map"] = 1, ["size"] = 5 }.ToJsonString());
         Assert.True(made["ok"]!.GetValue<bool>(), made.ToJsonString());
-        Until(from, "EditorMode: entered");
+        Game.Until(from, "EditorMode: entered");
     }
 
-    private static string Until(int from, string marker, int maxFrames = 600)
+    /// <summary>Loads a generated level of the map by harness load-level and turns the editor on
+    /// (the load brings it back only when it was on).</summary>
+    private static void LoadInEditor(string name, int map, int seed)
     {
-        for (int i = 0; i < maxFrames && !Game.Log()[from..].Contains(marker); i++) Game.Frames(1);
+        Directory.CreateDirectory(Game.Levels);
+        string path = Path.Combine(Game.Levels, name + ".mblevel.json");
+        File.WriteAllText(path, $$"""{"schemaVersion":4,"gameBuildId":"","map":{{map}},"stageIndex":0,"tier":0,"seed":{{seed}},"packs":{},"edits":[]}""");
+        int from = Game.Log().Length;
+        Assert.True(Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString())["ok"]!.GetValue<bool>());
+        Game.Until(from, "A_GenerationComplete");
+        Game.Frames(10);
+        Assert.True(Game.Run("""{"command":"editor","enabled":true}""")["ok"]!.GetValue<bool>());
         Game.Frames(3);
-        string log = Game.Log()[from..];
-        Assert.True(log.Contains(marker), $"no '{marker}' in:\n{log}");
-        return log;
     }
 
     private static JsonObject State() => Game.Run("""{"command":"state"}""")["result"]!.AsObject();

@@ -62,4 +62,20 @@ internal static class Game
     /// <summary>Runs a console line through the harness's console command.</summary>
     public static JsonObject Console(string line) =>
         Run(new JsonObject { ["command"] = "console", ["line"] = line }.ToJsonString());
+
+    /// <summary>Runs frames until the log since <paramref name="from"/> holds the markers in order, then a
+    /// few more; returns that part of the log.</summary>
+    public static string Until(int from, string first, string? then = null, int maxFrames = 900)
+    {
+        bool Seen()
+        {
+            string log = Log()[from..];
+            int at = log.IndexOf(first, StringComparison.Ordinal);
+            return at >= 0 && (then == null || log.IndexOf(then, at, StringComparison.Ordinal) >= 0);
+        }
+        for (int i = 0; i < maxFrames && !Seen(); i++) Frames(1);
+        Frames(3);
+        Assert.True(Seen(), $"no '{first}' then '{then}' in:\n{Log()[from..]}");
+        return Log()[from..];
+    }
 }

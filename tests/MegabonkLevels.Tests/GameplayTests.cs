@@ -26,7 +26,7 @@ public class GameplayTests
         var level = Scratch(701, (x, z) => x == 0 && z == 0 ? 4 : 0);
         level["fallDamageCharacter"] = "calcium";
         level["fallDamageFreeHeight"] = 10f;
-        Play("gp-fall", level);
+        Runs.Play("gp-fall", level);
 
         // 30 units of air over the floor it took off from: a fast landing, but no drop, so free.
         var free = Fall(40f, 30f, -40f);
@@ -59,7 +59,7 @@ public class GameplayTests
         level["killFloorY"] = -20f;
         // Level cell (1,1): tile (5,5) of the 13x13 grid the 5x5 level sits in at (4,4).
         level["lavaZones"] = new JsonArray(new JsonObject { ["minX"] = 5, ["maxX"] = 5, ["minZ"] = 5, ["maxZ"] = 5, ["damage"] = 7f, ["interval"] = 0.5f });
-        string log = Play("gp-hazards", level);
+        string log = Runs.Play("gp-hazards", level);
         Assert.Contains("LiveEdit: max slope angle 50 -> 20", log);
         Assert.Equal(20f, MyPlayer.Instance!.playerMovement.maxSlopeAngle);
         var armed = Regex.Match(log, @"KillFloor: armed at y=(-?[\d.]+)");
@@ -78,7 +78,7 @@ public class GameplayTests
         // Off the map: the player falls and dies at the kill floor, before the world's own trigger.
         int from = Game.Log().Length;
         Runs.Ok("""{"command":"teleport","position":[-400,5,-400]}""");
-        var fell = Regex.Match(Runs.Until(from, "KillFloor: player fell to y="), @"KillFloor: player fell to y=(-?[\d.]+)");
+        var fell = Regex.Match(Game.Until(from, "KillFloor: player fell to y="), @"KillFloor: player fell to y=(-?[\d.]+)");
         Assert.True(float.Parse(fell.Groups[1].Value, CultureInfo.InvariantCulture) < floor);
         Assert.True(health.IsDead());
     }
@@ -89,7 +89,7 @@ public class GameplayTests
         var level = Scratch(703, (_, _) => 0);
         // Tiles (4..5, 4..8): the level's two western columns.
         level["groundZones"] = new JsonArray(new JsonObject { ["material"] = "m_topGrass_Desert", ["minX"] = 4, ["maxX"] = 5, ["minZ"] = 4, ["maxZ"] = 8 });
-        Play("gp-zones", level);
+        Runs.Play("gp-zones", level);
         var tiles = UnityEngine.Object.FindObjectOfType<MapGenerationController>()!.proceduralTileGeneration.proceduralTiles;
         string Ground(int x, int z) => tiles[x][z].GetComponentsInChildren<MeshRenderer>(true)
             .Select(r => r.sharedMaterial.name).Single(n => n.StartsWith("m_topGrass"));
@@ -110,7 +110,7 @@ public class GameplayTests
     {
         var level = Generated(704);
         level["grindRequiresSlide"] = true;
-        Play("gp-rails", level);
+        Runs.Play("gp-rails", level);
         Runs.Ok("""{"command":"spawns","enabled":false}""");
         Runs.Ok("""{"command":"kill-enemies","target":"all"}""");
         Runs.Ok("""{"command":"invulnerable"}""");
@@ -141,7 +141,7 @@ public class GameplayTests
             Runs.Ok("""{"command":"teleport","position":[0,60,2]}""");
             Game.Frames(3);
             Assert.True(movement.IsGrinding());
-            string ride = Runs.Until(from, "RailWallEnd: ended the grind", 300);
+            string ride = Game.Until(from, "RailWallEnd: ended the grind", maxFrames: 300);
             Assert.Contains("GrindGate: slide held, grind started at (0.0, 60.0,", ride);
             Assert.Matches(@"RailHandoff: moved onto rail at distance [\d.]+, progress 0\.0\d\d, direction 1\.0", ride);
             Assert.False(movement.IsGrinding());
@@ -175,7 +175,7 @@ public class GameplayTests
     {
         var level = Generated(705);
         level["extraShrines"] = 4;
-        string log = Play("gp-shrines", level);
+        string log = Runs.Play("gp-shrines", level);
         Assert.Contains("ExtraShrines: spawned=4 requested=4 ", log);
         var spawned = Regex.Matches(log, @"ExtraShrines: spawned (\w+) at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)")
             .Select(m => new Vector3(F(m.Groups[2]), F(m.Groups[3]), F(m.Groups[4]))).ToList();
@@ -205,7 +205,7 @@ public class GameplayTests
         level["guaranteedShrineKinds"] = new JsonArray("cursed", "charge");
         var spots = new[] { new Vector3(-40f, 2f, 40f), new Vector3(0f, 2f, -80f), new Vector3(-80f, 2f, -40f) };
         level["shrineSpots"] = new JsonArray(spots.Select(p => (JsonNode)new JsonArray(p.x, p.y, p.z)).ToArray());
-        string log = Play("gp-spots", level);
+        string log = Runs.Play("gp-spots", level);
         Assert.Contains("ExtraShrines: spawned=3 planned=3 guaranteed=2 spots=3 ", log);
         var placed = Regex.Matches(log, @"ExtraShrines: spawned (?:golden )?(\w+) at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\) for authored spot \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
         Assert.Equal(new[] { "Charge", "Cursed", "Magnet" }, placed.Select(m => m.Groups[1].Value).Order());
@@ -227,7 +227,7 @@ public class GameplayTests
         level["randomizeChests"] = true;
         level["chestLuckRange"] = new JsonArray(2f, 2f);
         level["edits"] = new JsonArray(new JsonObject { ["opType"] = "object.remove", ["target"] = "gen:object:Chest:0001", ["payload"] = "{}" });
-        string log = Play("gp-chests", level);
+        string log = Runs.Play("gp-chests", level);
         var moves = Regex.Matches(log, @"InteractableRandomization: object:(Chest\w*:\d+) Chest \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\) -> \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
         Assert.NotEmpty(moves);
         Assert.DoesNotContain(moves, m => m.Groups[1].Value == "Chest:0001");
@@ -265,7 +265,7 @@ public class GameplayTests
         var level = Generated(707, Edit("tile.setHeight", """{"x":2,"z":2,"height":2}"""));
         level["bossPool"] = new JsonArray("Lich");
         level["minibossPool"] = new JsonArray("GhostLord");
-        Play("gp-bosses", level);
+        Runs.Play("gp-bosses", level);
         Runs.Ok("""{"command":"spawns","enabled":false}""");
         Runs.Ok("""{"command":"kill-enemies","target":"all"}""");
         Runs.Ok("""{"command":"invulnerable"}""");
@@ -304,7 +304,7 @@ public class GameplayTests
         Runs.Ok("""{"command":"press-death-confirm"}""");
         from = Game.Log().Length;
         screen.restartBtn.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-        Runs.Until(from, "A_GenerationComplete");
+        Game.Until(from, "A_GenerationComplete");
         Game.Frames(5);
         string retry = Game.Log()[from..];
         Assert.Contains("DeathRestart: restarting the custom run, level edits queued again", retry);
@@ -320,7 +320,7 @@ public class GameplayTests
         File.WriteAllText(Path.Combine(pack, "music.bundle"), "AudioClip Alpha 8\nAudioClip Beta 8\nAudioClip Gamma 8\n");
         var level = Generated(708);
         level["music"] = "bundle:tunes/Beta";
-        string log = Play("gp-music", level);
+        string log = Runs.Play("gp-music", level);
         Assert.Contains("Music: using clip 'Beta' from pack 'tunes' (8s)", log);
         var music = MusicController.Instance!;
         Assert.Equal("Beta", music.currentTrack.trackName);
@@ -353,7 +353,7 @@ public class GameplayTests
         // A clip that ends (the probe seeks near its end) moves the playlist on.
         int from = Game.Log().Length;
         Runs.Ok("""{"command":"music-probe","action":"seek","value":7.5}""");
-        Runs.Until(from, "Radio: clip ended, moving to the next.", 120);
+        Game.Until(from, "Radio: clip ended, moving to the next.", maxFrames: 120);
         Assert.Equal("Gamma", music.currentTrack.trackName);
         Assert.True(music.musicSource.isPlaying);
         Directory.Delete(pack, true);
@@ -375,7 +375,7 @@ public class GameplayTests
         Assert.Contains("Win64", info["unsupported"]!.GetValue<string>());
         var level = Generated(709);
         level["music"] = "track:theme";
-        string log = Play("gp-track", level);
+        string log = Runs.Play("gp-track", level);
         Assert.Contains("Music: could not prepare 'track:theme': Native clip ABI is verified only on the Win64 player", log);
         Assert.NotNull(MusicController.Instance!.currentTrack);
         Assert.False(Music("list")["playlist"]!.GetValue<bool>());
@@ -428,27 +428,5 @@ public class GameplayTests
         level["spawn"] = new JsonObject { ["position"] = new JsonArray(40f, 2f, -40f), ["rotation"] = new JsonArray(0f, 0f, 0f) };
         level["bossSpawner"] = new JsonObject { ["position"] = new JsonArray(80f, 0f, 40f), ["rotation"] = new JsonArray(0f, 0f, 0f) };
         return level;
-    }
-
-    /// <summary>Writes the level, loads it by harness load-level, waits until the player is up and
-    /// the editor is left; returns the log from this load's start on.</summary>
-    private static string Play(string name, JsonObject level)
-    {
-        Directory.CreateDirectory(Game.Levels);
-        string path = Path.Combine(Game.Levels, name + ".mblevel.json");
-        File.WriteAllText(path, level.ToJsonString());
-        int from = Game.Log().Length;
-        Runs.Ok(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString());
-        string starting = $"LevelLoader: starting map=Forest stage=0 tier=0 seed={level["seed"]}";
-        int start = from + Runs.Until(from, starting).IndexOf(starting, StringComparison.Ordinal);
-        Runs.Until(start, "A_GenerationComplete");
-        Game.Frames(2);
-        for (int i = 0; i < 900 && MyPlayer.Instance?.started != true; i++) Game.Frames(1);
-        Assert.True(MyPlayer.Instance!.started);
-        Game.Frames(10);
-        if (Runs.State()["editor"]!.GetValue<bool>()) Runs.Ok("""{"command":"editor","enabled":false}""");
-        if (Runs.State()["frozen"]!.GetValue<bool>()) Runs.Ok("""{"command":"resume"}""");
-        Game.Frames(10);
-        return Game.Log()[from..];
     }
 }

@@ -26,6 +26,10 @@ public class LevelTests
         int generated = log.IndexOf("A_GenerationComplete: map=Forest mapType=0", StringComparison.Ordinal);
         Assert.True(generated >= 0, log);
         Assert.Contains("debugSeed=4242 ", log[generated..]);
+        // The generation diagnostics: scene transition, navmesh build and the tile grid's shape.
+        Assert.Contains("SceneTransitionProbe: MapController.StartNewMap map=Forest", log);
+        Assert.Contains("NavMesh: BuildNavMesh() called", log);
+        Assert.Contains("GridShape: MapParameters size=13 scale=2 tileWidth=20", log);
         // The edit is replayed on the generated tiles, after generation.
         int edited = log.IndexOf("LiveEdit: tile (6,6) height", StringComparison.Ordinal);
         Assert.True(edited > generated, log);
@@ -59,7 +63,7 @@ public class LevelTests
         {
             int from = Game.Log().Length;
             Game.Run("""{"command":"key","action":"tap","key":"F6"}""");
-            string log = Until(from, "A_GenerationComplete");
+            string log = Game.Until(from, "A_GenerationComplete");
             Assert.Contains("LevelLoader: starting map=Forest stage=0 tier=0 seed=606", log);
         }
         finally
@@ -95,7 +99,7 @@ public class LevelTests
         // A restart of the run builds the same grid again.
         int from = Game.Log().Length;
         Game.Run("""{"command":"restart-run"}""");
-        string restarted = Until(from, "A_GenerationComplete");
+        string restarted = Game.Until(from, "A_GenerationComplete");
         Assert.Contains("FromScratch: built 25 tile(s) of the 5x5 grid at (4,4)", restarted);
         Assert.Equal(Hash(log, "Forest", 7), Hash(restarted, "Forest", 7));
     }
@@ -122,7 +126,7 @@ public class LevelTests
         Assert.Equal((5, 5, 25), (written.Grid!.Value.Width, written.Grid.Value.Depth, written.Grid.Value.Cells.Count));
         Assert.Contains(Path.GetFileName(path), Game.Run("""{"command":"list-levels"}""")["result"]!["levels"]!.ToJsonString());
 
-        string log = Until(from, "EditorMode: entered");
+        string log = Game.Until(from, "EditorMode: entered");
         Assert.Contains("FromScratch: built 25 tile(s) of the 5x5 grid", log);
         Assert.True(State()["editor"]!.GetValue<bool>());
 
@@ -143,7 +147,7 @@ public class LevelTests
         Load(Write("editor-new-base", level), "EditorMode: entered");
         int from = Game.Log().Length;
         Game.Run("""{"command":"click-widget","name":"New"}""");
-        string log = Until(from, "EditorMode: entered");
+        string log = Game.Until(from, "EditorMode: entered");
         Assert.Matches(@"NewLevel: wrote untitled-\d+\.mblevel\.json \(7x7 Graveyard stage 1 tier 0\) and started it", log);
         Assert.Contains("FromScratch: built 49 tile(s) of the 7x7 grid", log);
 
@@ -174,7 +178,7 @@ public class LevelTests
         Game.Frames(2);
         int from = Game.Log().Length;
         Game.Run("""{"command":"mouse","action":"click"}""");
-        var raised = Regex.Match(Until(from, "EditorTileTools: Raise"), @"EditorTileTools: Raise \((\d+),(\d+)\)");
+        var raised = Regex.Match(Game.Until(from, "EditorTileTools: Raise"), @"EditorTileTools: Raise \((\d+),(\d+)\)");
         Assert.True(raised.Success);
 
         var saved = Game.Console("level.save scratch-saved");
@@ -207,7 +211,7 @@ public class LevelTests
         int from = Game.Log().Length;
         var loaded = Game.Console("level.load inplace-b");
         Assert.True(loaded["result"]!["ok"]!.GetValue<bool>(), loaded.ToJsonString());
-        log = Until(from, "LiveEdit: in-place load applied");
+        log = Game.Until(from, "LiveEdit: in-place load applied");
         Assert.Contains("LiveEdit: in-place load applied 1 edit(s) after baseline reset", log);
         // The tile the first file removed is rebuilt from the generation, then the second file's edit applies.
         Assert.Matches(@"LiveEdit: \w+ at \(5,5\)", log);
@@ -257,7 +261,7 @@ public class LevelTests
         Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
         Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
         Game.Run("""{"command":"restart-run"}""");
-        string log = Until(from, "A_GenerationComplete");
+        string log = Game.Until(from, "A_GenerationComplete");
         Assert.Contains("SeedForcePatch mode -> Off (fixedSeed=20261007)", log);
         Assert.Contains("SeedForcePatch mode -> DebugSeed (fixedSeed=20261007)", log);
         Assert.Contains("debugSeed=20261007 ", log);
@@ -265,12 +269,12 @@ public class LevelTests
         from = Game.Log().Length;
         Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
         Game.Run("""{"command":"restart-run"}""");
-        log = Until(from, "A_GenerationComplete");
+        log = Game.Until(from, "A_GenerationComplete");
         Assert.Contains("SeedForcePatch mode -> MapSeedOnly (fixedSeed=20261007)", log);
         Assert.Contains("mapSeed=20261007 ", log);
         from = Game.Log().Length;
         Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
-        Assert.Contains("SeedForcePatch mode -> Off (fixedSeed=20261007)", Until(from, "SeedForcePatch mode"));
+        Assert.Contains("SeedForcePatch mode -> Off (fixedSeed=20261007)", Game.Until(from, "SeedForcePatch mode"));
     }
 
     [Fact]
@@ -350,14 +354,14 @@ public class LevelTests
     {
         int from = Game.Log().Length;
         Assert.True(Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString())["ok"]!.GetValue<bool>());
-        return Until(from, marker);
+        return Game.Until(from, marker);
     }
 
     private static string ConsoleLoad(string line)
     {
         int from = Game.Log().Length;
         Assert.True(Game.Console(line)["result"]!["ok"]!.GetValue<bool>(), line);
-        return Until(from, "A_GenerationComplete");
+        return Game.Until(from, "A_GenerationComplete");
     }
 
     private static void AssertRefused(string path, string reason)
@@ -366,17 +370,6 @@ public class LevelTests
         Assert.Contains(reason, Load(path, "LevelLoader: failed to read"));
         Game.Frames(5);
         Assert.DoesNotContain("LevelLoader: starting", Game.Log()[from..]);
-    }
-
-    /// <summary>Runs frames until the log written since <paramref name="from"/> holds the marker
-    /// and then a few more; returns that part of the log.</summary>
-    private static string Until(int from, string marker, int maxFrames = 600)
-    {
-        for (int i = 0; i < maxFrames && !Game.Log()[from..].Contains(marker); i++) Game.Frames(1);
-        Game.Frames(3);
-        string log = Game.Log()[from..];
-        Assert.True(log.Contains(marker), $"no '{marker}' in:\n{log}");
-        return log;
     }
 
     private static string Hash(string log, string map, int seed)

@@ -59,7 +59,7 @@ public class MenuTests
 
         from = Game.Log().Length;
         Press(maps.b_start.gameObject);
-        log = Play.Until(from, "LevelLoader: starting map=Forest stage=0 tier=2 seed=6301", "A_GenerationComplete");
+        log = Game.Until(from, "LevelLoader: starting map=Forest stage=0 tier=2 seed=6301", "A_GenerationComplete");
         Assert.Contains("LevelLoader: tier 2 capped to 0", log);
         Assert.Contains("debugSeed=6301 ", log);
         Assert.Equal(0, MapController.runConfig.mapTierIndex);
@@ -115,7 +115,7 @@ public class MenuTests
         int from = Game.Log().Length;
         Press(Button(menu.gameObject, "Character TonyMcZoom"));
         Press(menu.b_confirm.gameObject);
-        string log = Play.Until(from, "LevelLoader: starting map=Forest stage=0 tier=0 seed=6401", "A_GenerationComplete");
+        string log = Game.Until(from, "LevelLoader: starting map=Forest stage=0 tier=0 seed=6401", "A_GenerationComplete");
         // The run is Tony's; the player's saved choice from before the hold is put back.
         Assert.Equal(ECharacter.TonyMcZoom, CharacterMenu.selectedCharacter);
         Assert.False(CharacterScreenPatch.Restricted);
@@ -162,7 +162,7 @@ public class MenuTests
         try
         {
             Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = Play.Write($"menu-held-{seed}", level) }.ToJsonString());
-            Play.Until(from, "LevelLoader: waiting for a character to be confirmed on the character screen for map=Forest");
+            Game.Until(from, "LevelLoader: waiting for a character to be confirmed on the character screen for map=Forest");
         }
         finally
         {

@@ -40,7 +40,7 @@ public class PackTests
 
         // Placed from the palette in the editor, the asset brings the attachments its pack gives it.
         Game.Run("""{"command":"editor","enabled":true}""");
-        Play.Until(from, "EditorMode: entered");
+        Game.Until(from, "EditorMode: entered");
         Game.Run("""{"command":"click-widget","name":"Tab:Packs"}""");
         Game.Frames(2);
         Game.Run("""{"command":"click-widget","name":"Palette:bundle:crates/Crate"}""");
@@ -49,7 +49,7 @@ public class PackTests
         Game.Frames(2);
         from = Game.Log().Length;
         Game.Run("""{"command":"mouse","action":"click"}""");
-        string placed = Play.Until(from, "LiveEdit: spawned 'bundle:crates/Crate'");
+        string placed = Game.Until(from, "LiveEdit: spawned 'bundle:crates/Crate'");
         Assert.Matches(@"LiveEdit: attached 'Lid' as placement:\d+ to placement:\d+", placed);
 
         // Saved, the level records the version of each installed pack it places from.
@@ -170,23 +170,8 @@ internal static class Play
         int from = Game.Log().Length;
         var result = Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = Write(name, level) }.ToJsonString());
         Assert.True(result["ok"]!.GetValue<bool>(), result.ToJsonString());
-        Until(from, $"tier={level["tier"]} seed={level["seed"]}", "A_GenerationComplete");
+        Game.Until(from, $"tier={level["tier"]} seed={level["seed"]}", "A_GenerationComplete");
         Game.Frames(10);
-        return Game.Log()[from..];
-    }
-
-    /// <summary>Runs frames until the log since <paramref name="from"/> holds the markers in order, then a few more.</summary>
-    public static string Until(int from, string first, string? then = null, int maxFrames = 900)
-    {
-        bool Seen()
-        {
-            string log = Game.Log()[from..];
-            int at = log.IndexOf(first, StringComparison.Ordinal);
-            return at >= 0 && (then == null || log.IndexOf(then, at, StringComparison.Ordinal) >= 0);
-        }
-        for (int i = 0; i < maxFrames && !Seen(); i++) Game.Frames(1);
-        Game.Frames(3);
-        Assert.True(Seen(), $"no '{first}' then '{then}' in:\n{Game.Log()[from..]}");
         return Game.Log()[from..];
     }
 }
