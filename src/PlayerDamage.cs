@@ -17,7 +17,7 @@ public static class PlayerDamage
 
     /// <summary>
     /// Throws outside a run. Nonlethal damage stops one hit point short of death; lethal damage is
-    /// applied whole and may kill. Answers with the hit points before and after.
+    /// applied whole and may kill. Answers with the hit points before and after, and those lost.
     /// </summary>
     public static JsonObject Apply(DamageArgs args)
     {
@@ -32,7 +32,7 @@ public static class PlayerDamage
         {
             ["amount"] = args.Amount,
             ["nonlethal"] = args.Nonlethal,
-            ["applied"] = amount,
+            ["applied"] = before - health.hp,
             ["hpBefore"] = before,
             ["hp"] = health.hp,
             ["dead"] = health.IsDead(),

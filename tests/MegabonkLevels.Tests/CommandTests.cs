@@ -18,6 +18,7 @@ public class CommandTests
         Runs.Ok("""{"command":"invulnerable"}""");
         var blocked = Runs.Ok("""{"command":"damage","amount":50}""");
         Assert.Equal(blocked["hpBefore"]!.GetValue<int>(), blocked["hp"]!.GetValue<int>());
+        Assert.Equal(0, blocked["applied"]!.GetValue<int>());
         Runs.Ok("""{"command":"vulnerable"}""");
 
         var hit = Runs.Ok("""{"command":"damage","amount":30}""");
