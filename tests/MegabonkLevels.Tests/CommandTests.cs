@@ -298,24 +298,19 @@ internal static class Runs
     /// is up, and leaves the editor so the run plays.</summary>
     public static string Start(int seed, string buildId = "", JsonObject? packs = null, JsonObject? kits = null)
     {
-        var level = new JsonObject
-        {
-            ["schemaVersion"] = 4, ["gameBuildId"] = buildId, ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0,
-            ["seed"] = seed, ["packs"] = packs ?? new JsonObject(), ["edits"] = new JsonArray(),
-        };
+        var level = Play.Level(seed);
+        level["gameBuildId"] = buildId;
+        if (packs != null) level["packs"] = packs;
         if (kits != null) level["packKitVersions"] = kits;
-        return Play($"cmd-{seed}", level);
+        return Start($"cmd-{seed}", level);
     }
 
     /// <summary>Writes a Forest stage 0 tier 0 level, loads it by harness load-level, waits until the
     /// player is up and the editor is left; returns the log from this load's start on.</summary>
-    public static string Play(string name, JsonObject level)
+    public static string Start(string name, JsonObject level)
     {
-        Directory.CreateDirectory(Game.Levels);
-        string path = Path.Combine(Game.Levels, name + ".mblevel.json");
-        File.WriteAllText(path, level.ToJsonString());
         int from = Game.Log().Length;
-        Ok(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString());
+        Ok(new JsonObject { ["command"] = "load-level", ["path"] = Play.Write(name, level) }.ToJsonString());
         // Anchored on this load's start, so a late line of an earlier run does not count.
         Game.Until(from, $"LevelLoader: starting map=Forest stage=0 tier=0 seed={level["seed"]}", "A_GenerationComplete");
         // The player leaves the spawn portal a while after generation; the harness load also asks

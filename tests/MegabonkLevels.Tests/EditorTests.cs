@@ -434,9 +434,9 @@ public class EditorTests
     /// (the load brings it back only when it was on).</summary>
     private static void LoadInEditor(string name, int map, int seed)
     {
-        Directory.CreateDirectory(Game.Levels);
-        string path = Path.Combine(Game.Levels, name + ".mblevel.json");
-        File.WriteAllText(path, $$"""{"schemaVersion":4,"gameBuildId":"","map":{{map}},"stageIndex":0,"tier":0,"seed":{{seed}},"packs":{},"edits":[]}""");
+        var level = Play.Level(seed);
+        level["map"] = map;
+        string path = Play.Write(name, level);
         int from = Game.Log().Length;
         Assert.True(Game.Run(new JsonObject { ["command"] = "load-level", ["path"] = path }.ToJsonString())["ok"]!.GetValue<bool>());
         Game.Until(from, "A_GenerationComplete");

@@ -26,7 +26,7 @@ public class GameplayTests
         var level = Scratch(701, (x, z) => x == 0 && z == 0 ? 4 : 0);
         level["fallDamageCharacter"] = "calcium";
         level["fallDamageFreeHeight"] = 10f;
-        Runs.Play("gp-fall", level);
+        Runs.Start("gp-fall", level);
 
         // 30 units of air over the floor it took off from: a fast landing, but no drop, so free.
         var free = Fall(40f, 30f, -40f);
@@ -59,7 +59,7 @@ public class GameplayTests
         level["killFloorY"] = -20f;
         // Level cell (1,1): tile (5,5) of the 13x13 grid the 5x5 level sits in at (4,4).
         level["lavaZones"] = new JsonArray(new JsonObject { ["minX"] = 5, ["maxX"] = 5, ["minZ"] = 5, ["maxZ"] = 5, ["damage"] = 7f, ["interval"] = 0.5f });
-        string log = Runs.Play("gp-hazards", level);
+        string log = Runs.Start("gp-hazards", level);
         Assert.Contains("LiveEdit: max slope angle 50 -> 20", log);
         Assert.Equal(20f, MyPlayer.Instance!.playerMovement.maxSlopeAngle);
         var armed = Regex.Match(log, @"KillFloor: armed at y=(-?[\d.]+)");
@@ -89,7 +89,7 @@ public class GameplayTests
         var level = Scratch(703, (_, _) => 0);
         // Tiles (4..5, 4..8): the level's two western columns.
         level["groundZones"] = new JsonArray(new JsonObject { ["material"] = "m_topGrass_Desert", ["minX"] = 4, ["maxX"] = 5, ["minZ"] = 4, ["maxZ"] = 8 });
-        Runs.Play("gp-zones", level);
+        Runs.Start("gp-zones", level);
         var tiles = UnityEngine.Object.FindObjectOfType<MapGenerationController>()!.proceduralTileGeneration.proceduralTiles;
         string Ground(int x, int z) => tiles[x][z].GetComponentsInChildren<MeshRenderer>(true)
             .Select(r => r.sharedMaterial.name).Single(n => n.StartsWith("m_topGrass"));
@@ -108,9 +108,9 @@ public class GameplayTests
     [Fact]
     public void GrindNeedsSlideTheAssistCatchesANearRailTheRideHandsOffAndEndsBeforeAWall()
     {
-        var level = Generated(704);
+        var level = Play.Level(704);
         level["grindRequiresSlide"] = true;
-        Runs.Play("gp-rails", level);
+        Runs.Start("gp-rails", level);
         Runs.Ok("""{"command":"spawns","enabled":false}""");
         Runs.Ok("""{"command":"kill-enemies","target":"all"}""");
         Runs.Ok("""{"command":"invulnerable"}""");
@@ -173,9 +173,9 @@ public class GameplayTests
     [Fact]
     public void ExtraShrinesLandOnAFloorWithoutOverlapping()
     {
-        var level = Generated(705);
+        var level = Play.Level(705);
         level["extraShrines"] = 4;
-        string log = Runs.Play("gp-shrines", level);
+        string log = Runs.Start("gp-shrines", level);
         Assert.Contains("ExtraShrines: spawned=4 requested=4 ", log);
         var spawned = Regex.Matches(log, @"ExtraShrines: spawned (\w+) at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)")
             .Select(m => new Vector3(F(m.Groups[2]), F(m.Groups[3]), F(m.Groups[4]))).ToList();
@@ -205,7 +205,7 @@ public class GameplayTests
         level["guaranteedShrineKinds"] = new JsonArray("cursed", "charge");
         var spots = new[] { new Vector3(-40f, 2f, 40f), new Vector3(0f, 2f, -80f), new Vector3(-80f, 2f, -40f) };
         level["shrineSpots"] = new JsonArray(spots.Select(p => (JsonNode)new JsonArray(p.x, p.y, p.z)).ToArray());
-        string log = Runs.Play("gp-spots", level);
+        string log = Runs.Start("gp-spots", level);
         Assert.Contains("ExtraShrines: spawned=3 planned=3 guaranteed=2 spots=3 ", log);
         var placed = Regex.Matches(log, @"ExtraShrines: spawned (?:golden )?(\w+) at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\) for authored spot \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
         Assert.Equal(new[] { "Charge", "Cursed", "Magnet" }, placed.Select(m => m.Groups[1].Value).Order());
@@ -223,11 +223,11 @@ public class GameplayTests
     [Fact]
     public void RandomizedChestsMoveToReachableFloorAnEditedChestStaysAndChestLuckShiftsTheRoll()
     {
-        var level = Generated(706);
+        var level = Play.Level(706);
         level["randomizeChests"] = true;
         level["chestLuckRange"] = new JsonArray(2f, 2f);
         level["edits"] = new JsonArray(new JsonObject { ["opType"] = "object.remove", ["target"] = "gen:object:Chest:0001", ["payload"] = "{}" });
-        string log = Runs.Play("gp-chests", level);
+        string log = Runs.Start("gp-chests", level);
         var moves = Regex.Matches(log, @"InteractableRandomization: object:(Chest\w*:\d+) Chest \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\) -> \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
         Assert.NotEmpty(moves);
         Assert.DoesNotContain(moves, m => m.Groups[1].Value == "Chest:0001");
@@ -262,10 +262,10 @@ public class GameplayTests
     [Fact]
     public void BossPoolsPickTheBossesWhichLeaveTheSpawnerRoomAndTheEventsAndRetryFollow()
     {
-        var level = Generated(707, Edit("tile.setHeight", """{"x":2,"z":2,"height":2}"""));
+        var level = Play.Level(707, Play.Edit("tile.setHeight", """{"x":2,"z":2,"height":2}"""));
         level["bossPool"] = new JsonArray("Lich");
         level["minibossPool"] = new JsonArray("GhostLord");
-        Runs.Play("gp-bosses", level);
+        Runs.Start("gp-bosses", level);
         Runs.Ok("""{"command":"spawns","enabled":false}""");
         Runs.Ok("""{"command":"kill-enemies","target":"all"}""");
         Runs.Ok("""{"command":"invulnerable"}""");
@@ -318,9 +318,9 @@ public class GameplayTests
         string pack = Path.Combine(Game.Root, "UserData", "LevelPacks", "tunes");
         Directory.CreateDirectory(pack);
         File.WriteAllText(Path.Combine(pack, "music.bundle"), "AudioClip Alpha 8\nAudioClip Beta 8\nAudioClip Gamma 8\n");
-        var level = Generated(708);
+        var level = Play.Level(708);
         level["music"] = "bundle:tunes/Beta";
-        string log = Runs.Play("gp-music", level);
+        string log = Runs.Start("gp-music", level);
         Assert.Contains("Music: using clip 'Beta' from pack 'tunes' (8s)", log);
         var music = MusicController.Instance!;
         Assert.Equal("Beta", music.currentTrack.trackName);
@@ -373,9 +373,9 @@ public class GameplayTests
 
         // track: music needs the Win64 player's native clip calls: here the level keeps the stock music.
         Assert.Contains("Win64", info["unsupported"]!.GetValue<string>());
-        var level = Generated(709);
+        var level = Play.Level(709);
         level["music"] = "track:theme";
-        string log = Runs.Play("gp-track", level);
+        string log = Runs.Start("gp-track", level);
         Assert.Contains("Music: could not prepare 'track:theme': Native clip ABI is verified only on the Win64 player", log);
         Assert.NotNull(MusicController.Instance!.currentTrack);
         Assert.False(Music("list")["playlist"]!.GetValue<bool>());
@@ -405,15 +405,6 @@ public class GameplayTests
         return Runs.Ok("""{"command":"fall-damage"}""");
     }
 
-    private static JsonObject Edit(string opType, string payload) =>
-        new() { ["opType"] = opType, ["target"] = "", ["payload"] = payload };
-
-    private static JsonObject Generated(int seed, params JsonObject[] edits) => new()
-    {
-        ["schemaVersion"] = 4, ["gameBuildId"] = "", ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0, ["seed"] = seed,
-        ["packs"] = new JsonObject(), ["edits"] = new JsonArray(edits.Select(e => (JsonNode)e).ToArray()),
-    };
-
     /// <summary>A 5x5 from-scratch Forest level (centred in the 13x13 tile grid at (4,4), cell (x,z) at
     /// world ((x-2)*40, (z-2)*40)), each cell at the given height (8 units a step); spawn over cell (3,1).</summary>
     private static JsonObject Scratch(int seed, Func<int, int, int> height)
@@ -422,7 +413,7 @@ public class GameplayTests
         for (int x = 0; x < 5; x++)
             for (int z = 0; z < 5; z++)
                 cells.Add(new JsonObject { ["x"] = x, ["z"] = z, ["height"] = height(x, z) });
-        var level = Generated(seed);
+        var level = Play.Level(seed);
         level["baseline"] = "none";
         level["grid"] = new JsonObject { ["width"] = 5, ["depth"] = 5, ["cells"] = cells };
         level["spawn"] = new JsonObject { ["position"] = new JsonArray(40f, 2f, -40f), ["rotation"] = new JsonArray(0f, 0f, 0f) };

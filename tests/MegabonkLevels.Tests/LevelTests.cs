@@ -17,8 +17,8 @@ public class LevelTests
     [Fact]
     public void GeneratedLevelLoadsWithItsSeedForcedAndItsEditsAppliedAfterGeneration()
     {
-        string path = Write("gen-seeded", Generated(4242, title: "Seeded Woods", playerStart: [40f, 12f, -40f],
-            edits: [Edit("tile.setHeight", """{"x":6,"z":6,"height":2}""")]));
+        string path = Play.Write("gen-seeded", Generated(4242, title: "Seeded Woods", playerStart: [40f, 12f, -40f],
+            edits: [Play.Edit("tile.setHeight", """{"x":6,"z":6,"height":2}""")]));
         string log = Load(path, "StartupCover: player");
 
         Assert.Contains("SeedForcePatch mode -> LevelSeed (levelSeed=4242)", log);
@@ -44,7 +44,7 @@ public class LevelTests
     [Fact]
     public void ConsoleLoadAppliesItsOverridesAndTheGenerationHashFollowsTheSeed()
     {
-        Write("console-gen", Generated(11));
+        Play.Write("console-gen", Generated(11));
         string first = ConsoleLoad("level.load console-gen map 8 stage 1 tier 2 seed 99");
         Assert.Contains("LevelLoader: starting map=Graveyard stage=1 tier=2 seed=99", first);
         string hash = Hash(first, "Graveyard", 99);
@@ -77,7 +77,7 @@ public class LevelTests
     {
         var level = Scratch(5, 5);
         level["bossSpawner"]!["hiddenChildren"] = new JsonArray("BossSpawner_Model");
-        string log = Load(Write("scratch-load", level), "StartupCover: player");
+        string log = Load(Play.Write("scratch-load", level), "StartupCover: player");
 
         // The 5x5 grid is centred in Forest stage 0's 13x13 tile grid, in place of its own layout.
         Assert.Contains("FromScratch: built 25 tile(s) of the 5x5 grid at (4,4) in the 13x13 tile grid", log);
@@ -109,7 +109,7 @@ public class LevelTests
     {
         var level = Scratch(5, 5);
         level["map"] = (int)EMap.Desert;
-        string log = Load(Write("scratch-desert", level), "A_GenerationComplete");
+        string log = Load(Play.Write("scratch-desert", level), "A_GenerationComplete");
         Assert.Contains("FromScratch: the map has no tile grid; a from-scratch level needs a tile map, its own terrain stays", log);
         Assert.DoesNotContain("FromScratch: built", log);
     }
@@ -144,7 +144,7 @@ public class LevelTests
         var level = Generated(21);
         level["map"] = (int)EMap.Graveyard;
         level["stageIndex"] = 1;
-        Load(Write("editor-new-base", level), "EditorMode: entered");
+        Load(Play.Write("editor-new-base", level), "EditorMode: entered");
         int from = Game.Log().Length;
         Game.Run("""{"command":"click-widget","name":"New"}""");
         string log = Game.Until(from, "EditorMode: entered");
@@ -170,7 +170,7 @@ public class LevelTests
     public void SaveOfAFromScratchRunFoldsItsTilesBackIntoTheGridAndLoadsBackToTheSameGrid()
     {
         var level = Scratch(5, 5);
-        string log = Load(Write("scratch-save", level), "StartupCover: player");
+        string log = Load(Play.Write("scratch-save", level), "StartupCover: player");
         Assert.Contains("FromScratch: built 25 tile(s)", log);
         // Raise the cell under the screen's centre with the editor's Raise tool (hotkey 1).
         Game.Run("""{"command":"key","action":"tap","key":"Alpha1"}""");
@@ -198,15 +198,15 @@ public class LevelTests
 
         // Loaded back, the saved file builds the same tiles as a hand-written level of that grid.
         string reloaded = Hash(Load(savedPath, "A_GenerationComplete"), "Forest", 7);
-        Assert.Equal(Hash(Load(Write("scratch-expected", level), "A_GenerationComplete"), "Forest", 7), reloaded);
+        Assert.Equal(Hash(Load(Play.Write("scratch-expected", level), "A_GenerationComplete"), "Forest", 7), reloaded);
     }
 
     [Fact]
     public void EditorLoadOfAFileOfTheSameRunResetsItsTilesInPlaceAndAppliesTheFilesEdits()
     {
-        string log = Load(Write("inplace-a", Generated(77, edits: [Edit("tile.remove", """{"x":5,"z":5}""")])), "EditorMode: entered");
+        string log = Load(Play.Write("inplace-a", Generated(77, edits: [Play.Edit("tile.remove", """{"x":5,"z":5}""")])), "EditorMode: entered");
         Assert.Contains("LiveEdit: removed tile (5,5)", log);
-        Write("inplace-b", Generated(77, edits: [Edit("tile.setHeight", """{"x":7,"z":7,"height":2}""")]));
+        Play.Write("inplace-b", Generated(77, edits: [Play.Edit("tile.setHeight", """{"x":7,"z":7,"height":2}""")]));
 
         int from = Game.Log().Length;
         var loaded = Game.Console("level.load inplace-b");
@@ -223,7 +223,7 @@ public class LevelTests
     public void GridThatCannotBeCentredOnTheStagesTileGridIsRefusedWithItsReason()
     {
         // Larger than Forest stage 0's 13 by 13 tile grid: the load is refused and nothing starts.
-        string log = Load(Write("scratch-huge", Scratch(15, 15)), "LevelLoader: load refused");
+        string log = Load(Play.Write("scratch-huge", Scratch(15, 15)), "LevelLoader: load refused");
         Assert.Contains("LevelLoader: load refused: the 15 by 15 grid does not fit the stage's 13 by 13 tile grid", log);
         Assert.DoesNotContain("LevelLoader: starting", log);
 
@@ -242,20 +242,20 @@ public class LevelTests
         var old = Generated(31);
         old["schemaVersion"] = 1;
         old.Remove("packs");
-        Assert.Contains("LevelLoader: starting map=Forest stage=0 tier=0 seed=31", Load(Write("schema-one", old), "A_GenerationComplete"));
+        Assert.Contains("LevelLoader: starting map=Forest stage=0 tier=0 seed=31", Load(Play.Write("schema-one", old), "A_GenerationComplete"));
 
         var gridOnGenerated = Generated(32);
         gridOnGenerated["grid"] = Scratch(3, 3)["grid"]!.DeepClone();
-        AssertRefused(Write("bad-grid", gridOnGenerated), "cannot have a grid");
+        AssertRefused(Play.Write("bad-grid", gridOnGenerated), "cannot have a grid");
         var tileOpOnScratch = Scratch(5, 5);
-        tileOpOnScratch["edits"] = new JsonArray(Edit("tile.setHeight", """{"x":1,"z":1,"height":2}"""));
-        AssertRefused(Write("bad-tile-op", tileOpOnScratch), "cannot have the tile edit 'tile.setHeight'");
+        tileOpOnScratch["edits"] = new JsonArray(Play.Edit("tile.setHeight", """{"x":1,"z":1,"height":2}"""));
+        AssertRefused(Play.Write("bad-tile-op", tileOpOnScratch), "cannot have the tile edit 'tile.setHeight'");
     }
 
     [Fact]
     public void F9CyclesTheSeedModeAndAForcedModeSeedsTheNextGeneration()
     {
-        Load(Write("f9-base", Generated(5)), "A_GenerationComplete");
+        Load(Play.Write("f9-base", Generated(5)), "A_GenerationComplete");
         int from = Game.Log().Length;
         // From the level's own seed mode F9 drops to Off, then forces the fixed debug seed.
         Game.Run("""{"command":"key","action":"tap","key":"F9"}""");
@@ -282,7 +282,7 @@ public class LevelTests
     {
         var level = Generated(555);
         level["map"] = (int)EMap.Desert;
-        string path = Write("terrain-seed", level);
+        string path = Play.Write("terrain-seed", level);
         Environment.SetEnvironmentVariable("MEGABONK_DEV_TERRAIN_SEED", "1");
         try
         {
@@ -303,11 +303,7 @@ public class LevelTests
 
     private static JsonObject Generated(int seed, string? title = null, float[]? playerStart = null, JsonObject[]? edits = null)
     {
-        var level = new JsonObject
-        {
-            ["schemaVersion"] = 4, ["gameBuildId"] = "", ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0, ["seed"] = seed,
-            ["packs"] = new JsonObject(), ["edits"] = new JsonArray((edits ?? []).Select(e => (JsonNode)e).ToArray()),
-        };
+        var level = Play.Level(seed, edits ?? []);
         if (title != null) level["title"] = title;
         if (playerStart != null) level["playerStart"] = new JsonArray(playerStart.Select(v => (JsonNode)v).ToArray());
         return level;
@@ -336,17 +332,6 @@ public class LevelTests
                 ["position"] = new JsonArray(80f, 0f, 40f), ["rotation"] = new JsonArray(0f, 90f, 0f), ["scale"] = new JsonArray(2f, 2f, 2f),
             },
         };
-    }
-
-    private static JsonObject Edit(string opType, string payload) =>
-        new() { ["opType"] = opType, ["target"] = "", ["payload"] = payload };
-
-    private static string Write(string name, JsonObject level)
-    {
-        Directory.CreateDirectory(Game.Levels);
-        string path = Path.Combine(Game.Levels, name + ".mblevel.json");
-        File.WriteAllText(path, level.ToJsonString());
-        return path;
     }
 
     /// <summary>Loads by harness load-level and returns the log written until the marker.</summary>

@@ -147,9 +147,12 @@ public class PackTests
     };
 }
 
-/// <summary>Level files and loads for the pack and menu tests.</summary>
+/// <summary>Level files and loads for the tests.</summary>
 internal static class Play
 {
+    public static JsonObject Edit(string opType, string payload) =>
+        new() { ["opType"] = opType, ["target"] = "", ["payload"] = payload };
+
     public static JsonObject Level(int seed, params JsonObject[] edits) => new()
     {
         ["schemaVersion"] = 4, ["gameBuildId"] = "", ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0, ["seed"] = seed,
