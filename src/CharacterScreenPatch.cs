@@ -216,7 +216,7 @@ public static class CharacterScreenPatch
         }
         // Each id's buttons take the slots in the order CharacterGridOrder.Pin gives.
         int slot = 0;
-        foreach (var id in CharacterGridOrder.Pin(ids))
+        foreach (var id in CharacterGridOrder.Pin(ids, IsAllowed))
         {
             // Expects Pin to return a permutation of ids; an id it returns more times than there
             // are buttons would dequeue from an empty queue.

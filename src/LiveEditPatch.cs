@@ -613,6 +613,16 @@ public static class LiveEditPatch
         var baseline = SnapshotGrid(tileGen);
         var edits = armed != null ? armed.ToList() : new List<EditOp>();
         var session = new Session(logger, controller, index, baseline, edits);
+        // A custom level on the map's own generation repaints the generated tiles with its ground
+        // zones; from-scratch tiles and tiles an edit replaces are painted as they are built.
+        if (armed != null && !_randomizationSettings.IsFromScratch)
+        {
+            var cells = tileGen.proceduralTiles;
+            for (int x = 0; x < cells.Length; x++)
+                for (int z = 0; cells[x] != null && z < cells[x].Length; z++)
+                    if (cells[x][z] != null)
+                        GroundSkin.Apply(cells[x][z].gameObject, x, z, _randomizationSettings.GroundZones, logger);
+        }
         if (armed != null && armed.Count > 0)
             ApplyEdits(session, baseline, armed);
         _session = session;

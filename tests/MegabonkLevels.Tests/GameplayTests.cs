@@ -103,6 +103,15 @@ public class GameplayTests
         Assert.NotEmpty(blades);
         Assert.DoesNotContain(blades, b => LavaZones.CellOf(13, 13, b.x, b.z) is var (x, z) && x is 4 or 5 && z is >= 4 and <= 8);
         Assert.Contains(blades, b => LavaZones.CellOf(13, 13, b.x, b.z).X == 6);
+
+        // On a level over the map's own generation, the generated tiles are repainted too.
+        level = Play.Level(713);
+        level["groundZones"] = new JsonArray(new JsonObject { ["material"] = "m_topGrass_Desert", ["minX"] = 0, ["maxX"] = 5, ["minZ"] = 0, ["maxZ"] = 12 });
+        Runs.Start("gp-zones-generated", level);
+        tiles = UnityEngine.Object.FindObjectOfType<MapGenerationController>()!.proceduralTileGeneration.proceduralTiles;
+        Assert.Equal("m_topGrass_Desert", Ground(0, 0));
+        Assert.Equal("m_topGrass_Desert", Ground(5, 12));
+        Assert.Equal("m_topGrass_Forest", Ground(6, 0));
     }
 
     [Fact]
@@ -379,6 +388,21 @@ public class GameplayTests
         Assert.Contains("Music: could not prepare 'track:theme': Native clip ABI is verified only on the Win64 player", log);
         Assert.NotNull(MusicController.Instance!.currentTrack);
         Assert.False(Music("list")["playlist"]!.GetValue<bool>());
+
+        // The managed decoder's PCM reaches the music source through the default (Il2Cpp array) filter;
+        // the file is 40 silent MPEG-1 Layer III frames.
+        var frame = new byte[417];
+        (frame[0], frame[1], frame[2]) = (0xFF, 0xFB, 0x90);
+        string music = Directory.CreateDirectory(Path.Combine(Game.Root, "UserData", "CustomMusic")).FullName;
+        File.WriteAllBytes(Path.Combine(music, "quiet.mp3"), Enumerable.Repeat(frame, 40).SelectMany(b => b).ToArray());
+        var played = Runs.Ok("""{"command":"music-probe","action":"play","path":"quiet.mp3"}""");
+        Assert.True(played["playing"]!.GetValue<bool>(), played.ToJsonString());
+        Assert.Contains("MusicFilterStruct", played["components"]!.ToJsonString());
+        Game.Frames(10);
+        var status = Runs.Ok("""{"command":"music-probe","action":"status"}""");
+        Assert.True(status["fillCalls"]!.GetValue<long>() > 0, status.ToJsonString());
+        Assert.Null(status["error"]);
+        Runs.Ok("""{"command":"music-probe","action":"detach"}""");
     }
 
     // --- helpers ---

@@ -28,6 +28,7 @@ public class LevelTests
         Assert.Contains("debugSeed=4242 ", log[generated..]);
         // The generation diagnostics: scene transition, navmesh build and the tile grid's shape.
         Assert.Contains("SceneTransitionProbe: MapController.StartNewMap map=Forest", log);
+        Assert.Contains("SceneTransitionProbe: LoadingScreen.LoadInstant", log);
         Assert.Contains("NavMesh: BuildNavMesh() called", log);
         Assert.Contains("GridShape: MapParameters size=13 scale=2 tileWidth=20", log);
         // The edit is replayed on the generated tiles, after generation.
@@ -56,20 +57,10 @@ public class LevelTests
     [Fact]
     public void F6LoadsTheTestLevelBesideThePlugin()
     {
-        string path = Path.Combine(Path.GetDirectoryName(typeof(MegabonkLevelsMod).Assembly.Location)!,
-            "megabonklevels-test-level.mblevel.json");
-        File.WriteAllText(path, Generated(606).ToJsonString());
-        try
-        {
-            int from = Game.Log().Length;
-            Game.Run("""{"command":"key","action":"tap","key":"F6"}""");
-            string log = Game.Until(from, "A_GenerationComplete");
-            Assert.Contains("LevelLoader: starting map=Forest stage=0 tier=0 seed=606", log);
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+        int from = Game.Log().Length;
+        Game.Run("""{"command":"key","action":"tap","key":"F6"}""");
+        string log = Game.Until(from, "A_GenerationComplete");
+        Assert.Contains("LevelLoader: starting map=Forest stage=0 tier=0 seed=1", log);
     }
 
     [Fact]

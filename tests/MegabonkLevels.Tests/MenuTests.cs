@@ -100,7 +100,7 @@ public class MenuTests
     [Fact]
     public void LevelsAllowedCharactersArePinnedFirstAndTheRestGreyedOutUntilOneIsConfirmed()
     {
-        var menu = HoldLevel(6401);
+        var menu = HoldLevel(6401, "tony", "calcium");
         var buttons = Grid(menu);
         Assert.Equal(["Calcium", "TonyMcZoom", "Knight", "Ranger"], buttons.Take(4).Select(b => b.characterData.eCharacter.ToString()));
         Assert.All(buttons.Skip(2), b => Assert.True(!b.canUseCharacter && b.unavailableOverlay.activeSelf && b.i_icon.color == Color.black));
@@ -121,12 +121,23 @@ public class MenuTests
         Assert.False(CharacterScreenPatch.Restricted);
         Assert.Contains("CharacterScreen: saved character restored to Knight", log);
         Assert.Equal(ECharacter.Knight, SaveManager.Instance!.config.preferences.selectedCharacter);
+
+        // A level that allows one character pins that one alone.
+        menu = HoldLevel(6403, "tony");
+        buttons = Grid(menu);
+        Assert.Equal("TonyMcZoom", buttons[0].characterData.eCharacter.ToString());
+        Assert.True(buttons[0].canUseCharacter);
+        Assert.All(buttons.Skip(1), b => Assert.False(b.canUseCharacter));
+        from = Game.Log().Length;
+        Press(Button(menu.gameObject, "Character TonyMcZoom"));
+        Press(menu.b_confirm.gameObject);
+        Game.Until(from, "LevelLoader: starting map=Forest stage=0 tier=0 seed=6403", "A_GenerationComplete");
     }
 
     [Fact]
     public void GoingOnToTheMapsKeepsTheHeldLevelAndBackingOutCancelsItAndRestoresTheGrid()
     {
-        var menu = HoldLevel(6402);
+        var menu = HoldLevel(6402, "tony", "calcium");
         int from = Game.Log().Length;
         Press(Button(menu.gameObject, "B_Maps"));
         Assert.True(CharacterScreenPatch.Restricted);
@@ -147,16 +158,16 @@ public class MenuTests
 
     // --- helpers ---
 
-    /// <summary>With Knight picked, loads a level allowing Tony and Calcium as a player would
+    /// <summary>With Knight picked, loads a level allowing these characters as a player would
     /// without the dev switch (which picks the character itself), and opens the character screen.</summary>
-    private static CharacterMenu HoldLevel(int seed)
+    private static CharacterMenu HoldLevel(int seed, params string[] allowed)
     {
         ToMainMenu();
         Press(Button(GameUiStandIn.mainMenu.root, "B_Characters"));
         Press(Button(GameUiStandIn.mainMenu.tabCharacters, "Character Knight"));
         Press(Button(GameUiStandIn.mainMenu.tabCharacters, "B_Back"));
         var level = Play.Level(seed);
-        level["allowedCharacters"] = new JsonArray("tony", "calcium");
+        level["allowedCharacters"] = new JsonArray(allowed.Select(name => (JsonNode)name).ToArray());
         int from = Game.Log().Length;
         Environment.SetEnvironmentVariable("MEGABONK_DEV", null);
         try

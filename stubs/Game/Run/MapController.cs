@@ -204,6 +204,8 @@ namespace Assets.Scripts.Game.Other
         public LoadingScreen() { }
         public LoadingScreen(IntPtr ptr) : base(ptr) { }
 
+        private void Awake() => s_instance = this;
+
         [NoInline(NoInlining.NoInlining)]
         public void LoadInstant()
         {

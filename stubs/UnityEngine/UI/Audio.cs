@@ -230,7 +230,7 @@ public class AudioSource : Behaviour
             object buffer = m_buffer;
             if (structArray)
             {
-                if (m_structBuffer == null || m_structBuffer.Length != m_buffer.Length) m_structBuffer = new Il2CppStructArray<float>(m_buffer.Length);
+                if (m_structBuffer == null || m_structBuffer.Length != m_buffer.Length) m_structBuffer = new Il2CppStructArray<float>((long)m_buffer.Length);
                 m_buffer.AsSpan().CopyTo(m_structBuffer.AsSpan());
                 buffer = m_structBuffer;
             }
