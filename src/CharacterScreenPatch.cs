@@ -196,6 +196,9 @@ public static class CharacterScreenPatch
 
     private static void Restrict(CharacterMenu menu, MyButtonCharacter[] buttons)
     {
+        // An earlier level may have greyed a button this one allows, so every button starts from
+        // its stock state.
+        RestoreStock(buttons);
         // Buttons in their recorded stock order.
         var managed = new List<MyButtonCharacter>(buttons);
         // Sorting on the stock index gives the same starting order on every apply, whatever the

@@ -122,8 +122,10 @@ public class MenuTests
         Assert.Contains("CharacterScreen: saved character restored to Knight", log);
         Assert.Equal(ECharacter.Knight, SaveManager.Instance!.config.preferences.selectedCharacter);
 
-        // A level that allows one character pins that one alone.
-        menu = HoldLevel(6403, "tony");
+        // A level that allows one character pins that one alone, also when it replaces a held level
+        // that greyed that character.
+        HoldLevel(6404, "calcium");
+        menu = Hold(6403, "tony");
         buttons = Grid(menu);
         Assert.Equal("TonyMcZoom", buttons[0].characterData.eCharacter.ToString());
         Assert.True(buttons[0].canUseCharacter);
@@ -166,6 +168,12 @@ public class MenuTests
         Press(Button(GameUiStandIn.mainMenu.root, "B_Characters"));
         Press(Button(GameUiStandIn.mainMenu.tabCharacters, "Character Knight"));
         Press(Button(GameUiStandIn.mainMenu.tabCharacters, "B_Back"));
+        return Hold(seed, allowed);
+    }
+
+    /// <summary>Loads the level as HoldLevel does, from wherever the menu is.</summary>
+    private static CharacterMenu Hold(int seed, params string[] allowed)
+    {
         var level = Play.Level(seed);
         level["allowedCharacters"] = new JsonArray(allowed.Select(name => (JsonNode)name).ToArray());
         int from = Game.Log().Length;
