@@ -78,10 +78,12 @@ public sealed class ConsoleScrollback
         // A view at the bottom keeps following new output; a scrolled view stays where it is,
         // clamped after old lines are trimmed from the front.
         bool followingOldest = _offset == 0;
+        int countBefore = _lines.Count;
         foreach (string raw in Split(text))
         {
             _lines.AddRange(Wrap(raw, _wrapColumns));
         }
+        int added = _lines.Count - countBefore;
         if (_lines.Count > _maxLines)
         {
             _lines.RemoveRange(0, _lines.Count - _maxLines);
@@ -92,7 +94,7 @@ public sealed class ConsoleScrollback
         }
         else
         {
-            _offset = System.Math.Min(_offset, System.Math.Max(0, _lines.Count - _viewport));
+            _offset = System.Math.Min(_offset + added, System.Math.Max(0, _lines.Count - _viewport));
         }
     }
 
