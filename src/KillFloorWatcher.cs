@@ -63,10 +63,10 @@ public static class KillFloorWatcher
         // be derived.
         _armed = !float.IsNegativeInfinity(_floorY);
 
-        if (_armed)
+        if (_armed && tileGen.proceduralTiles.Length > 0 && tileGen.proceduralTiles[0] != null)
         {
-            // This reads the first column's length, so at least one column must exist; an armed
-            // floor implies tiles were found.
+            // This reads the first column's length, so at least one column must exist; an authored
+            // floor can be armed without tiles, and then the label is disarmed instead.
             var columns = tileGen.proceduralTiles;
             PositionLabel.Arm(columns.Length, columns[0].Length, parameters.scaledTileWidth, parameters.scaledTileHeight,
                 _floorY, logger);
