@@ -363,6 +363,12 @@ public static class LevelLoaderPatch
                 return;
             }
             _awaitingCharacter = null;
+            // A bad stage index drops the held run, and the stock config is used.
+            if (level.StageIndex < 0 || level.StageIndex >= mapData.stages.Length)
+            {
+                logger.Error($"LevelLoader: held load dropped: stageIndex {level.StageIndex} out of range for {level.Map} ({mapData.stages.Length} stages)");
+                return;
+            }
             // Refuse an over-size layout, lifting the character restriction the held load set.
             if (RefuseOversizedGrid(level, mapData, logger))
             {

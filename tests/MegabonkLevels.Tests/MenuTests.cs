@@ -63,6 +63,18 @@ public class MenuTests
         Assert.Contains("LevelLoader: tier 2 capped to 0", log);
         Assert.Contains("debugSeed=6301 ", log);
         Assert.Equal(0, MapController.runConfig.mapTierIndex);
+
+        // A level on a stage its map lacks is dropped at the start, and the stock map plays.
+        level = Play.Level(6304);
+        level["title"] = "Zz Menu Nowhere";
+        level["stageIndex"] = 9;
+        Play.Write("menu-nowhere", level);
+        maps = OpenMaps();
+        Press(Assert.Single(maps.mapSelectionWindow.selectionGroup.GetComponentsInChildren<MapEntry>(true), e => e.t_name.text == "Zz Menu Nowhere").gameObject);
+        from = Game.Log().Length;
+        Press(maps.b_start.gameObject);
+        log = Game.Until(from, "LevelLoader: held load dropped: stageIndex 9 out of range for Forest", "A_GenerationComplete");
+        Assert.DoesNotContain("LevelLoader: starting", log);
     }
 
     [Fact]
