@@ -191,8 +191,7 @@ public static class LevelSettings
     /// another, keeping the destination's edits.</summary>
     public static LevelFile CopyTo(LevelFile settings, LevelFile destination)
     {
-        // FallDamageCharacter is not copied, so the destination keeps its own value for that
-        // field.
+        // Every editable field is copied, so only the edits stay the destination's own.
         return destination with
         {
             NoGrass = settings.NoGrass,
@@ -201,6 +200,7 @@ public static class LevelSettings
             KillFloorY = settings.KillFloorY,
             MaxSlopeAngle = settings.MaxSlopeAngle,
             GrindRequiresSlide = settings.GrindRequiresSlide,
+            FallDamageCharacter = settings.FallDamageCharacter,
             FallDamageFreeHeight = settings.FallDamageFreeHeight,
             RandomizeShadyGuy = settings.RandomizeShadyGuy,
             RandomizeChests = settings.RandomizeChests,
