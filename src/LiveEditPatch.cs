@@ -569,7 +569,12 @@ public static class LiveEditPatch
         _pendingEdits = null;
         // A generation without armed edits builds no edited level: drop its settings.
         if (armed == null)
+        {
             _randomizationSettings = default;
+            _noGrass = false;
+            _grindRequiresSlide = false;
+            _fallDamageCharacter = null;
+        }
         // The run generation counter goes up on every completed generation, whether or not edits
         // were armed, so consumers can detect that a new level replaced the old one.
         _runGeneration++;
@@ -635,13 +640,11 @@ public static class LiveEditPatch
         else
         {
             StartupCover.OnContentReady();
-            // An unedited generation clears the per-level gameplay flags. Without this, a custom
-            // level's kill floor, grind and fall-damage rules would persist into normal stages.
+            // An unedited generation disarms the kill floor. Without this, a custom level's kill
+            // floor would persist into normal stages.
             if (armed == null)
             {
                 KillFloorWatcher.Disarm();
-                _grindRequiresSlide = false;
-                _fallDamageCharacter = null;
             }
             else
             {

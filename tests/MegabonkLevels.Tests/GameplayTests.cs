@@ -112,6 +112,19 @@ public class GameplayTests
         Assert.Equal("m_topGrass_Desert", Ground(0, 0));
         Assert.Equal("m_topGrass_Desert", Ground(5, 12));
         Assert.Equal("m_topGrass_Forest", Ground(6, 0));
+
+        // A level without grass, then a stock start: the stock map keeps its grass.
+        level = Play.Level(714);
+        level["noGrass"] = true;
+        Runs.Start("gp-no-grass", level);
+        Assert.False(UnityEngine.Object.FindObjectOfType<MapGenerationController>()!.grassRenderer.enabled);
+        MapController.GoToMainMenu();
+        Game.Frames(5);
+        int from = Game.Log().Length;
+        var forest = LevelLoaderPatch.FindMapData(EMap.Forest);
+        MapController.StartNewMap(new RunConfig { mapData = forest, stageData = forest.stages[0] });
+        Assert.DoesNotContain("LiveEdit: grass disabled by the level", Game.Until(from, "A_GenerationComplete"));
+        Assert.True(UnityEngine.Object.FindObjectOfType<MapGenerationController>()!.grassRenderer.enabled);
     }
 
     [Fact]
