@@ -128,8 +128,8 @@ public static class LiveEditPlan
                 ObjectTarget target = ObjectTarget.FromPlacementId(o.PlacementId ?? nextPlacementId);
                 // Attachments take the ids straight after the root. For example, an explicit id 10
                 // with two attachments uses 10, 11 and 12 and leaves the counter at 13. An
-                // explicit id can set the counter lower than a value it already held.
-                nextPlacementId = target.PlacementId + 1 + o.Attachments.Count;
+                // explicit id never sets the counter lower than a value it already held.
+                nextPlacementId = Math.Max(nextPlacementId, target.PlacementId + 1 + o.Attachments.Count);
                 return new LiveAction(LiveActionKind.SpawnObject, 0, 0, null, target, o.CatalogId, transform,
                     o.Hidden, null, o.Attachments.Count > 0 ? o.Attachments : null);
             }
