@@ -62,7 +62,7 @@ public static class ObjectTools
             // is treated as not under the object.
             if (groundY.Value - originY <= FloatingLift)
             {
-                return MathF.Max(groundY.Value, actualFloor);
+                return MathF.Min(groundY.Value, actualFloor);
             }
 
             return actualFloor;
