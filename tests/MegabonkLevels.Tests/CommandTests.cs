@@ -6,7 +6,7 @@ using Xunit;
 namespace MegabonkLevels.Tests;
 
 /// <summary>
-/// The harness's player, run, enemy, view, dump and perf commands (issue 3; jobs 23-27), each
+/// The harness's player, run, enemy, view, dump and perf commands, each
 /// on a custom run started by harness load-level, asserted on what the game then shows.
 /// </summary>
 public class CommandTests

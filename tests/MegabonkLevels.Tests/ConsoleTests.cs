@@ -5,7 +5,7 @@ using Xunit;
 namespace MegabonkLevels.Tests;
 
 /// <summary>
-/// The in-game console (issue 3; jobs 3 and 4): opened by an injected backquote, fed by injected
+/// The in-game console: opened by an injected backquote, fed by injected
 /// typing, keys and the wheel as a user would; its verbs reach their handlers, dev verbs need
 /// MEGABONK_DEV, and what it shows persists in UserData/console_log.jsonl.
 /// </summary>

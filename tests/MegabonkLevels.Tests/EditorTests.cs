@@ -8,7 +8,7 @@ using Xunit;
 namespace MegabonkLevels.Tests;
 
 /// <summary>
-/// The editor (issue 5; jobs 9-13) and issue 9's editor checks, driven as a user drives it:
+/// The editor, driven as a user drives it:
 /// harness key, mouse and click-widget on a blank from-scratch level that new-level starts in the
 /// editor. Its 5 by 5 grid sits at cells (4..8, 4..8) of Forest's 13 by 13 tile grid (40 units a
 /// cell, 8 a level), the spawn over cell (6,6) and the boss spawner over (8,6). Results are read

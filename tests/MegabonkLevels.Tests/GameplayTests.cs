@@ -11,7 +11,7 @@ using Xunit;
 namespace MegabonkLevels.Tests;
 
 /// <summary>
-/// Gameplay rules that a level's settings switch on (issue 7; jobs 16-21): fall damage with a free
+/// Gameplay rules that a level's settings switch on: fall damage with a free
 /// height and a reference character, kill floor, lava and slope limit, ground zones and the grass
 /// mask, rails, extra shrines, interactable randomization and chest luck, boss pools, the boss
 /// redirect and event log, the death screen's Retry, and level music. Each test writes and loads its

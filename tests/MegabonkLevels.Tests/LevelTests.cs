@@ -6,7 +6,7 @@ using Xunit;
 namespace MegabonkLevels.Tests;
 
 /// <summary>
-/// Level files (issue 4; jobs 5-8, 28, 30): loads through the harness, the console and F6,
+/// Level files: loads through the harness, the console and F6,
 /// from-scratch grids, new-level and editor New, save, list and in-place load, size refusal,
 /// migration and validation, seeds and the generation hash line. Each test writes its own level
 /// files and reads the log from where it began. A load reaches its generation in about 30 frames

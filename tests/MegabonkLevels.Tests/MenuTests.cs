@@ -9,7 +9,7 @@ using Xunit;
 namespace MegabonkLevels.Tests;
 
 /// <summary>
-/// The game's menus with custom levels (issue 6; jobs 14 and 15): saved levels with titles in the
+/// The game's menus with custom levels: saved levels with titles in the
 /// map selection, their thumbnails, tier 0 only, Start playing the level; the character screen
 /// pinning a level's allowed characters first and greying out the rest. Each test goes back to the
 /// main menu and presses the stand-in game's own buttons.

@@ -5,7 +5,7 @@ using Xunit;
 namespace MegabonkLevels.Tests;
 
 /// <summary>
-/// Asset packs (issue 6; jobs 12 and 22): a pack folder under UserData/LevelPacks with its
+/// Asset packs: a pack folder under UserData/LevelPacks with its
 /// manifest, attachments and stand-in bundles gives palette entries and resolves bundle ids in a
 /// level, a missing asset or pack gives a placeholder, and harness load-bundle. The plugin keeps a
 /// pack loaded for the process, so each test has packs of its own names.

@@ -4,7 +4,7 @@ using Xunit;
 namespace MegabonkLevels.Tests;
 
 /// <summary>
-/// Steam (issue 3; job 29): the steam-ready probe before and after Steam starts, the build-id and
+/// Steam: the steam-ready probe before and after Steam starts, the build-id and
 /// pack-version warnings on load, and no leaderboard, achievement or stat writes in a custom run.
 /// </summary>
 public class SteamTests
