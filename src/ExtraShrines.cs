@@ -65,7 +65,7 @@ public static class ExtraShrines
     public const int NudgeRings = 4;
     public const int NudgeDirections = 8;
 
-    /// <summary>Which way around a shrine points: the two flat-stand kinds are on their side, every other kind stands.</summary>
+    /// <summary>Which local axis a shrine's model treats as up: +Y for the two flat-stand kinds, +Z for every other kind.</summary>
     public static Vector3Data LocalUp(ExtraShrineKind kind) =>
         kind == ExtraShrineKind.ShadyGuy || kind == ExtraShrineKind.Charge
             ? new Vector3Data(0f, 1f, 0f)

@@ -49,8 +49,8 @@ public static class NativeLavaGeometry
 			return false;
 		}
 
-		// Every vertex must lie on one of the four edges within 0.001, so no interior or slanted
-		// points.
+		// Every vertex must lie on an X edge and on a Z edge within 0.001, that is on a corner, so
+		// no interior, edge or slanted points.
 		if (vertices.Any(v => MathF.Min(MathF.Abs(v.X - minX), MathF.Abs(v.X - maxX)) > 0.001f ||
 			MathF.Min(MathF.Abs(v.Z - minZ), MathF.Abs(v.Z - maxZ)) > 0.001f))
 		{
