@@ -129,8 +129,9 @@ namespace MegabonkLevels
                 Gate.PlaceAttemptFailed("no player body or no authored start in this run", now);
                 return;
             }
-            // Authored y is the deck surface the player hovers a probed 1.925 above.
-            var position = new Vector3(start[0], start[1] - 1.925f, start[2]);
+            // Authored y is the player's body, which hovers a probed 1.925 above the deck the
+            // teleport takes.
+            var position = new Vector3(start[0], start[1] - TeleportTarget.PlayerBodyOffsetY, start[2]);
             var facing = player.transform.forward;
             var current = body.position;
             // If the body is already within 0.5 on every axis, no teleport happens and placement
