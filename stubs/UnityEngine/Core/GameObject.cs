@@ -323,8 +323,8 @@ public sealed class GameObject : Object
         root.name = original.name + "(Clone)";
         Func<object, object> remap = v => Remap(v, map);
         foreach (var pair in map)
-            if (pair.Key is Component c && !(c is Transform)) c.CopyFieldsTo((Object)pair.Value, remap);
-            else if (pair.Key is Transform tr) tr.CopyFieldsTo((Object)pair.Value, remap);
+            if (pair.Key is Component c && !(c is Transform)) c.CopyFieldsTo(pair.Value, remap);
+            else if (pair.Key is Transform tr) tr.CopyFieldsTo(pair.Value, remap);
         root.m_sceneHandle = HostLoop.CreatingAssets ? 0 : SceneManager.GetActiveScene().handle;
         var src = original.transform;
         if (parent != null)

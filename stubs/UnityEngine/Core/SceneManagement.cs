@@ -77,7 +77,7 @@ public static class SceneManager
     public static Scene GetSceneByName(string name)
         => new Scene(s_scenes.Where(p => p.Value.Name == name).Select(p => p.Key).FirstOrDefault());
 
-    // Creates an empty scene and makes it the active one.
+    // Creates an empty scene; the active scene stays as it was.
     public static Scene CreateScene(string sceneName)
     {
         int handle = s_nextHandle++;
