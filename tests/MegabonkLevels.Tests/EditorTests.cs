@@ -556,7 +556,7 @@ public class EditorTests
     /// <summary>The palette slots showing a thumbnail (the tab column's icons left out).</summary>
     private static int Thumbnails() =>
         Resources.FindObjectsOfTypeAll<UnityEngine.UI.RawImage>().Count(r => r != null && r.enabled && r.gameObject.activeInHierarchy
-            && r.texture != null && r.texture.width == 128 && r.transform.parent.parent.parent.name != "Tabs");
+            && r.texture != null && r.texture.width == PrefabThumbnails.Size && r.transform.parent.parent.parent.name != "Tabs");
 
     /// <summary>The settings panel's field as it shows.</summary>
     private static string Setting() =>

@@ -314,7 +314,7 @@ public class LevelTests
             }
         return new JsonObject
         {
-            ["schemaVersion"] = 4, ["gameBuildId"] = "", ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0, ["seed"] = 7,
+            ["schemaVersion"] = LevelFile.CurrentSchemaVersion, ["gameBuildId"] = "", ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0, ["seed"] = 7,
             ["packs"] = new JsonObject(), ["edits"] = new JsonArray(), ["baseline"] = "none",
             ["grid"] = new JsonObject { ["width"] = width, ["depth"] = depth, ["cells"] = cells },
             ["spawn"] = new JsonObject { ["position"] = new JsonArray(40f, 2f, -40f), ["rotation"] = new JsonArray(0f, 0f, 0f) },

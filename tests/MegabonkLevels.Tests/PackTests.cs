@@ -155,7 +155,7 @@ internal static class Play
 
     public static JsonObject Level(int seed, params JsonObject[] edits) => new()
     {
-        ["schemaVersion"] = 4, ["gameBuildId"] = "", ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0, ["seed"] = seed,
+        ["schemaVersion"] = LevelFile.CurrentSchemaVersion, ["gameBuildId"] = "", ["map"] = 1, ["stageIndex"] = 0, ["tier"] = 0, ["seed"] = seed,
         ["packs"] = new JsonObject(), ["edits"] = new JsonArray(edits.Select(e => (JsonNode)e).ToArray()),
     };
 
