@@ -260,7 +260,7 @@ public sealed class ConsoleCommandRegistry
                 // is read and Amount stays null.
                 var amount = 0;
                 if (args.Count is not (1 or 2) || args[0].Length == 0
-                    || (args.Count == 2 && !Int(args[1], 0, 999, out amount)))
+                    || (args.Count == 2 && !Int(args[1], 0, HarnessCommand.MaxItemAmount, out amount)))
                     return NoMatch();
                 return Command(new HarnessCommand(HarnessCommandKind.Item,
                     Item: new ItemArgs { Name = args[0], Amount = args.Count == 2 ? amount : null }));
@@ -513,7 +513,7 @@ public sealed class ConsoleCommandRegistry
         {
             case "spawn":
                 // The count range 1-300 matches the usage line perf.spawn prints.
-                if (args.Count != 1 || !Int(args[0], 1, 300, out var count))
+                if (args.Count != 1 || !Int(args[0], 1, PerfSpawnPlan.MaxEnemies, out var count))
                     return NoMatch();
                 return Command(new HarnessCommand(HarnessCommandKind.Perf,
                     Perf: new PerfArgs { Action = action, Count = count }));
@@ -541,7 +541,7 @@ public sealed class ConsoleCommandRegistry
             case "health":
                 var hp = 0;
                 // With no value, Hp stays null. A given value must lie in 1-100000000.
-                if (args.Count > 1 || (args.Count != 0 && !Int(args[0], 1, 100000000, out hp)))
+                if (args.Count > 1 || (args.Count != 0 && !Int(args[0], 1, PerfLimits.MaxPlayerHp, out hp)))
                     return NoMatch();
                 return Command(new HarnessCommand(HarnessCommandKind.Perf,
                     Perf: new PerfArgs { Action = action, Hp = args.Count == 1 ? hp : null }));
@@ -580,7 +580,7 @@ public sealed class ConsoleCommandRegistry
                 "stage" => Int(args[i + 1], 0, int.MaxValue, out var v) && Set(v, x => stage = x),
                 "tier" => Int(args[i + 1], 0, int.MaxValue, out var v) && Set(v, x => tier = x),
                 "seed" => Int(args[i + 1], int.MinValue, int.MaxValue, out var v) && Set(v, x => seed = x),
-                "size" when allowSize => Int(args[i + 1], 3, int.MaxValue, out var v) && Set(v, x => size = x),
+                "size" when allowSize => Int(args[i + 1], BlankLevel.MinimumSize, int.MaxValue, out var v) && Set(v, x => size = x),
                 _ => false,
             };
             if (!ok) return OptionSet.Rejected;
@@ -645,7 +645,7 @@ public sealed class ConsoleCommandRegistry
                 optionSet.Map ?? 1,
                 optionSet.Stage ?? 0,
                 optionSet.Tier ?? 0,
-                optionSet.Size ?? 7)));
+                optionSet.Size ?? BlankLevel.DefaultSize)));
     }
 
     // A path is used as declared; a bare name must resolve to exactly one saved file once case,

@@ -89,7 +89,7 @@ public static class EnemyRenderCull
         int enemies = manager == null ? 0 : manager.numEnemies;
         // Unscaled time keeps the 0.5 s interval running while timeScale is paused or slowed.
         float now = Time.unscaledTime;
-        if (!EnemyRenderCullPlan.ShouldRescan(enemies, _lastSeenEnemies, now, _lastScanAt, 0.5))
+        if (!EnemyRenderCullPlan.ShouldRescan(enemies, _lastSeenEnemies, now, _lastScanAt, EnemyControlPlan.RescanIntervalSeconds))
         {
             return;
         }

@@ -425,7 +425,7 @@ public readonly partial record struct HarnessCommand
         if (action == "timescale" && scale is float requestedScale
             && !PerfLimits.ValidTimeScale(requestedScale))
         {
-            error = $"field 'value' must be a number from {0.05f} to {20f}";
+            error = $"field 'value' must be a number from {PerfLimits.MinTimeScale} to {PerfLimits.MaxTimeScale}";
             return false;
         }
 
@@ -893,8 +893,8 @@ public readonly partial record struct HarnessCommand
             return false;
         }
         // The size defaults to 7 and must be at least 3; it has no upper bound here.
-        int resolvedSize = size ?? 7;
-        if (resolvedSize < 3)
+        int resolvedSize = size ?? BlankLevel.DefaultSize;
+        if (resolvedSize < BlankLevel.MinimumSize)
         {
             error = $"field 'size' must be at least 3, got {resolvedSize}";
             return false;

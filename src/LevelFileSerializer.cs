@@ -67,7 +67,7 @@ public static class LevelFileSerializer
         var document = JsonNode.Parse(json)!.AsObject();
         // The target 4 must match the highest registered step plus one, or loading stops with no
         // registered step.
-        var current = SchemaMigrator.Migrate(document, 4, ProductionSteps);
+        var current = SchemaMigrator.Migrate(document, LevelFile.CurrentSchemaVersion, ProductionSteps);
 
         return Finish(JsonSerializer.Deserialize<LevelFile>(current, Options)!);
     }

@@ -128,13 +128,13 @@ public static class LevelSettings
                 "The free fall height must be finite and non-negative.");
         // Both the count and the optional maximum are capped at 32, and the maximum may not be
         // below the count.
-        if (level.ExtraShrines < 0 || level.ExtraShrines > 32)
+        if (level.ExtraShrines < 0 || level.ExtraShrines > ExtraShrines.MaxCount)
             throw new ArgumentException(
-                $"Extra shrine count must be between 0 and {32}.");
+                $"Extra shrine count must be between 0 and {ExtraShrines.MaxCount}.");
         if (level.ExtraShrinesMax is int max
-            && (max < level.ExtraShrines || max > 32))
+            && (max < level.ExtraShrines || max > ExtraShrines.MaxCount))
             throw new ArgumentException(
-                $"The extra shrine maximum must be between the count and {32}.");
+                $"The extra shrine maximum must be between the count and {ExtraShrines.MaxCount}.");
         if (level.ShrineSpots != null
             && level.ShrineSpots.Any(spot => spot.Count != 3 || spot.Any(v => !float.IsFinite(v))))
             throw new ArgumentException(
@@ -148,9 +148,9 @@ public static class LevelSettings
         if (level.ShrineKindRanges != null && level.ShrineKindRanges.Any(
             pair => !(ExtraShrines.IsKnownKind(pair.Key) && pair.Value is { Count: 2 }
                 && pair.Value[0] is >= 0 and var low
-                && pair.Value[1] is var high && low <= high && high <= 32)))
+                && pair.Value[1] is var high && low <= high && high <= ExtraShrines.MaxCount)))
             throw new ArgumentException(
-                $"Shrine kind ranges name a known kind with a minimum and maximum between 0 and {32}.");
+                $"Shrine kind ranges name a known kind with a minimum and maximum between 0 and {ExtraShrines.MaxCount}.");
         // Guarantees, zones, pools and lava zones raise their own errors from these calls.
         ShrineGuarantees.Validate(level.ShrineGuarantees);
         // Every gap finite and non-negative, and every name unique ignoring case.
