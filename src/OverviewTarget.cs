@@ -1,12 +1,10 @@
 namespace MegabonkLevels;
 
-/// <summary>Where the overview presses Tab to referee. The player is usually where
-/// Tab was pressed, so the older overview view still gets where the trigger is —
-/// out in the void, that only shows the void, so it refs the centre plot instead.</summary>
+/// <summary>Where the editor's overview camera looks: the player's own position while inside
+/// the grid; out in the void, which would show only void, the centre cell's standing point
+/// instead.</summary>
 public static class OverviewTarget
 {
-    private const float EyeHeight = 1.925f;
-
     public static (int CellX, int CellZ) CentreCell(int width, int depth) => (width / 2, depth / 2);
 
     public static (float X, float Y, float Z) Of(float playerX, float playerY, float playerZ, int width, int depth, float spacing, float tileHeight, TileState? centreTile)
@@ -19,7 +17,7 @@ public static class OverviewTarget
 
         var (centreX, centreZ) = CentreCell(width, depth);
         var (x, floorY, z) = TeleportTarget.CellStandingPoint(
-            centreX, centreZ, centreTile, width, depth, spacing, tileHeight, playerY - EyeHeight);
-        return (x, floorY + EyeHeight, z);
+            centreX, centreZ, centreTile, width, depth, spacing, tileHeight, playerY - TeleportTarget.PlayerBodyOffsetY);
+        return (x, floorY + TeleportTarget.PlayerBodyOffsetY, z);
     }
 }
