@@ -374,7 +374,7 @@ public sealed class ConsoleCommandRegistry
         // action rather than the last one.
         foreach (var action in PerfActions)
             registry.Add(new ConsoleVerb("perf." + action, PerfHelp(action), true,
-                (args, a, l) => Perf(action, args), PerfUsage(action)));
+                (args, t, l) => Perf(action, args), PerfUsage(action)));
         registry.Add(new ConsoleVerb("time_scale", "hold MyTime.timeScale, or release it with no value", true,
             (args, t, l) => Perf("timescale", args), "usage: time_scale [value]"));
         registry.Add(new ConsoleVerb("debug.screenshot", "save the rendered frame as a PNG", true,
@@ -568,9 +568,9 @@ public sealed class ConsoleCommandRegistry
             // Only noseed may be the last word. Any other last word would be a keyword with no
             // value, so "map 2 noseed" binds but "noseed map 2" is rejected, because noseed
             // anywhere else falls to the default arm.
-            var keyword = i == args.Count - 1;
-            if (args[i] == "noseed" && keyword) { unseeded = true; continue; }
-            if (keyword) return OptionSet.Rejected;
+            var lastWord = i == args.Count - 1;
+            if (args[i] == "noseed" && lastWord) { unseeded = true; continue; }
+            if (lastWord) return OptionSet.Rejected;
             // A repeated keyword keeps its last value, so "map 2 map 3" gives map 3. Stage and
             // tier must be at least 0, seed may be any int, and size must be at least 3. Without
             // allowSize, size falls to the default arm and rejects the whole set.
@@ -677,8 +677,8 @@ public sealed class ConsoleCommandRegistry
             return null;
         }
         // This catches a typed full file name, whose normalized text differs from any stem. For
-        // example, "arena.mblevel.json" normalizes to "arenamblevel json" without its dot and
-        // space, which never equals the stem "arena".
+        // example, "arena.mblevel.json" normalizes to "arenambleveljson", which never equals the
+        // stem "arena".
         var exact = levels.FirstOrDefault(l => string.Equals(l, fileName, StringComparison.OrdinalIgnoreCase));
         if (exact != null) return exact;
 

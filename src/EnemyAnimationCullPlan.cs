@@ -20,15 +20,15 @@ public static class EnemyAnimationCullPlan
     /// <summary>The found components an arm has not stopped yet, in the order they were found.</summary>
     public static List<int> ToDisable(IEnumerable<(int Id, bool Enabled)> behaviours)
     {
-        List<int> missing = new();
+        List<int> ids = new();
         foreach ((int id, bool enabled) in behaviours)
         {
             if (enabled)
             {
-                missing.Add(id);
+                ids.Add(id);
             }
         }
-        return missing;
+        return ids;
     }
 
     /// <summary>Enabled components by concrete type name, counting one per component.</summary>

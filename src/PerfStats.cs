@@ -52,8 +52,8 @@ public static class FrameTimeStats
 
     // Nearest-rank percentile over an ascending-sorted array: the smallest value with
     // at least p·n values <= it.
-    static double At(float[] sorted, double rank)
-        => sorted[Math.Min(sorted.Length - 1, (int)Math.Ceiling(rank * sorted.Length) - 1)];
+    static double At(float[] sorted, double p)
+        => sorted[Math.Min(sorted.Length - 1, (int)Math.Ceiling(p * sorted.Length) - 1)];
 }
 
 /// <summary>

@@ -28,10 +28,10 @@ public static class RailHandoffPatch
         static void Prefix(PlayerMovement __instance, out bool __state)
         {
             // Checked in the prefix because the grind state changes once StopRail has run.
-            var reachEdge = CustomLevelState.IsActive && __instance.IsGrinding();
+            var customGrind = CustomLevelState.IsActive && __instance.IsGrinding();
             // Only a stop at an end hands off; a stop in the middle of a rail is left to the game.
-            __state = reachEdge && RailHandoff.ReachedEnd(__instance.progress);
-            if (reachEdge)
+            __state = customGrind && RailHandoff.ReachedEnd(__instance.progress);
+            if (customGrind)
             {
                 _logger?.Msg($"RailHandoff: grind stopped at progress {__instance.progress:F3}, atEnd={__state}.");
             }
