@@ -418,9 +418,9 @@ public static class ConsoleOverlay
         foreach (string output in plan.PrintLines)
         {
             _scrollback.Append(output);
-            foreach (string line2 in ConsoleScrollback.Split(output))
+            foreach (string splitLine in ConsoleScrollback.Split(output))
             {
-                _store.AppendOutput(line2);
+                _store.AppendOutput(splitLine);
             }
         }
         if (plan.RememberHistory)
@@ -454,13 +454,12 @@ public static class ConsoleOverlay
 
         Layout();
 
-        var labelFont = font;
         _scrollLabels = new TextMeshProUGUI[_viewportLines];
         for (int i = 0; i < _viewportLines; i++)
         {
             var rect = EditorUi.NewRect($"Line{i}", _scrollRect);
             EditorUi.PlaceTopLeft(rect, Padding, i * LineHeight, PanelWidth() - 2 * Padding, LineHeight);
-            _scrollLabels[i] = EditorUi.NewLabel(rect, labelFont, TextAlignmentOptions.Left, FontSize);
+            _scrollLabels[i] = EditorUi.NewLabel(rect, font, TextAlignmentOptions.Left, FontSize);
             _scrollLabels[i].parseCtrlCharacters = false;
             _scrollLabels[i].overflowMode = TextOverflowModes.Overflow;
         }
@@ -487,7 +486,7 @@ public static class ConsoleOverlay
         promptRect.anchorMax = new Vector2(0f, 1f);
         promptRect.offsetMin = Vector2.zero;
         promptRect.offsetMax = new Vector2(_promptWidth, 0f);
-        var prompt = EditorUi.NewLabel(promptRect, labelFont, TextAlignmentOptions.Left, FontSize);
+        var prompt = EditorUi.NewLabel(promptRect, font, TextAlignmentOptions.Left, FontSize);
         EditorUi.FixInputBaseline(prompt);
         prompt.text = PromptText;
 
@@ -496,7 +495,7 @@ public static class ConsoleOverlay
         inputTextRect.anchorMax = Vector2.one;
         inputTextRect.offsetMin = new Vector2(_promptWidth, 0f);
         inputTextRect.offsetMax = new Vector2(-8f, 0f);
-        var inputText = EditorUi.NewLabel(inputTextRect, labelFont, TextAlignmentOptions.Left, FontSize);
+        var inputText = EditorUi.NewLabel(inputTextRect, font, TextAlignmentOptions.Left, FontSize);
         inputText.parseCtrlCharacters = false;
         EditorUi.FixInputBaseline(inputText);
         _inputView = new TextFieldView(inputText);
@@ -506,7 +505,7 @@ public static class ConsoleOverlay
         placeholderRect.anchorMax = Vector2.one;
         placeholderRect.offsetMin = new Vector2(_promptWidth, 0f);
         placeholderRect.offsetMax = new Vector2(-8f, 0f);
-        _placeholder = EditorUi.NewLabel(placeholderRect, labelFont, TextAlignmentOptions.Left, FontSize);
+        _placeholder = EditorUi.NewLabel(placeholderRect, font, TextAlignmentOptions.Left, FontSize);
         EditorUi.FixInputBaseline(_placeholder);
         _placeholder.color = PlaceholderColor;
         _placeholder.text = PlaceholderText;

@@ -28,9 +28,8 @@ public readonly record struct PackManifest(
     JsonObject root;
     try
     {
-      var value = JsonNode.Parse(json)?.AsObject()
+      root = JsonNode.Parse(json)?.AsObject()
         ?? throw new System.InvalidOperationException("manifest is empty or not a JSON object.");
-      root = value;
     }
     catch (JsonException exception)
     { throw new System.InvalidOperationException("manifest is not valid JSON: " + exception.Message, exception); }

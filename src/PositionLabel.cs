@@ -166,8 +166,7 @@ public static class PositionLabel
         // logging, so logging works without a minimap.
         if (_label == null && !TryCreate()) return;
 
-        var position = playerPosition;
-        var text = PositionReadout.Render(position.x, position.y, position.z, _floorY, Actors);
+        var text = PositionReadout.Render(playerPosition.x, playerPosition.y, playerPosition.z, _floorY, Actors);
         // The box is sized to the text plus a 20-unit margin before the text is assigned.
         var size = _label!.GetPreferredValues(text);
         _label.rectTransform.sizeDelta = new Vector2(size.x + WidthMargin, size.y);
