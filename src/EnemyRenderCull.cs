@@ -13,9 +13,9 @@ namespace MegabonkLevels;
 /// FIDELITY CAVEAT. Hiding a renderer stops draw submission, but the enemy GameObject stays
 /// active, so MonoBehaviours, animators, audio and the enemy's own logic still run. What the
 /// measurement below therefore removes is rasterisation plus draw-call and material cost; what it
-/// cannot remove is update, physics movement and navigation. That is the track-(a) gap stated in
-/// the fps experiment's numbers file, so a near-zero result from this switch is not a ceiling on
-/// what fewer enemies would buy: it is what render submission alone is worth at that count.
+/// cannot remove is update, physics movement and navigation. So a near-zero result from this
+/// switch is not a ceiling on what fewer enemies would buy: it is what render submission alone is
+/// worth at that count.
 ///
 /// Renderers are tracked by instance id so repeat scans neither re-disable nor re-record a
 /// restore value that is already false, and restoration puts back exactly what each one had.

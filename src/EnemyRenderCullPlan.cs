@@ -47,7 +47,7 @@ public static class EnemyRenderCullPlan
     /// <summary>
     /// A cheap data-driven fingerprint of the enemy swarm: the sum of live enemies' transform
     /// positions, three floats each. It exists because a hide switch proven only by its own State
-    /// echo (the phase-2 GPU null) can be reading nothing: a frozen clock, or an enemy map that
+    /// echo can be reading nothing: a frozen clock, or an enemy map that
     /// enumerates empty, yields "off" and an equally near-zero delta. Coordinates move once the
     /// swarm is actually alive, so the caveat is carried in the window rather than prescribed.
     /// </summary>

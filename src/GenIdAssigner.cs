@@ -1,7 +1,7 @@
 namespace MegabonkLevels;
 
 /// <summary>
-/// Stabil azonosítók kiosztása (DEV-0007): a forrás sorrendje szerint
+/// Stabil azonosítók kiosztása: a forrás sorrendje szerint
 /// `kategória:index` alakú gen_id-ket ad; változatlan sorrend változatlan
 /// gen_id-ket eredményez.
 /// </summary>

@@ -5,7 +5,7 @@ using System.Text;
 namespace MegabonkLevels;
 
 /// <summary>
-/// Generálási rekordok determinisztikus SHA-256 hash-e (DEV-0007). A rekordokat
+/// Generálási rekordok determinisztikus SHA-256 hash-e. A rekordokat
 /// grid-kvantált pozíció (X, Z, Y), majd név szerint rendezzük, az értékeket
 /// kultúrafüggetlenül, négy tizedesjegyre formázzuk.
 /// </summary>

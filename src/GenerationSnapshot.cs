@@ -1,7 +1,7 @@
 namespace MegabonkLevels;
 
 /// <summary>
-/// Egy végleges generálás rögzített képe (DEV-0007).
+/// Egy végleges generálás rögzített képe.
 /// </summary>
 public readonly record struct GenerationSnapshot(
     int MapSeed,

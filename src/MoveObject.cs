@@ -4,11 +4,10 @@ using System.Text.Json.Serialization;
 namespace MegabonkLevels;
 
 /// <summary>
-/// RFC 0003 (populate the map via mod-baked edits), delivered through the
-/// RFC 0002 edit-ops substrate: move an object to a new transform.
+/// Edit op: move an object to a new transform.
 /// <see cref="HiddenChildren"/> (empty for plain moves) carries the
 /// group-hide descendant capture snapshotted at insert time so undoing a
-/// group move back into an ADR-0001 clone reproduces the original
+/// group move back into a placed clone reproduces the original
 /// hidden-descendant set.
 /// </summary>
 public readonly record struct MoveObject
@@ -55,7 +54,7 @@ public readonly record struct MoveObject
 
     /// <summary>
     /// <c>HiddenChildren</c> rides as a benign extension: an older mod ignores
-    /// it (ADR-0001 shared-graph seam).
+    /// it.
     /// </summary>
     private readonly record struct Payload(
         TransformData NewTransform,

@@ -6,7 +6,7 @@ using System.Linq;
 namespace MegabonkLevels;
 
 /// <summary>
-/// The pure half of `N position readout`: the formatting, the cell arithmetic, the below floor threshold and
+/// The pure half of the position readout: the formatting, the cell arithmetic, the below floor threshold and
 /// the toggle rule. Kept free of Unity so the test project can cover it without starting the game.
 /// </summary>
 public static class PositionReadout

@@ -1,8 +1,7 @@
 namespace MegabonkLevels;
 
 /// <summary>
-/// RFC 0003 (populate the map via mod-baked edits), delivered through the
-/// RFC 0002 edit-ops substrate: remove an object from the staged set.
+/// Edit op: remove an object from the staged set.
 /// </summary>
 public readonly record struct RemoveObject(ObjectTarget Target)
 {
