@@ -1,7 +1,7 @@
 namespace MegabonkLevels;
 
 /// <summary>
-/// Az A_GenerationComplete log-sor formátuma (DEV-0007); a hook (GenerationPatch)
+/// Az A_GenerationComplete log-sor formátuma; a hook (GenerationPatch)
 /// ezzel írja ki a pillanatképet.
 /// </summary>
 public static class GenerationReport
