@@ -55,7 +55,7 @@ public static class BossSpawnRedirectPatch {
         int frame = Time.frameCount;
         // The window closes once all expected bosses are moved or the frame allowance of 2 runs
         // out. A shortfall is logged so missing copies show up.
-        if (BossSpawnRedirect.ShouldExpire(_armedFrame, _expectedMoves, _moveCount, frame, 2)) {
+        if (BossSpawnRedirect.ShouldExpire(_armedFrame, _expectedMoves, _moveCount, frame, BossSpawnRedirect.ArmWindowFrames)) {
             if (_moveCount < _expectedMoves) {
                 _logger?.Msg($"BossSpawnRedirect: window expired at frame {frame} after {_moveCount}/{_expectedMoves} moves.");
             }
@@ -63,7 +63,7 @@ public static class BossSpawnRedirectPatch {
             return;
         }
         // Uses the same 2-frame allowance as the expiry check above.
-        if (!BossSpawnRedirect.ShouldConsume(_armedFrame, frame, 2)) {
+        if (!BossSpawnRedirect.ShouldConsume(_armedFrame, frame, BossSpawnRedirect.ArmWindowFrames)) {
             return;
         }
         // SpawnEnemy also carries ordinary enemies, so only bosses go on.
@@ -103,7 +103,7 @@ public static class BossSpawnRedirectPatch {
 
         // Closes the window as soon as the last expected copy is placed, so a boss spawned later
         // in the same frames is left alone.
-        if (BossSpawnRedirect.ShouldExpire(_armedFrame, _expectedMoves, _moveCount, frame, 2)) {
+        if (BossSpawnRedirect.ShouldExpire(_armedFrame, _expectedMoves, _moveCount, frame, BossSpawnRedirect.ArmWindowFrames)) {
             _armedFrame = null;
         }
     }

@@ -347,7 +347,7 @@ public static class DevHarness {
         "render" => PerfMonitor.SetEnemyRenderers(args.Enabled),
         "physics" => PerfMonitor.SetEnemyPhysics(args.Enabled),
         "animation" => PerfMonitor.SetEnemyAnimation(args.Enabled),
-        "health" => PerfMonitor.SetPlayerHealth(args.Hp.GetValueOrDefault(1000000)),
+        "health" => PerfMonitor.SetPlayerHealth(args.Hp.GetValueOrDefault(PerfLimits.DefaultPlayerHp)),
         "census" => PerfMonitor.Census(),
         _ => throw new InvalidOperationException($"unknown perf action '{args.Action}'"),
     };
@@ -367,7 +367,7 @@ public static class DevHarness {
             // Every asset is listed, but only the first GameObject met becomes the reported
             // prefab.
             foreach (UnityEngine.Object asset in bundle.LoadAllAssetsAsync(Il2CppType.Of<UnityEngine.Object>()).allAssets) {
-                assets.Add($"{asset.name}:{((Il2CppSystem.Object)asset).GetIl2CppType().Name}");
+                assets.Add($"{asset.name}:{asset.GetIl2CppType().Name}");
                 prefab ??= asset.TryCast<GameObject>();
             }
             if (prefab == null) throw new InvalidOperationException($"bundle '{path}' holds no GameObject asset");

@@ -97,7 +97,7 @@ public static class EnemyPhysicsFreeze
         // Unscaled time, so a paused or slowed timeScale does not stop the 0.5 s interval from
         // elapsing.
         float now = Time.unscaledTime;
-        if (!EnemyPhysicsFreezePlan.ShouldRescan(enemies, _lastSeenEnemies, now, _lastScanAt, 0.5))
+        if (!EnemyPhysicsFreezePlan.ShouldRescan(enemies, _lastSeenEnemies, now, _lastScanAt, EnemyControlPlan.RescanIntervalSeconds))
         {
             return;
         }
