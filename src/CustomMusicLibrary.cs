@@ -76,27 +76,27 @@ public sealed class CustomMusicLibrary
     {
         var library = new CustomMusicLibrary();
         // Ordinal sorting before grouping keeps warning order stable across runs.
-        foreach (var file in files
+        foreach (var group in files
                      .OrderBy(file => file, StringComparer.Ordinal)
                      .GroupBy(file => Path.GetFileNameWithoutExtension(file), StringComparer.OrdinalIgnoreCase))
         {
             // Every file in a colliding group is dropped, not just the later ones.
-            if (file.Count() != 1)
+            if (group.Count() != 1)
             {
-                warning?.Invoke("Music: ambiguous custom track '" + file.Key + "'; rename case-colliding files.");
+                warning?.Invoke("Music: ambiguous custom track '" + group.Key + "'; rename case-colliding files.");
                 continue;
             }
 
             // Names with path separators, a drive colon or control characters are rejected, so
             // Resolve never returns a path built from such a name.
-            if (string.IsNullOrWhiteSpace(file.Key) || file.Key.IndexOfAny(new[] { '/', '\\', ':' }) >= 0
-                    || file.Key.Any(char.IsControl))
+            if (string.IsNullOrWhiteSpace(group.Key) || group.Key.IndexOfAny(new[] { '/', '\\', ':' }) >= 0
+                    || group.Key.Any(char.IsControl))
             {
-                warning?.Invoke("Music: skipping invalid custom track name '" + file.Key + "'.");
+                warning?.Invoke("Music: skipping invalid custom track name '" + group.Key + "'.");
                 continue;
             }
 
-            library._paths.Add(file.Key, file.Single());
+            library._paths.Add(group.Key, group.Single());
         }
 
         // Display order comes from TrackFileName.Comparer, not from dictionary order.

@@ -252,8 +252,8 @@ public static class EditorObjectTools
         var scale = ToData(prefab.transform.localScale);
         // A rotation turned on the ghost is placed as it is; otherwise the prefab's own rotation
         // faces the camera.
-        var op = _previewRotation is { } mountedOn
-            ? ObjectTools.PlaceWithRotation(id, pos, mountedOn, scale, attachments)
+        var op = _previewRotation is { } rotation
+            ? ObjectTools.PlaceWithRotation(id, pos, rotation, scale, attachments)
             : ObjectTools.Place(id, pos, ToData(prefab.transform.eulerAngles), scale,
                 cam.transform.eulerAngles.y, attachments);
         // On terrain there is no cell, and the cell part of the text is left empty.
@@ -427,10 +427,10 @@ public static class EditorObjectTools
 
         // The height follows the surfaces found near the held height, past the object's own
         // colliders; a floating object keeps its height.
-        var floating = _dragFloating ? float.PositiveInfinity : _dragLift;
+        var lift = _dragFloating ? float.PositiveInfinity : _dragLift;
         // Surfaces are probed at the held height, not at the cursor's height, so a drag over a
         // step or ledge looks for floors near where the object already is.
-        var y = ObjectTools.DragY(position.Y, floating, _dragY, SurfacesNear(new Vector3(position.X, _dragY, position.Z), go));
+        var y = ObjectTools.DragY(position.Y, lift, _dragY, SurfacesNear(new Vector3(position.X, _dragY, position.Z), go));
         go.transform.position = new Vector3(position.X, y, position.Z);
     }
 
@@ -607,20 +607,20 @@ public static class EditorObjectTools
             : null;
         // Clearing this lets the diagnostics log again for the next selection.
         if (selected == null) { _diagLogged = null; }
-        Bounds? solide = null;
+        Bounds? solid = null;
         Bounds? flat = null;
-        foreach (var r in selected != null ? LiveEditPatch.ModelRenderers(selected) : (IEnumerable<Renderer>)Array.Empty<Renderer>())
+        foreach (var r in selected != null ? LiveEditPatch.ModelRenderers(selected) : Array.Empty<Renderer>())
         {
             var b = r.bounds;
             // Bounds no taller than FlatDecalEpsilon count as flat and are kept apart, so a decal
             // does not flatten the solid box.
-            if (b.size.y > FlatDecalEpsilon) { solide = solide is { } s ? Encapsulate(s, b) : b; }
+            if (b.size.y > FlatDecalEpsilon) { solid = solid is { } s ? Encapsulate(s, b) : b; }
             else { flat = flat is { } f ? Encapsulate(f, b) : b; }
         }
         // An object made only of flat quads (a decal) is outlined by their union instead.
-        solide ??= flat;
+        solid ??= flat;
         // With no renderers at all the ring is hidden.
-        if (solide is not { } box) { _selectionOutline.enabled = false; return; }
+        if (solid is not { } box) { _selectionOutline.enabled = false; return; }
         var origin = selected!.transform.position;
         var fp = Footprint(selected, box);
         // The ground under the footprint, the model's base, the pivot height and the floor under the
@@ -837,7 +837,7 @@ public static class EditorObjectTools
         if (tool == EditorTool.Place && pointerFree && current is { } id && cam != null)
         {
             prefab = LiveEditPatch.PrefabFor(id);
-            // Where a left click would refuse, no ghost is drawn.
+            // Without a prefab there is nothing to place, so no ghost is drawn.
             if (prefab != null) { position = CursorPosition(target, point, (0f, 0f)); }
         }
         // Any missing piece hides the ghost. No ghost is drawn where a click would have nothing to
