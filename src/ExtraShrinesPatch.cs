@@ -130,7 +130,7 @@ namespace MegabonkLevels
         static int SpawnAtAuthoredSpots(LevelFile settings, IReadOnlyDictionary<string, GameObject> index,
             List<PoolEntry> pool, IReadOnlyList<ExtraShrineKind> plan, Random random, ModLogger logger)
         {
-            var offsets = ExtraShrines.NudgeOffsets(2f, 4, 8);
+            var offsets = ExtraShrines.NudgeOffsets(ExtraShrines.NudgeStep, ExtraShrines.NudgeRings, ExtraShrines.NudgeDirections);
             var remaining = settings.ShrineSpots.Select(spot => new Vector3Data(spot[0], spot[1], spot[2])).ToList();
             var taken = new List<Vector3Data>();
             var placed = new List<(ExtraShrineKind Kind, Vector3Data Floor)>();
@@ -204,7 +204,7 @@ namespace MegabonkLevels
             string rejection = "no floor";
             GameObject spawnedObject = null;
             int floors = 0;
-            Vector3? clearButSpaced = null;
+            Vector3? firstFloor = null;
             // Offsets are tried in order, so earlier offsets win when several fit.
             foreach (var (east, north) in offsets)
             {
@@ -212,13 +212,13 @@ namespace MegabonkLevels
                 floors++;
                 // Remembers the first offset that had any floor, for the no-clearance fallback
                 // below.
-                clearButSpaced ??= floor;
+                firstFloor ??= floor;
                 if (!TryPlace(entry, floor, null, index, out position, out rejection, out spawnedObject, true, spacingClear)) continue;
                 placed = true;
                 break;
             }
             // a tight parcel: after the first pass, settle for no clearance before losing the spawn
-            if (!placed && clearButSpaced is { } fallback && TryPlace(entry, fallback, null, index, out position, out rejection, out spawnedObject, false, spacingClear))
+            if (!placed && firstFloor is { } fallback && TryPlace(entry, fallback, null, index, out position, out rejection, out spawnedObject, false, spacingClear))
             {
                 placed = true;
                 logger.Msg($"ExtraShrines: authored spot ({spot.X:F1}, {spot.Y:F1}, {spot.Z:F1}) is tight; placed without clearance at {position.ToString("F3")}");
@@ -228,7 +228,7 @@ namespace MegabonkLevels
             placedAt = position;
             // The golden roll happens only for charge shrines and only after a successful
             // placement, so failed spots consume no golden draw.
-            bool golden = entry.Kind == ExtraShrineKind.Charge && ExtraShrines.RollGolden(random, 0.1f);
+            bool golden = entry.Kind == ExtraShrineKind.Charge && ExtraShrines.RollGolden(random, ExtraShrines.GoldenChance);
             if (entry.Kind == ExtraShrineKind.Charge) SetRarity(spawnedObject, golden);
             logger.Msg($"ExtraShrines: spawned {(golden ? "golden " : "")}{entry.Kind} at {position.ToString("F3")} for authored spot ({spot.X:F1}, {spot.Y:F1}, {spot.Z:F1})");
             return true;

@@ -51,7 +51,7 @@ internal static class RuntimeAudioClip
         var offset = 0;
         // The readback buffer is reused for every block, so no block may hold more than 8192
         // samples or the pinned span would overrun it.
-        var readback = new float[8192];
+        var readback = new float[PcmAudio.BlockSamples];
         foreach (var block in audio.Blocks)
         {
             WithPinned(block, block.Length, (ref NativeSpan span) =>
