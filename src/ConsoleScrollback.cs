@@ -77,7 +77,7 @@ public sealed class ConsoleScrollback
     {
         // A view at the bottom keeps following new output; a scrolled view stays where it is,
         // clamped after old lines are trimmed from the front.
-        bool followingOldest = _offset == 0;
+        bool followingNewest = _offset == 0;
         int countBefore = _lines.Count;
         foreach (string raw in Split(text))
         {
@@ -88,7 +88,7 @@ public sealed class ConsoleScrollback
         {
             _lines.RemoveRange(0, _lines.Count - _maxLines);
         }
-        if (followingOldest)
+        if (followingNewest)
         {
             ScrollToBottom();
         }
