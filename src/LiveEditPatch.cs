@@ -300,60 +300,34 @@ public static class LiveEditPatch
         {
             return null;
         }
-        // The value 4 is written into the first field of every snapshot.
-        int rune = 4;
-        string build = GameBuildIdPatch.CurrentBuildId() ?? "";
-        var tier = map.eMap;
-        int stageIndex = slot;
-        int runTier = MapController.runConfig?.mapTierIndex ?? 0;
-        var generationSeed = session.TileGen?.debugSeed ?? 0;
         var packs = BuildPacks(edits);
         // The edits are copied, so later changes to the caller's list do not alter the snapshot.
         var packEdits = edits.ToList();
-        var grass = _noGrass;
-        var playerStart = _playerStart;
-        var maxSlope = _maxSlopeAngle;
-        var killFloor = _killFloorY;
-        var bossPosition = _bossSpawnPosition;
-        var grindSlide = _grindRequiresSlide;
-        var fallCharacter = _fallDamageCharacter;
-        var freeHeight = _randomizationSettings.FallDamageFreeHeight;
         var kitVersions = BuildKitVersions(edits);
-        var shady = _randomizationSettings.RandomizeShadyGuy;
-        var chests = _randomizationSettings.RandomizeChests;
-        var moai = _randomizationSettings.RandomizeMoai;
-        var extraShrines = _randomizationSettings.ExtraShrines;
-        var extraKinds = _randomizationSettings.ExtraShrineKinds;
-        var extraMax = _randomizationSettings.ExtraShrinesMax;
-        var shrineSpots = _randomizationSettings.ShrineSpots;
-        var guaranteed = _randomizationSettings.GuaranteedShrineKinds;
-        var kindRanges = _randomizationSettings.ShrineKindRanges;
-        var guarantees = _randomizationSettings.ShrineGuarantees;
-        var kindSpacing = _randomizationSettings.ShrineKindSpacing;
-        var groundZones = _randomizationSettings.GroundZones;
-        var bossPool = _randomizationSettings.BossPool;
-        var minibossPool = _randomizationSettings.MinibossPool;
-        var lavaZones = _randomizationSettings.LavaZones;
-        var chestLuckRange = _randomizationSettings.ChestLuckRange;
         return new LevelFile(
-            rune, build, tier, stageIndex, runTier, generationSeed, packs, packEdits,
-            grass, playerStart, maxSlope, Music: LevelMusic.Reference,
+            LevelFile.CurrentSchemaVersion, GameBuildIdPatch.CurrentBuildId() ?? "", map.eMap, slot,
+            MapController.runConfig?.mapTierIndex ?? 0, session.TileGen?.debugSeed ?? 0, packs, packEdits,
+            _noGrass, _playerStart, _maxSlopeAngle, Music: LevelMusic.Reference,
             Title: LevelTitle.Title, Description: LevelTitle.Description,
             AllowedCharacters: LevelLoaderPatch.AllowedCharacters,
-            MapDescription: LevelLoaderPatch.MapDescription, KillFloorY: killFloor,
-            BossSpawnPosition: bossPosition, GrindRequiresSlide: grindSlide,
-            FallDamageCharacter: fallCharacter, PackKitVersions: kitVersions,
-            RandomizeShadyGuy: shady, RandomizeChests: chests, RandomizeMoai: moai,
-            ExtraShrines: extraShrines, ExtraShrineKinds: extraKinds,
-            ExtraShrinesMax: extraMax, ShrineSpots: shrineSpots,
-            GuaranteedShrineKinds: guaranteed,
-            ShrineKindRanges: kindRanges,
-            ShrineGuarantees: guarantees,
-            ShrineKindSpacing: kindSpacing,
-            GroundZones: groundZones,
-            BossPool: bossPool, MinibossPool: minibossPool,
-            LavaZones: lavaZones, ChestLuckRange: chestLuckRange,
-            FallDamageFreeHeight: freeHeight);
+            MapDescription: LevelLoaderPatch.MapDescription, KillFloorY: _killFloorY,
+            BossSpawnPosition: _bossSpawnPosition, GrindRequiresSlide: _grindRequiresSlide,
+            FallDamageCharacter: _fallDamageCharacter, PackKitVersions: kitVersions,
+            RandomizeShadyGuy: _randomizationSettings.RandomizeShadyGuy,
+            RandomizeChests: _randomizationSettings.RandomizeChests,
+            RandomizeMoai: _randomizationSettings.RandomizeMoai,
+            ExtraShrines: _randomizationSettings.ExtraShrines,
+            ExtraShrineKinds: _randomizationSettings.ExtraShrineKinds,
+            ExtraShrinesMax: _randomizationSettings.ExtraShrinesMax,
+            ShrineSpots: _randomizationSettings.ShrineSpots,
+            GuaranteedShrineKinds: _randomizationSettings.GuaranteedShrineKinds,
+            ShrineKindRanges: _randomizationSettings.ShrineKindRanges,
+            ShrineGuarantees: _randomizationSettings.ShrineGuarantees,
+            ShrineKindSpacing: _randomizationSettings.ShrineKindSpacing,
+            GroundZones: _randomizationSettings.GroundZones,
+            BossPool: _randomizationSettings.BossPool, MinibossPool: _randomizationSettings.MinibossPool,
+            LavaZones: _randomizationSettings.LavaZones, ChestLuckRange: _randomizationSettings.ChestLuckRange,
+            FallDamageFreeHeight: _randomizationSettings.FallDamageFreeHeight);
     }
 
     /// <summary>
@@ -695,8 +669,8 @@ public static class LiveEditPatch
         var movement = player.playerMovement;
         // The level's slope limit applies only while a custom level is active. Otherwise the
         // game's value is restored.
-        var level = CustomLevelState.IsActive ? _maxSlopeAngle : null;
-        if (level == null)
+        var levelSlope = CustomLevelState.IsActive ? _maxSlopeAngle : null;
+        if (levelSlope == null)
         {
             if (_defaultMaxSlopeAngle != null)
             {
@@ -710,9 +684,9 @@ public static class LiveEditPatch
         if (_defaultMaxSlopeAngle == null)
         {
             _defaultMaxSlopeAngle = movement.maxSlopeAngle;
-            logger.Msg($"LiveEdit: max slope angle {movement.maxSlopeAngle} -> {level.Value}");
+            logger.Msg($"LiveEdit: max slope angle {movement.maxSlopeAngle} -> {levelSlope.Value}");
         }
-        movement.maxSlopeAngle = level.Value;
+        movement.maxSlopeAngle = levelSlope.Value;
     }
 
     private static void OnTerrainGenerationComplete(ModLogger logger, MapGenerationController controller,
