@@ -186,10 +186,9 @@ public sealed class EditStack
     private UndoEntry BuildMoveObject(MoveObject typed)
     {
         ObjectState? previous = _state.GetObject(typed.Target);
-        string catalogId = previous?.CatalogId ?? string.Empty;
         // ObjectState is a value type, so the edits below change a copy and leave previous intact
         // for undo. Moving an unknown target creates a fresh state.
-        ObjectState next = (previous ?? new ObjectState(Removed: false, CatalogId: catalogId, Transform: null))
+        ObjectState next = (previous ?? new ObjectState(Removed: false, CatalogId: string.Empty, Transform: null))
             with { Removed = false, Transform = typed.NewTransform };
         // For an attached object, the local offset is recomputed against the owner's transform as
         // it is now.

@@ -210,7 +210,7 @@ public static class FallDamagePatch
         }
     }
 
-    private static void LogOnce(string message)
+    private static void LogFirstSwaps(string message)
     {
         // The counter is incremented before most calls, so roughly the first three swaps are
         // logged, not every landing.
@@ -252,9 +252,8 @@ public static class FallDamagePatch
                 ? SupportingSurface(Assets.Scripts.Actors.Player.MyPlayer.Instance) : null;
             // No floor found under the player means no drop, and then the landing can never be
             // free.
-            var drop = LastLandingSurface is { } landing
+            LastDrop = LastLandingSurface is { } landing
                 ? _landingHeight.DropTo(landing) : null;
-            LastDrop = drop;
             LastFreeLanding = false;
             // A landing within the free height is scored with full reduction, else
             // as the reference character.
@@ -274,7 +273,7 @@ public static class FallDamagePatch
             // it added.
             if (!stats.stats.TryGetValue(Stat, out var playerValue))
             {
-                LogOnce($"FallDamagePatch: no {Stat} entry to swap (reference {scored:0.###}), leaving the landing stock");
+                LogFirstSwaps($"FallDamagePatch: no {Stat} entry to swap (reference {scored:0.###}), leaving the landing stock");
                 return true;
             }
 
@@ -303,7 +302,7 @@ public static class FallDamagePatch
             {
                 LastFreeLanding = true;
                 FreeLandings++;
-                LogOnce($"FallDamagePatch: free landing drop={LastDrop:F3} limit={LiveEditPatch.CurrentSettings.FallDamageFreeHeight:F3}");
+                LogFirstSwaps($"FallDamagePatch: free landing drop={LastDrop:F3} limit={LiveEditPatch.CurrentSettings.FallDamageFreeHeight:F3}");
             }
 
             _lastPlayerValue = playerValue;
@@ -311,7 +310,7 @@ public static class FallDamagePatch
             // Read back after the swap as a check that the game sees the swapped value.
             _lastReadBack = stats.GetStat(Stat);
 
-            LogOnce($"FallDamagePatch: landing at hp {__instance.hp:0} scored with {Stat} {playerValue:0.###} -> {scored:0.###} (GetStat {_lastReadBack:0.###})");
+            LogFirstSwaps($"FallDamagePatch: landing at hp {__instance.hp:0} scored with {Stat} {playerValue:0.###} -> {scored:0.###} (GetStat {_lastReadBack:0.###})");
             return true;
         }
 

@@ -436,8 +436,8 @@ public static class MusicProbe
 			}
 		}
 
-		var firstSource = MusicController.Instance?.musicSource;
-		if (firstSource == null)
+		var source = MusicController.Instance?.musicSource;
+		if (source == null)
 		{
 			return Fail("no MusicController music source in the scene");
 		}
@@ -452,8 +452,8 @@ public static class MusicProbe
 		{
 			// Stop then Play rewinds the stock clip to its start, keeping it aligned with the
 			// managed frame counter reset below.
-			firstSource.Stop();
-			firstSource.Play();
+			source.Stop();
+			source.Play();
 		}
 		catch (Exception ex)
 		{

@@ -13,13 +13,13 @@ public static class TileOutline
         float tileHeight, float lift)
     {
         // The corners are placed around the cell centre, half a spacing out on each axis.
-        var (cellX, cellZ) = PositionReadout.CellCentre(x, z, width, depth, spacing);
+        var (centreX, centreZ) = PositionReadout.CellCentre(x, z, width, depth, spacing);
 
         var half = spacing / 2f;
         var floor = state.Height * tileHeight + lift;
 
         // A corner is high when it lies on the uphill side of the cell's centre.
-        var (vpX, vpZ) = state.Slope == SlopeDirection.None ? (0, 0) : TilePlacement.UphillVector(state.Slope);
+        var (uphillX, uphillZ) = state.Slope == SlopeDirection.None ? (0, 0) : TilePlacement.UphillVector(state.Slope);
 
         var corners = new Vector3Data[4];
 
@@ -28,9 +28,9 @@ public static class TileOutline
             var (dx, dz) = CornerSigns[i];
             // Dot product positive means the corner lies uphill. North (0,1) lifts (1,1) and
             // (-1,1); with no slope none are lifted.
-            var high = dx * vpX + dz * vpZ > 0;
+            var high = dx * uphillX + dz * uphillZ > 0;
 
-            corners[i] = new Vector3Data(cellX + dx * half, floor + (high ? tileHeight : 0f), cellZ + dz * half);
+            corners[i] = new Vector3Data(centreX + dx * half, floor + (high ? tileHeight : 0f), centreZ + dz * half);
         }
 
         return corners;
