@@ -490,8 +490,8 @@ public static class DevHarness {
         if (player == null) throw new InvalidOperationException("no player: start a run first");
 
         Vector3 target;
-        // A cell target keeps the player's current feet height. A position target uses the given y
-        // exactly.
+        // A cell target stands on the cell's floor, or keeps the player's current feet height where
+        // the cell has no tile. A position target uses the given y exactly.
         if (args.Cell is { } cell) {
             // The feet are [PlayerBodyOffsetY] below the transform, so the cell's standing point is
             // worked out from the current feet height.
@@ -534,7 +534,7 @@ public static class DevHarness {
 
     /// <summary>
     /// Converts a cell of the live level grid to the point a standing player's teleport targets,
-    /// at the current feet height.
+    /// on the cell's floor, or at the current feet height where the cell has no tile.
     /// </summary>
     private static Vector3 CellFeetPoint(int cellX, int cellZ, float currentFeetY) {
         LiveGrid grid = LiveEditPatch.Grid ?? throw new InvalidOperationException("no level grid: a cell teleport needs a loaded custom level");

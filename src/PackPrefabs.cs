@@ -141,7 +141,7 @@ public static class PackPrefabs
   { return Path.Combine(ModPaths.GameRootDirectory, "UserData", PacksDirectoryName, pack); }
   private static void LoadBundleInto(string path, Dictionary<string, GameObject> assets, Dictionary<string, AudioClip> clips)
   {
-    // Reads the async operation's result at once rather than waiting for completion.
+    // Reading assetBundle on the async request makes Unity finish the load right there.
     var bundle = AssetBundle.LoadFromFileAsync(path).assetBundle;
     if (bundle == null) throw new System.InvalidOperationException("not a loadable AssetBundle for this platform");
     foreach (var asset in bundle.LoadAllAssetsAsync(Il2CppType.Of<Object>()).allAssets)
