@@ -39,7 +39,7 @@ public static class CollisionRebuild
 
         // Pieces that have no mesh collider get a temporary one built from their prefab's
         // mesh; these are destroyed again once the combiner has baked them.
-        var mine = new Il2CppSystem.Collections.Generic.List<GameObject>();
+        var pieces = new Il2CppSystem.Collections.Generic.List<GameObject>();
         // Colliders added here are the only ones destroyed afterwards; colliders the pieces
         // already had are left in place.
         var temporary = new List<MeshCollider>();
@@ -61,15 +61,15 @@ public static class CollisionRebuild
                     col.sharedMesh = mesh;
                     temporary.Add(col);
                 }
-                mine.Add(tile);
+                pieces.Add(tile);
             }
         }
         // The temporary colliders must still exist while the combiner reads them, so they are
         // destroyed only after this call.
-        var combined = Assets.Scripts.MapGeneration.ProceduralTiles.MeshColliderCombiner.CombineMeshes(mine);
+        var combined = Assets.Scripts.MapGeneration.ProceduralTiles.MeshColliderCombiner.CombineMeshes(pieces);
         foreach (var col in temporary)
             UnityEngine.Object.Destroy(col);
-        logger.Msg($"CollisionRebuild: combined {mine.Count} pieces ({temporary.Count} temporary colliders)");
+        logger.Msg($"CollisionRebuild: combined {pieces.Count} pieces ({temporary.Count} temporary colliders)");
         return combined;
     }
 

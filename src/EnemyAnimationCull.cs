@@ -222,12 +222,12 @@ public static class EnemyAnimationCull
     private static List<Enemy> LiveEnemies()
     {
         List<Enemy> live = new();
-        Il2CppSystem.Collections.Generic.Dictionary<uint, Enemy>? own = EnemyManager.Instance?.enemies;
-        if (own == null)
+        Il2CppSystem.Collections.Generic.Dictionary<uint, Enemy>? enemies = EnemyManager.Instance?.enemies;
+        if (enemies == null)
         {
             return live;
         }
-        Il2CppSystem.Collections.Generic.Dictionary<uint, Enemy>.ValueCollection.Enumerator values = own.Values.GetEnumerator();
+        Il2CppSystem.Collections.Generic.Dictionary<uint, Enemy>.ValueCollection.Enumerator values = enemies.Values.GetEnumerator();
         while (values.MoveNext())
         {
             Enemy enemy = values.Current;

@@ -239,14 +239,14 @@ public static class LevelMusic
         // Play and pause act on the live source whether or not a custom playlist exists.
         if (args.Action is "play" or "pause")
         {
-            var song = MusicController.Instance?.musicSource ?? throw new InvalidOperationException("no music source in the scene");
-            var wasPlaying = song.isPlaying;
+            var source = MusicController.Instance?.musicSource ?? throw new InvalidOperationException("no music source in the scene");
+            var wasPlaying = source.isPlaying;
             string message;
             if (args.Action == "pause")
             {
                 if (wasPlaying)
                 {
-                    song.Pause();
+                    source.Pause();
                 }
                 message = MusicTransportReply.Pause(wasPlaying);
             }
@@ -254,9 +254,9 @@ public static class LevelMusic
             {
                 if (!wasPlaying)
                 {
-                    song.UnPause();
+                    source.UnPause();
                 }
-                message = MusicTransportReply.Resume(wasPlaying, song.isPlaying);
+                message = MusicTransportReply.Resume(wasPlaying, source.isPlaying);
             }
             _logger?.Msg($"Music: {message}.");
             return new System.Text.Json.Nodes.JsonObject { ["message"] = message, ["playlist"] = HasPlaylist };
