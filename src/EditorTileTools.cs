@@ -293,10 +293,10 @@ public static class EditorTileTools
         {
             if (EditorInput.GetKeyDown(KeyCode.Alpha0 + digit))
             {
-                var hit = EditorTools.FromHotkey(digit);
-                if (hit != null)
+                var hotkeyTool = EditorTools.FromHotkey(digit);
+                if (hotkeyTool != null)
                 {
-                    SetTool(hit.Value);
+                    SetTool(hotkeyTool.Value);
                 }
             }
         }
@@ -311,10 +311,10 @@ public static class EditorTileTools
         // hides the place preview.
         if (EditorTools.IsObjectTool(_tool) && !overToolbar)
         {
-            var objectHit = EditorObjectTools.Tick(_tool, _target, _terrainHit, _targetPoint);
-            if (objectHit != null)
+            var requestedTool = EditorObjectTools.Tick(_tool, _target, _terrainHit, _targetPoint);
+            if (requestedTool != null)
             {
-                SetTool(objectHit.Value);
+                SetTool(requestedTool.Value);
             }
         }
         else
@@ -516,7 +516,7 @@ public static class EditorTileTools
         // The y value puts the tooltip just under the toolbar. That toolbar hangs 33 units below
         // the top edge and is ToolbarHeight tall.
         _hint!.Show(EditorTools.Description(EditorTools.All[hovered.Value]),
-            new Vector2(mouse.x, Screen.height - 33f - ToolbarHeight));
+            new Vector2(mouse.x, Screen.height - EditorUi.TopInset - ToolbarHeight));
     }
 
     /// <summary>
@@ -530,7 +530,7 @@ public static class EditorTileTools
         // 300 and list 300 give a span of 1320; the centre is at 960 and the offset is 0.
         var span = Screen.width - EditorPalette.ExpandedWidth - OverlayWidth;
         _toolbarRect!.anchoredPosition = new Vector2(EditorPalette.ExpandedWidth + span / 2f - Screen.width / 2f,
-            -33f);
+            -EditorUi.TopInset);
     }
 
     private static void BuildToolbar()
@@ -555,14 +555,11 @@ public static class EditorTileTools
             text.ForceMeshUpdate();
             toolWidths.Add(text.preferredWidth);
             _toolSlots.Add(new ToolSlot { Rect = slot, Text = text });
-            // This is a copy made per iteration for the closure, so each slot's click picks its
-            // own tool.
-            var selectedTool = tool;
             _clickRegions.Add(new ClickRegion
             {
                 Name = EditorTools.WidgetName(tool),
                 Rect = slot,
-                OnClick = () => SetTool(selectedTool)
+                OnClick = () => SetTool(tool)
             });
         }
         // The actions sit in their own row under the tools.
@@ -644,7 +641,7 @@ public static class EditorTileTools
         panel.anchorMax = new Vector2(1f, 1f);
         panel.pivot = new Vector2(1f, 1f);
         panel.sizeDelta = new Vector2(OverlayWidth, ToolbarHeight);
-        panel.anchoredPosition = new Vector2(0f, -33f);
+        panel.anchoredPosition = new Vector2(0f, -EditorUi.TopInset);
 
         // The pager is aligned to the right edge: "<", the page label and ">" take 28 + 48 + 28 =
         // 104. That puts it at 300 - 8 - 104 = 188.
@@ -696,7 +693,7 @@ public static class EditorTileTools
         // Slot i sits ToastGap below the toolbar plus i·(30 + 4) further down. So slot 0 is at
         // -153 and slot 1 at -187.
         rect.anchoredPosition = new Vector2(x,
-            -(33f + ToolbarHeight + ToastGap + index * (OverlayRowHeight + ToastGap)));
+            -(EditorUi.TopInset + ToolbarHeight + ToastGap + index * (OverlayRowHeight + ToastGap)));
         _clickRegions.Add(new ClickRegion
         {
             Name = $"Toast{index}",
@@ -1142,9 +1139,9 @@ public static class EditorTileTools
         }
         // A file that fits the current run is applied in place; otherwise the level
         // is started fresh, or the load is refused.
-        var matchesRun = FromScratchGenerationPatch.ActiveLevel
+        var currentLevel = FromScratchGenerationPatch.ActiveLevel
             ?? LiveEditPatch.SnapshotLevelFile(_session?.CurrentEdits ?? LiveEditPatch.SeedEdits);
-        var action = EditorLoadPlan.Decide(matchesRun, file);
+        var action = EditorLoadPlan.Decide(currentLevel, file);
         // A load that goes ahead drops unsaved edits, so the first request over them only warns.
         var guard = EditorLoadGuard.NextPrompt(_session?.CurrentEdits.Count ?? _lastSavedEditCount, _lastSavedEditCount, _loadConfirmArmed, requireConfirm: action != EditorLoadAction.Refuse);
         _loadConfirmArmed = guard.Armed;
