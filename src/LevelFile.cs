@@ -115,8 +115,8 @@ public readonly record struct LevelFile(
             : other.ShrineKindSpacing is not null
               && ShrineKindSpacing.Count == other.ShrineKindSpacing.Count
               && ShrineKindSpacing.All(pair =>
-                  other.ShrineKindSpacing.TryGetValue(pair.Key, out float otherMax)
-                  && pair.Value == otherMax))
+                  other.ShrineKindSpacing.TryGetValue(pair.Key, out float otherSpacing)
+                  && pair.Value == otherSpacing))
         && ListEquals(GroundZones, other.GroundZones)
         && ListEquals(BossPool, other.BossPool)
         && ListEquals(MinibossPool, other.MinibossPool)

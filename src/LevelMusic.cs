@@ -174,7 +174,8 @@ public static class LevelMusic
         return track;
     }
 
-    /// <summary>Skip to the next playlist clip, for the boombox's use action. False when there is no playlist.</summary>
+    /// <summary>Skip to the next playlist clip, for the boombox's use action. False when the clip
+    /// could not be resolved; callers check first that there is a playlist.</summary>
     private static bool PlayNext() => PlayStep("next", 0);
 
     /// <summary>

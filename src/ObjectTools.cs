@@ -102,8 +102,8 @@ public static class ObjectTools
     public static float RingRadius(float extentX, float extentZ) =>
         MathF.Max(MinRingRadius, MathF.Sqrt(extentX * extentX + extentZ * extentZ) * FootprintClearance);
 
-    /// <summary>A closed loop at a constant height, so it follows a slope instead of
-    /// laying flat like a floor decal.</summary>
+    /// <summary>A closed loop at a constant height, so it stays level over a slope instead of
+    /// lying on it like a floor decal.</summary>
     public static IReadOnlyList<Vector3Data> Ring(float centreX, float y, float centreZ, float radius, int segments)
     {
         var points = new Vector3Data[segments];
@@ -297,8 +297,7 @@ public static class ObjectTools
         new PlaceObject(catalogId.Serialize(), position, rotation, scale, false, attachments).ToEditOp();
 
     /// <summary>The ops keep the whole transform, but only the position is replaced
-    /// from `current` — the yaw is the placement's own, and the pitch and roll can
-    /// never be non-zero in this editor.</summary>
+    /// from `current`: its rotation and scale are kept as they are.</summary>
     public static EditOp Move(ObjectTarget target, TransformData current, Vector3Data position) =>
         new MoveObject(target, current with { Position = position }).ToEditOp();
 
