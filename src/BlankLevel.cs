@@ -11,7 +11,7 @@ public static class BlankLevel
 
     public static LevelFile Create(EMap map, int stageIndex, int tier, int size, float spacing, string gameBuildId)
     {
-        // Below 3 cells, the spawn cell and the runner cell could not both fit with room around
+        // Below 3 cells, the spawn cell and the boss spawner cell could not both fit with room around
         // them.
         if (size < MinimumSize) throw new ArgumentException($"A from-scratch grid must be at least {MinimumSize} by {MinimumSize}, got {size}.", nameof(size));
         List<AuthoredCell> cells = new(size * size);
@@ -22,13 +22,13 @@ public static class BlankLevel
                 cells.Add(new AuthoredCell(row, column, floorHeight, flat));
         int centre = size / 2;
         // The boss spawner goes two columns past the centre, clamped to the grid edge. With size
-        // 7, the centre is 3 and the runner column is 5.
-        int runnerColumn = Math.Min(centre + 2, size - 1);
+        // 7, the centre is 3 and the boss column is 5.
+        int bossColumn = Math.Min(centre + 2, size - 1);
         (float spawnX, float spawnZ) = PositionReadout.CellCentre(centre, centre, size, size, spacing);
-        (float bossX, float bossZ) = PositionReadout.CellCentre(runnerColumn, centre, size, size, spacing);
+        (float bossX, float bossZ) = PositionReadout.CellCentre(bossColumn, centre, size, size, spacing);
         // The arguments are positional and must follow the LevelFile constructor's order exactly.
         return new LevelFile(
-            4, gameBuildId, map, stageIndex, tier, 0,
+            LevelFile.CurrentSchemaVersion, gameBuildId, map, stageIndex, tier, 0,
             new Dictionary<string, string>(), Array.Empty<EditOp>(), false,
             null, null, null, null, null, null, null, null, null, false, null, null, false, false, false, 0, null, null,
             null, null, null, null, null, null, null, null, null, null,

@@ -20,7 +20,7 @@ public static class DeathScreenPressGate
         bool buttonInteractable)
     {
         // Onlyexactly "confirm" selects the Confirm wording; any other string gets the summary's.
-        var onReport = press == Confirm;
+        var isConfirm = press == Confirm;
         // The checks run in a fixed order, screen, window, active, interactable, so only the first
         // failing one is reported.
         if (!screenShowing)
@@ -29,11 +29,11 @@ public static class DeathScreenPressGate
         }
         if (!windowShowing)
         {
-            return onReport
+            return isConfirm
                 ? "the death screen's Confirm is not showing"
                 : "the run summary is not showing";
         }
-        var button = onReport
+        var button = isConfirm
             ? "the death screen's Confirm button"
             : "the run summary's Restart button";
         if (!buttonActive)

@@ -34,7 +34,7 @@ public static class EnemyKiller
         }
 
         List<Enemy> chosen = Select(manager, target);
-        JsonArray killed = new();
+        JsonArray enemies = new();
         int bossesFound = 0;
         int deathsObserved = 0;
         foreach (Enemy enemy in chosen)
@@ -49,7 +49,7 @@ public static class EnemyKiller
             // A death counts only when hp reads 0 or below afterwards, so "killed" can be lower
             // than "found".
             deathsObserved += hpAfter <= 0f ? 1 : 0;
-            killed.Add(new JsonObject
+            enemies.Add(new JsonObject
             {
                 ["id"] = id,
                 ["name"] = enemy.gameObject != null ? enemy.gameObject.name : null,
@@ -67,7 +67,7 @@ public static class EnemyKiller
             ["killed"] = deathsObserved,
             ["bossesFound"] = bossesFound,
             ["stageBossDied"] = manager.stageBossIsDead,
-            ["enemies"] = killed,
+            ["enemies"] = enemies,
         };
     }
 

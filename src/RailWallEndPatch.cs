@@ -48,8 +48,8 @@ public static class RailWallEndPatch
                 return;
             }
 
-            var nextRail = HandoffAvailable(origin, rail);
-            if (!RailWallEnd.ShouldDetach(wallDistance, nextRail))
+            var handoffAvailable = HandoffAvailable(origin, rail);
+            if (!RailWallEnd.ShouldDetach(wallDistance, handoffAvailable))
             {
                 return;
             }
