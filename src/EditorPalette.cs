@@ -630,8 +630,7 @@ public static class EditorPalette
                 slotTop + (i / columns) * (slot + SlotGap), slot, slot);
         }
 
-        float leftStart = Margin;
-        EditorUi.PlaceTopLeft(_previousRect, leftStart, footerTop, ButtonWidth, ControlHeight);
+        EditorUi.PlaceTopLeft(_previousRect, Margin, footerTop, ButtonWidth, ControlHeight);
         EditorUi.PlaceTopLeft(_nextRect, innerWidth - Margin - ButtonWidth, footerTop,
             ButtonWidth, ControlHeight);
         _pageRect.gameObject.SetActive(!compact);

@@ -63,7 +63,7 @@ public static class FallDamage
 
         // The level option is reported raw beside the parsed id, so an option that names no known
         // character shows as a name with a null referenceId.
-        var o = new JsonObject
+        return new JsonObject
         {
             ["levelNames"] = LiveEditPatch.FallDamageCharacter,
             ["referenceId"] = FallDamagePatch.ReferenceCharacterId is { } id ? id : null,
@@ -83,7 +83,6 @@ public static class FallDamage
             ["hpBefore"] = FallDamagePatch.LastHpBefore,
             ["hpAfter"] = FallDamagePatch.LastHpAfter,
         };
-        return o;
     }
 
     /// <summary>
@@ -138,7 +137,7 @@ public static class FallDamage
         }
 
         // A fixed pair of characters, so a report shows their modifier rows side by side.
-        foreach (var id in new[] { 1, 13 })
+        foreach (var id in new[] { CharacterOverride.CalciumId, CharacterOverride.TonyMcZoomId })
         {
             // Each listed id is passed through the same cast the game uses, and its rows are read
             // from the manager's data rather than the current player's.

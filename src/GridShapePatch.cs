@@ -71,8 +71,8 @@ public static class GridShapePatch
     private static void LogSpacing(ModLogger logger, ProceduralTileGeneration tileGen)
     {
         // Without current parameters, fall back to the stage's own parameters.
-        var mapParams = (MapParameters)tileGen.currentMapParameters
-                        ?? (MapParameters)tileGen.currentStage?.mapParameters;
+        var mapParams = tileGen.currentMapParameters
+                        ?? tileGen.currentStage?.mapParameters;
         if (mapParams == null)
         {
             logger.Msg("GridShape: could not resolve MapParameters");

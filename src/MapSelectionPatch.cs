@@ -87,10 +87,9 @@ public static class MapSelectionPatch
             return;
         }
 
-        var prefab = window.mapEntryPrefab;
         // Parenting the clone under selectionGroup is what lets FindButtons in the InitButtons
         // postfix pick it up as a group member.
-        var clone = UnityEngine.Object.Instantiate(prefab, window.selectionGroup.transform);
+        var clone = UnityEngine.Object.Instantiate(window.mapEntryPrefab, window.selectionGroup.transform);
         var entryComponent = clone.GetComponent<MapEntry>();
         // Set fills every field from the base map first; the title, description and icon lines
         // below must follow it, or Set would overwrite them.

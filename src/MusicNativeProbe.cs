@@ -123,7 +123,7 @@ internal static class MusicNativeProbe
                 return length;
             },
             cancellation,
-            64 * 1024 * 1024
+            PcmAudio.MaxSamples
         );
     }
 
