@@ -33,7 +33,7 @@ public static class EditorPalette
     private const int ChevronTarget = 2000;
     private const int MagnifierTarget = 2001;
     // The expanded list is four slots wide.
-    private const float ExpandedInnerWidth = SlotSize * 4f + SlotGap * 3f;
+    private const float ExpandedInnerWidth = SlotSize * PaletteLayout.ExpandedColumns + SlotGap * (PaletteLayout.ExpandedColumns - 1);
     private const float CompactInnerWidth = 84f;
 
     private static readonly Color SelectedBorder = EditorUi.Gray(1f, 1f);
@@ -508,7 +508,7 @@ public static class EditorPalette
         // Six slot rows. This is 48 + 30 + 8 + 6 * 65.6 + 30 + 8 = 517.6 px. ApplyLayout
         // recomputes it for the current slot size.
         float panelHeight = TitleHeight + ControlHeight + Margin
-            + 6f * (SlotSize + SlotGap) + ControlHeight + Margin;
+            + PaletteLayout.Rows * (SlotSize + SlotGap) + ControlHeight + Margin;
 
         (_panel, _, _) = EditorUi.Bordered("Panel", _root.transform,
             EditorUi.PanelBorder, EditorUi.PanelFill);
@@ -517,7 +517,7 @@ public static class EditorPalette
         _panel.pivot = new Vector2(0f, 1f);
         // The -33 offset lines the panel top up with the tab column, which BuildTabs places 33 px
         // down.
-        _panel.anchoredPosition = new Vector2(TabWidth, -33f);
+        _panel.anchoredPosition = new Vector2(TabWidth, -EditorUi.TopInset);
         _panel.sizeDelta = new Vector2(0f, panelHeight);
 
         _titleRect = EditorUi.NewRect("Title", _panel);
@@ -546,7 +546,7 @@ public static class EditorPalette
 
         BuildTabs(entries, font);
 
-        for (int i = 0; i < MagnifierPixels; i++)
+        for (int i = 0; i < PaletteLayout.ExpandedColumns * PaletteLayout.Rows; i++)
         {
             BuildSlot(font);
         }
@@ -599,7 +599,7 @@ public static class EditorPalette
         float slotTop = TitleHeight + ControlHeight + Margin;
         // A compact slot is 84 px, the full compact inner width.
         float slot = compact ? CompactInnerWidth : SlotSize;
-        float footerTop = slotTop + 6f * (slot + SlotGap);
+        float footerTop = slotTop + PaletteLayout.Rows * (slot + SlotGap);
 
         Width = TabWidth + innerWidth + ChevronWidth;
         _panel.sizeDelta = new Vector2(innerWidth, footerTop + ControlHeight + Margin);
@@ -669,7 +669,7 @@ public static class EditorPalette
             (PaletteCategory?)category));
 
         _tabColumn = EditorUi.NewRect("Tabs", _root.transform);
-        EditorUi.PlaceTopLeft(_tabColumn, 0f, 33f,
+        EditorUi.PlaceTopLeft(_tabColumn, 0f, EditorUi.TopInset,
             TabWidth, categories.Count * TabHeight);
 
         for (int i = 0; i < categories.Count; i++)
