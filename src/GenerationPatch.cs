@@ -4,7 +4,7 @@ using UnityEngine;
 namespace MegabonkLevels;
 
 /// <summary>
-/// Generálási hash diagnosztika (DEV-0007): az A_GenerationComplete eseményre
+/// Generálási hash diagnosztika: az A_GenerationComplete eseményre
 /// összegyűjti a tile- és objektum-rekordokat, és loggol két hash-t +
 /// számlálókat + mapSeed-et. Azonos seed azonos hash-t kell hogy adjon.
 /// Ha az aktuális map-et az editor nem támogatja, figyelmeztetést is loggol.

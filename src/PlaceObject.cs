@@ -5,9 +5,7 @@ using System.Text.Json.Serialization;
 namespace MegabonkLevels;
 
 /// <summary>
-/// RFC 0003 (populate the map via mod-baked edits), delivered through the
-/// RFC 0002 edit-ops substrate: place a (possibly new) catalog object at a
-/// transform (ADR-0001). <c>Hidden</c> marks the placed object as hidden and
+/// Edit op: place a (possibly new) catalog object at a transform. <c>Hidden</c> marks the placed object as hidden and
 /// <c>PlacementId</c> is an optional stable, non-negative id for the placement.
 /// The op carries an empty target; the catalog identity lives in the payload.
 /// </summary>
@@ -124,9 +122,8 @@ public readonly record struct PlaceObject
             p.CatalogId, p.Position, p.Rotation, p.Scale, p.Hidden, p.Attachments, p.PlacementId);
     }
 
-    /// Benign ops-file extension fields: an older mod ignores them (ADR-0001
-    /// shared-graph seam), and default-valued payloads serialize
-    /// byte-identically to before.
+    /// Benign ops-file extension fields: an older mod ignores them, and default-valued payloads
+    /// serialize byte-identically to before.
     private readonly record struct Payload(
         string CatalogId,
         Vector3Data Position,
