@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace MegabonkLevels;
 
-/// <summary>Consume a staged <c>.mblvl</c> at the game's first load.</summary>
+/// <summary>Consume a staged <c>.mblevel.json</c> at the game's first load.</summary>
 public static class LevelLoaderPatch
 {
     private const string DevVariable = "MEGABONK_DEV";
@@ -78,7 +78,7 @@ public static class LevelLoaderPatch
     }
 
     /// <summary>Read and stage a staged level for the next fresh game start.</summary>
-    /// <param name="path">The staged <c>.mblvl</c> file path.</param>
+    /// <param name="path">The staged <c>.mblevel.json</c> file path.</param>
     /// <param name="logger">Lifecycle logger.</param>
     /// <returns>Whether the file was read and staged.</returns>
     public static bool HoldForNextStart(string path, ModLogger logger)
@@ -92,7 +92,7 @@ public static class LevelLoaderPatch
     }
 
     /// <summary>Stage a run for the next game start, or dispatch it now if the game is already loaded.</summary>
-    /// <param name="path">The staged <c>.mblvl</c> file path.</param>
+    /// <param name="path">The staged <c>.mblevel.json</c> file path.</param>
     /// <param name="logger">Lifecycle logger.</param>
     /// <param name="overrides">CLI overrides applied after the file loads.</param>
     /// <returns>Whether the file was read and handled.</returns>

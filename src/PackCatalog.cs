@@ -5,7 +5,7 @@ using System.Linq;
 namespace MegabonkLevels;
 
 /// <summary>Packs are immutable once loaded, and the build has nothing serving which
-/// bundles a doorway reads from it, so a pack is fetched at most once per level load.</summary>
+/// bundles a level reads from it, so a pack is fetched at most once per level load.</summary>
 public sealed class PackCatalog<T> where T : class
 {
     private readonly Func<string, IReadOnlyDictionary<string, T>?> _loadPack;
@@ -47,7 +47,7 @@ public sealed class PackCatalog<T> where T : class
         }
 
         // A bundle: id is exactly its pack and its asset, which every place that
-        // describes a model in a level doorway also means.
+        // describes a model in a level file also means.
         var pack = id.Segments[0];
         var (assets, manifest) = Load(pack);
         if (assets is null)
@@ -55,7 +55,7 @@ public sealed class PackCatalog<T> where T : class
             return new PackLookup<T>(PackResolution.PackMissing, null);
         }
         // The map passed the scene filter, so an asset it doesn't name means the
-        // pack and the doorway disagree. Checking here covers catalog index misses too.
+        // pack and the level disagree. Checking here covers catalog index misses too.
         if (id.Segments.Count != 2)
         {
             // Anything other than exactly pack and asset segments cannot name an asset.
