@@ -24,7 +24,7 @@ namespace MegabonkLevels
         }
 
         /// <summary>
-        /// The line to wear, or null when there is nothing to do - no matches.
+        /// The completed line to put in the input, or null when nothing matches.
         /// </summary>
         public string Tab(string line, int caret, IReadOnlyList<string> levels)
         {

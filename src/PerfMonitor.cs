@@ -37,7 +37,7 @@ public static class PerfMonitor
     /// </summary>
     public const int Capacity = 8192;
 
-    // Enemy count reached by the stress spawn. Ringed so the set is the same on
+    // Enemies on each ring of the stress spawn. Ringed so the set is the same on
     // every run, not the same pile on top of itself.
     private const int EnemiesPerRing = 20;
     /// <summary>

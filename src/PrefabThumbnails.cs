@@ -199,7 +199,7 @@ public static class PrefabThumbnails
         // Distance at which a sphere of this radius fits the 30 degree view, with 5% margin.
         // Radius 1: 1 / sin 15° ≈ 3.86, then ≈ 4.06.
         var distance = radius / Mathf.Sin(camera.fieldOfView * 0.5f * Mathf.Deg2Rad) * 1.05f;
-        // The near plane sits inside the bounding sphere but never at or below 0.01.
+        // The near plane sits inside the bounding sphere but never below 0.01.
         camera.nearClipPlane = Mathf.Max(0.01f, distance - radius * 1.5f);
         camera.farClipPlane = distance + radius * 2f;
         cameraObject.transform.position = bounds.center + ViewDirection * distance;

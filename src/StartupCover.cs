@@ -50,8 +50,7 @@ namespace MegabonkLevels
         {
             generationController = null;
             generationCounts = default;
-            // The customLevel flag is passed twice because the gate takes two separate parameters
-            // for it; a vanilla run gets no cover.
+            // A custom level also waits for the spawn portal; a vanilla run gets no cover.
             Gate.RunStarted(customLevel, Time.realtimeSinceStartup, customLevel);
         }
 
