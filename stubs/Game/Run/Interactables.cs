@@ -12,8 +12,7 @@ using Assets.Scripts.Managers;
 using Assets.Scripts.UI.InGame.Rewards;
 using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
-using NoInline = System.Runtime.CompilerServices.MethodImplAttribute;
-using NoInlining = System.Runtime.CompilerServices.MethodImplOptions;
+using System.Runtime.CompilerServices;
 
 namespace Assets.Scripts.Managers
 {
@@ -56,7 +55,7 @@ namespace Assets.Scripts.Managers
         public InteractableBossSpawner(IntPtr ptr) : base(ptr) { }
 
         // Spawns the stage boss and one more per boss curse next to the spawner.
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool Interact()
         {
             var me = Canonical<InteractableBossSpawner>();
@@ -151,7 +150,7 @@ namespace Assets.Scripts.Inventory__Items__Pickups.Chests
         public InteractableChest() { interactString = "Open chest"; }
         public InteractableChest(IntPtr ptr) : base(ptr) { }
 
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool Interact()
         {
             var me = Canonical<InteractableChest>();
@@ -305,7 +304,7 @@ public class InteractableBoombox : BaseInteractable
 
     public override bool CanInteract() => MusicController.Instance != null;
 
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool Interact()
     {
         var music = MusicController.Instance;

@@ -11,8 +11,7 @@ using Assets.Scripts.Utility;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
-using NoInline = System.Runtime.CompilerServices.MethodImplAttribute;
-using NoInlining = System.Runtime.CompilerServices.MethodImplOptions;
+using System.Runtime.CompilerServices;
 
 namespace Assets.Scripts.Managers
 {
@@ -42,7 +41,7 @@ namespace Assets.Scripts.Managers
         public static bool IsLastStage => currentMap != null && index >= currentMap.stages.Length - 1;
 
         // Starts a run on the config's map, at its stage, with a new player.
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void StartNewMap(RunConfig newRunConfig)
         {
             if (newRunConfig?.mapData == null) throw new ArgumentException("StartNewMap needs a RunConfig with mapData");
@@ -52,7 +51,7 @@ namespace Assets.Scripts.Managers
         }
 
         // The same run from its first stage, with a new player.
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void RestartRun()
         {
             if (runConfig?.mapData == null) return;
@@ -71,7 +70,7 @@ namespace Assets.Scripts.Managers
         }
 
         // Advances to the next stage of the run (the first one on a fresh run) and loads it.
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LoadNextStage()
         {
             if (currentMap == null) return;
@@ -206,7 +205,7 @@ namespace Assets.Scripts.Game.Other
 
         private void Awake() => s_instance = this;
 
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadInstant()
         {
             showing = true;

@@ -15,8 +15,7 @@ using Assets.Scripts.Structs;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using Utility;
-using NoInline = System.Runtime.CompilerServices.MethodImplAttribute;
-using NoInlining = System.Runtime.CompilerServices.MethodImplOptions;
+using System.Runtime.CompilerServices;
 
 public class MapGenerationController : MonoBehaviour
 {
@@ -177,7 +176,7 @@ public class ProceduralTileGeneration : MonoBehaviour
     // Builds the stage's grid: a seeded height field (the debug seed when asked, else the map
     // seed), slopes where a neighbour is one level up, walls along every drop and the map edge,
     // and one combined ground collider.
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Generate(StageData stage, bool useDebugSeed)
     {
         currentStage = stage;
@@ -422,7 +421,7 @@ namespace Assets.Scripts.Game.MapGen
         public GenerateTileObjects() { }
         public GenerateTileObjects(IntPtr ptr) : base(ptr) { }
 
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Generate()
         {
             var controller = GetComponent<MapGenerationController>();
@@ -491,7 +490,7 @@ public class SpawnInteractables : MonoBehaviour
     public SpawnInteractables() { }
     public SpawnInteractables(IntPtr ptr) : base(ptr) { }
 
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnChests()
     {
         var controller = GetComponent<MapGenerationController>();
@@ -503,7 +502,7 @@ public class SpawnInteractables : MonoBehaviour
             MapGenerationController.Spawn(rails[MyRandom.Range(0, rails.Length)], spot + Vector3.up * 1.5f);
     }
 
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnShrines()
     {
         var controller = GetComponent<MapGenerationController>();
@@ -532,7 +531,7 @@ public class RandomObjectPlacer : MonoBehaviour
     public RandomObjectPlacer() { }
     public RandomObjectPlacer(IntPtr ptr) : base(ptr) { }
 
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GenerateInteractables()
     {
         var controller = GetComponent<MapGenerationController>();
@@ -572,7 +571,7 @@ public class MapGenerator : MonoBehaviour
 
     private MapGenerator Canon => (MapGenerator)(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.Canonical(Pointer) ?? this);
 
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GenerateMap(MapData mapData, StageData stageData, int seed)
     {
         var me = Canon;
@@ -624,7 +623,7 @@ public static class Noise
 {
     // Octaves of seeded value noise, normalised to 0..1 and blended towards a flat centre so the
     // spawn sits on open ground.
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static Il2CppStructArray<float> GenerateNoiseMap(int mapWidth, int mapHeight, int seed, float scale, int octaves,
         float persistance, float lacunarity, float blend, float blendStrength)
     {
@@ -673,7 +672,7 @@ public static class Noise
 public static class MeshGenerator
 {
     // A grid mesh over the height map, centred on the origin.
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static Mesh GenerateTerrainMesh(Il2CppStructArray<float> heightMap, float heightMultiplier, float spacing)
     {
         int n = MapGenerator.mapChunkSize;
@@ -709,7 +708,7 @@ public class GrassChunkManager : MonoBehaviour
     public GrassChunkManager(IntPtr ptr) : base(ptr) { }
 
     // Blades on the flat ground of one chunk, a few per flat tile, placed from the chunk's own seed.
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void GenerateGrassForChunk(Vector2Int chunkCoord)
     {
         var blades = new Il2CppSystem.Collections.Generic.List<GrassInstance>();

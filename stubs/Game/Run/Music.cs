@@ -5,8 +5,7 @@
 using Assets.Scripts.Audio.Music;
 using Assets.Scripts.Managers;
 using UnityEngine;
-using NoInline = System.Runtime.CompilerServices.MethodImplAttribute;
-using NoInlining = System.Runtime.CompilerServices.MethodImplOptions;
+using System.Runtime.CompilerServices;
 
 public class MusicTrack : ScriptableObject
 {
@@ -59,7 +58,7 @@ public class MusicController : MonoBehaviour
 
     public void PlayStageMusic() => Canon.PlayMusicTrack(null);
 
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnMainMenu()
     {
         var me = Canon;
@@ -68,7 +67,7 @@ public class MusicController : MonoBehaviour
     }
 
     // Eases the volume towards the desired level.
-    [NoInline(NoInlining.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (musicSource == null) return;
@@ -86,7 +85,7 @@ namespace Assets.Scripts.Audio.Music
 
         internal static readonly List<MusicTrack> StockTracks = new List<MusicTrack>();
 
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static MusicTrack GetMusicTrackToPlay()
         {
             if (CurrentTrack != null) return CurrentTrack;

@@ -11,7 +11,7 @@ using Assets.Scripts.Managers;
 using Assets.Scripts.Utility;
 using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
-using NoInline = System.Runtime.CompilerServices.MethodImplAttribute;
+using System.Runtime.CompilerServices;
 
 namespace Assets.Scripts.Actors.Player
 {
@@ -65,7 +65,7 @@ namespace Assets.Scripts.Actors.Player
         }
 
         // Places the player at a spawn point and holds it there until StartPlayer.
-        [NoInline(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Spawn(Vector3 position, Quaternion rotation)
         {
             var me = Canon;
@@ -74,7 +74,7 @@ namespace Assets.Scripts.Actors.Player
             me.PlaceAt(position, rotation * Vector3.forward);
         }
 
-        [NoInline(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartPlayer()
         {
             var me = Canon;
@@ -84,7 +84,7 @@ namespace Assets.Scripts.Actors.Player
         }
 
         // The move to the next stage's spawn point.
-        [NoInline(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void TeleportPlayerNextStage(Vector3 position)
         {
             var me = Canon;
@@ -171,14 +171,14 @@ public class PlayerMovement : MonoBehaviour
 
     public bool IsGrinding() => Canon.rail != null;
 
-    [NoInline(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanStartGrind()
     {
         var me = Canon;
         return me.rail == null && !me.GetComponent<MyPlayer>().inventory.playerHealth.IsDead();
     }
 
-    [NoInline(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartRail(Rail rail)
     {
         var me = Canon;
@@ -194,7 +194,7 @@ public class PlayerMovement : MonoBehaviour
         me.SetFeet(rail.PointAt(me.progress));
     }
 
-    [NoInline(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopRail()
     {
         var me = Canon;
@@ -206,7 +206,7 @@ public class PlayerMovement : MonoBehaviour
         current.Cooldown(me.playerCollider);
     }
 
-    [NoInline(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RailMovement()
     {
         var me = Canon;

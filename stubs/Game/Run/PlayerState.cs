@@ -11,8 +11,7 @@ using Assets.Scripts.Managers;
 using Assets.Scripts.Stats;
 using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
-using NoInline = System.Runtime.CompilerServices.MethodImplAttribute;
-using NoInlining = System.Runtime.CompilerServices.MethodImplOptions;
+using System.Runtime.CompilerServices;
 
 namespace Assets.Scripts.Actors
 {
@@ -77,7 +76,7 @@ namespace Assets.Scripts.Inventory__Items__Pickups
 
         public bool IsDead() => Canon._dead;
 
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanTakeDamage()
         {
             var me = Canon;
@@ -87,7 +86,7 @@ namespace Assets.Scripts.Inventory__Items__Pickups
 
         // Damage from outside the combat system (lava, traps): armor-reduced unless flagged,
         // shield first, then hp; death at zero.
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void DamagePlayerExternal(float damage, float knockback, Vector3 direction, bool isCrit,
             string damageSource, DcFlags flags, EDamageEffect effect, Component attacker)
         {
@@ -113,7 +112,7 @@ namespace Assets.Scripts.Inventory__Items__Pickups
             if (hp == 0) KillPlayer();
         }
 
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void KillPlayer()
         {
             var me = Canon;
@@ -131,7 +130,7 @@ namespace Assets.Scripts.Inventory__Items__Pickups
 
         // A landing: the faster the fall beyond the safe speed, the more of max hp it costs,
         // less the FallDamageReduction stat (1 = no damage).
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPlayerLanded()
         {
             var me = Canon;
@@ -334,7 +333,7 @@ namespace Assets.Scripts.Inventory__Items__Pickups.Items
 
         // A chest's item: the rarity is rolled with luck raising the odds of the rarer ones, then
         // an item of that rarity, all from the game's random stream.
-        [NoInline(NoInlining.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static EItem GetRandomChestItem(ItemInventory inventory, float luck)
         {
             float roll = global::Utility.MyRandom.Value() * (1f + Mathf.Max(0f, luck));
