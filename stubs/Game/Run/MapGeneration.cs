@@ -497,7 +497,7 @@ public class SpawnInteractables : MonoBehaviour
         int count = chestCount + MyRandom.Range(0, 3);
         for (int i = 0; i < count && controller.TakeSpot(out var spot); i++)
             MapGenerationController.Spawn(MyRandom.Value() < 0.25f ? chestFree : chest, spot);
-        // Rails: a couple per stage, each along its spot's facing.
+        // Rails: up to two per stage, each turned a random quarter about up, 1.5 above its spot.
         for (int i = 0; rails != null && rails.Length > 0 && i < 2 && controller.TakeSpot(out var spot); i++)
             MapGenerationController.Spawn(rails[MyRandom.Range(0, rails.Length)], spot + Vector3.up * 1.5f);
     }

@@ -74,7 +74,8 @@ internal static class StandInShapes
         return NewMesh(name, v, t);
     }
 
-    // A right-triangle wall in the x=0 plane under a ramp side: low at z=-w/2, h tall at z=+w/2.
+    // A right-triangle wall in the x=0 plane under a ramp side: h tall at z=+w/2 when rising, at
+    // z=-w/2 otherwise.
     internal static Mesh TriangleWall(string name, float w, float h, bool rising)
     {
         float a = w / 2f;
