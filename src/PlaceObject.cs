@@ -5,8 +5,9 @@ using System.Text.Json.Serialization;
 namespace MegabonkLevels;
 
 /// <summary>
-/// Edit op: place a (possibly new) catalog object at a transform. <c>Hidden</c> marks the placed object as hidden and
-/// <c>PlacementId</c> is an optional stable, non-negative id for the placement.
+/// Edit op: place a (possibly new) catalog object at a transform. <c>Hidden</c> marks the
+/// placed object as hidden and <c>PlacementId</c> is an optional stable, non-negative id for
+/// the placement.
 /// The op carries an empty target; the catalog identity lives in the payload.
 /// </summary>
 public readonly record struct PlaceObject
